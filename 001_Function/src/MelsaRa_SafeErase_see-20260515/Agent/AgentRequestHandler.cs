@@ -1,0 +1,3 @@
+namespace MelsaRa.SafeErase.Function.Agent.Models;
+
+public record ErasureRecordReference(Guid RecordId, string Task);

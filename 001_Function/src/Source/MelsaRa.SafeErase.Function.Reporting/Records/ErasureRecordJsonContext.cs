@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace MelsaRa.SafeErase.Function.Reporting.Records;
+
+[JsonSerializable(typeof(ErasureRecord))]
+[JsonSerializable(typeof(ErasureRecordDeletionNote))]
+[JsonSerializable(typeof(List<RecordItem>))]
+internal sealed partial class ErasureRecordJsonContext : JsonSerializerContext
+{
+}
