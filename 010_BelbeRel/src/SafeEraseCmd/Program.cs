@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using MelsaRa.License;
 using MelsaRa.License.ClientLib;
 using MelsaRa.License.ClientLib.Cli;
-using MelsaRa.License.SharedLib;
 using MelsaRa.SafeErase.CLI.Licensing;
 using MelsaRa.SafeErase.Function;
 using MelsaRa.SafeErase.Function.Agent;
@@ -158,7 +157,7 @@ class Program
                 WriteError(
                     $"The installed SafeErase Agent is not compatible with this program: " +
                     $"agent {agentVersion.AgentVersion ?? "unknown"} uses communication protocol {agentVersion.ProtocolVersion}, " +
-                    $"this program uses protocol {20}.");
+                    $"this program uses protocol {AgentProtocol.Version}.");
                 WriteError("Please reinstall SafeErase so that the program and the agent have the same version.");
                 return 4;
             }
@@ -219,7 +218,7 @@ class Program
     {
         try
         {
-            return ExecutionStrategyFactory.Create(OperationMode.Agent, 5000);
+            return ExecutionStrategyFactory.Create(OperationMode.AgentRequired, 5000);
         }
         catch (Exception exception)
         {
@@ -481,7 +480,7 @@ class Program
         EraseTargetIdentity identity = null;
 
         // The administrator's policy may prohibit erasing whole disks (AllowTotalErase)
-        if (!analyzeOnly && !ErasePolicy.IsAllowed(ErasePolicy.Kind.WholeDisk))
+        if (!analyzeOnly && !ErasePolicy.IsAllowed(ErasePolicy.Kind.TotalErase))
         {
             WriteError("Erasing whole disks is prohibited by a policy of your administrator (AllowTotalErase).");
             return ExitProhibitedByPolicy;
@@ -741,7 +740,7 @@ class Program
     {
         var verdict = CliTargetPolicy.Check(path, Environment.CurrentDirectory,
             LinkTargetPolicy.IsProtected, out fullPath);
-        if (verdict == CliTargetVerdict.Rejected ||
+        if (verdict is not (CliTargetVerdict.Allowed or CliTargetVerdict.Protected) ||
             (verdict == CliTargetVerdict.Protected && !HasFlag(args, ForceFlag)))
         {
             WriteError(CliTargetPolicy.Explain(verdict, path, fullPath));
@@ -775,11 +774,11 @@ class Program
 
         switch (outcome)
         {
-            case EraseOutcome.DeletedWithoutOverwriting:
+            case EraseOutcome.DeletedCloudOnly:
                 return "deleted without overwriting (cloud placeholder, the content is only in the cloud)";
-            case EraseOutcome.LinkDeleted:
+            case EraseOutcome.LinkRemoved:
                 return "only the link was removed, its target was not changed";
-            case EraseOutcome.HardLinkDeleted:
+            case EraseOutcome.HardLinkNameRemoved:
                 return "only this name was removed, the data remains under its other names";
             default:
                 return null;
@@ -1249,7 +1248,7 @@ class Program
     /// </summary>
     static void WriteSsdNote(DriveProperty drive, string target, EraseMethod method, bool ignoreSsd)
     {
-        if (ignoreSsd || drive.Type != DiskType.Ssd)
+        if (ignoreSsd || drive.Type != DiskType.SSD)
             return;
 
         WriteWarning($"{target} is on an SSD: overwriting does not reach the spare area and remapped cells of the SSD, remnants of the data can remain there.");
