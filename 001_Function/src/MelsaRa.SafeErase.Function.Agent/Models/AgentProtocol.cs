@@ -30,6 +30,19 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         public const int Version = 20;
 
         /// <summary>
+        /// Name of the agent's named pipe, for the service and its clients.
+        /// </summary>
+        public const string PipeName = "MelsaRa.SafeErase.Agent";
+
+        /// <summary>
+        /// MessageType of the progress messages that precede the final response of a request;
+        /// the <see cref="ProgressUpdate"/> travels in the payload under <see cref="ProgressKey"/>.
+        /// </summary>
+        public const string ProgressMessageType = "Progress";
+
+        public const string ProgressKey = "progress";
+
+        /// <summary>
         /// Payload key of the format-after-erase flag, see <see cref="AddFormatAfterErase"/>.
         /// </summary>
         public const string FormatAfterEraseKey = "formatAfterErase";

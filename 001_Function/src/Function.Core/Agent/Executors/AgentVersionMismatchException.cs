@@ -15,6 +15,13 @@ namespace MelsaRa.SafeErase.Function.Agent
     /// </summary>
     public class AgentVersionMismatchException : InvalidOperationException
     {
+        public AgentVersionMismatchException(AgentVersionInfo agentVersion)
+            : base($"The SafeErase Agent {agentVersion?.AgentVersion ?? "unknown"} uses communication protocol " +
+                   $"{agentVersion?.ProtocolVersion}, this program uses protocol {AgentProtocol.Version}.")
+        {
+            AgentVersion = agentVersion;
+        }
+
         /// <summary>
         /// The incompatible build identity the Agent reported.
         /// </summary>
