@@ -80,3 +80,35 @@ public enum DismMountImageOptions : uint
     Optimize = 0x2,
     CheckIntegrity = 0x4,
 }
+
+public enum DismPackageFeatureState
+{
+    NotPresent = 0,
+    UninstallPending = 1,
+    Staged = 2,
+    Removed = 3,
+    Resolved = 3,
+    Installed = 4,
+    InstallPending = 5,
+    Superseded = 6,
+    PartiallyInstalled = 7,
+}
+
+public enum DismReleaseType
+{
+    CriticalUpdate = 0,
+    Driver = 1,
+    FeaturePack = 2,
+    Hotfix = 3,
+    SecurityUpdate = 4,
+    SoftwareUpdate = 5,
+    Update = 6,
+    UpdateRollup = 7,
+    LanguagePack = 8,
+    Foundation = 9,
+    ServicePack = 10,
+    Product = 11,
+    LocalPack = 12,
+    Other = 13,
+    OnDemandPack = 14,
+}

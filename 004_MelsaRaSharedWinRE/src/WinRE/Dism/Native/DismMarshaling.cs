@@ -130,7 +130,7 @@ internal static class DismMarshaling
         }
     }
 
-    private static List<TManaged> ReadArray<TNative, TManaged>(IntPtr basePtr, uint count, Func<TNative, TManaged> convert)
+    internal static List<TManaged> ReadArray<TNative, TManaged>(IntPtr basePtr, uint count, Func<TNative, TManaged> convert)
         where TNative : struct
     {
         var result = new List<TManaged>((int)count);
@@ -149,7 +149,7 @@ internal static class DismMarshaling
         return result;
     }
 
-    private static DismImageInfo ToImageInfo(DismImageInfo_ native)
+    internal static DismImageInfo ToImageInfo(DismImageInfo_ native)
     {
         return new DismImageInfo
         {
@@ -176,7 +176,7 @@ internal static class DismMarshaling
         };
     }
 
-    private static DismDriverPackage ToDriverPackage(DismDriverPackage_ native)
+    internal static DismDriverPackage ToDriverPackage(DismDriverPackage_ native)
     {
         return new DismDriverPackage
         {
@@ -195,7 +195,7 @@ internal static class DismMarshaling
         };
     }
 
-    private static DismPackage ToPackage(DismPackage_ native)
+    internal static DismPackage ToPackage(DismPackage_ native)
     {
         return new DismPackage
         {
@@ -206,7 +206,7 @@ internal static class DismMarshaling
         };
     }
 
-    private static DismPackageInfo ToPackageInfo(DismPackageInfo_ native, string? capabilityId, bool hasExtendedInfo)
+    internal static DismPackageInfo ToPackageInfo(DismPackageInfo_ native, string? capabilityId, bool hasExtendedInfo)
     {
         return new DismPackageInfo
         {

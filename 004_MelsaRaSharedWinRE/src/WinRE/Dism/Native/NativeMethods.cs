@@ -38,7 +38,7 @@ internal static class NativeMethods
         uint flags,
         SafeWaitHandle cancelEvent,
         DismProgressCallback? progress,
-        IntPtr userData);
+        IntPtr context);
 
     [DllImport(DismApiDll, ExactSpelling = true, CharSet = CharSet.Unicode)]
     internal static extern int DismUnmountImage(
@@ -46,7 +46,7 @@ internal static class NativeMethods
         uint flags,
         SafeWaitHandle cancelEvent,
         DismProgressCallback? progress,
-        IntPtr userData);
+        IntPtr context);
 
     [DllImport(DismApiDll, ExactSpelling = true, CharSet = CharSet.Unicode)]
     internal static extern int DismRemountImage(string mountPath);
@@ -57,7 +57,7 @@ internal static class NativeMethods
         uint flags,
         SafeWaitHandle cancelEvent,
         DismProgressCallback? progress,
-        IntPtr userData);
+        IntPtr context);
 
     [DllImport(DismApiDll, ExactSpelling = true)]
     internal static extern int DismCheckImageHealth(
@@ -65,7 +65,7 @@ internal static class NativeMethods
         [MarshalAs(UnmanagedType.Bool)] bool scanImage,
         SafeWaitHandle cancelEvent,
         DismProgressCallback? progress,
-        IntPtr userData,
+        IntPtr context,
         out DismImageHealthState imageHealth);
 
     [DllImport(DismApiDll, ExactSpelling = true, CharSet = CharSet.Unicode)]
@@ -76,7 +76,7 @@ internal static class NativeMethods
         [MarshalAs(UnmanagedType.Bool)] bool limitAccess,
         SafeWaitHandle cancelEvent,
         DismProgressCallback? progress,
-        IntPtr userData);
+        IntPtr context);
 
     [DllImport(DismApiDll, ExactSpelling = true)]
     internal static extern int DismGetDrivers(
@@ -116,7 +116,7 @@ internal static class NativeMethods
         [MarshalAs(UnmanagedType.Bool)] bool preventPending,
         SafeWaitHandle cancelEvent,
         DismProgressCallback? progress,
-        IntPtr userData);
+        IntPtr context);
 
     [DllImport(DismApiDll, ExactSpelling = true, CharSet = CharSet.Unicode)]
     internal static extern int DismRemovePackage(
@@ -125,7 +125,7 @@ internal static class NativeMethods
         DismPackageIdentifier packageIdentifier,
         SafeWaitHandle cancelEvent,
         DismProgressCallback? progress,
-        IntPtr userData);
+        IntPtr context);
 
     [DllImport(DismApiDll, ExactSpelling = true)]
     internal static extern int DismGetMountedImageInfo(out IntPtr mountedImageInfo, out uint count);
