@@ -1,6 +1,5 @@
 using MelsaRa.Shared.Lib.Shell;
 using MelsaRa.Shared.Lib.Base;
-using MelsaRa.Shared.Lib.Base.Extensions;
 using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Helpers;

@@ -6,7 +6,6 @@ using MelsaRa.SafeErase.Function.IO.DriveSupport.RawIo;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.Shared.Lib.Shell;
 using MelsaRa.Shared.Lib.Base;
-using MelsaRa.Shared.Lib.Base.Extensions;
 using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Shell.Process;

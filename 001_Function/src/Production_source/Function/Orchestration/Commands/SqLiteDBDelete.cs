@@ -12,7 +12,6 @@ using MelsaRa.SafeErase.Function.Orchestration.CommandsOptions;
 using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.SafeErase.Resources.Properties;
-using MelsaRa.Shared.Lib.Base.Model;
 using MelsaRa.Shared.Lib.File;
 using ExecuteOptions = MelsaRa.SafeErase.Function.Orchestration.CommandsOptions.ExecuteOptions;
 

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using MelsaRa.Shared.Lib.Base.OS;
 using MelsaRa.ShellConfig.Lib.Win;
 using MelsaRa.ShellConfig.WinApp.Helper;
 using MelsaRa.ShellConfig.WinApp.Lib.OS;
