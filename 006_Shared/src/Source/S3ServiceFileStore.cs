@@ -192,7 +192,7 @@ public sealed class S3ServiceFileStore : IResumableFileStore, IChecksummedFileSt
 	{
 	}
 
-	public (long Total, long Free)? GetCapacity(CancellationToken cancellationToken = default) => null;
+	public (long TotalBytes, long FreeBytes)? GetCapacity(CancellationToken cancellationToken = default) => null;
 
 	public int AbortIncompleteUploads(TimeSpan olderThan, CancellationToken cancellationToken = default)
 		=> ListBuckets(cancellationToken).Sum(b => Bucket(b.Name, cancellationToken).AbortIncompleteUploads(olderThan, cancellationToken));

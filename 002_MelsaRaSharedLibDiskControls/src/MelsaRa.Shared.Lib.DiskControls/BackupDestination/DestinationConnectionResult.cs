@@ -49,7 +49,7 @@ public sealed record DestinationConnectionResult(bool Success, DestinationConnec
         {
             DestinationProbeFailure.None => DestinationConnectionFailure.None,
             DestinationProbeFailure.Timeout => DestinationConnectionFailure.Timeout,
-            DestinationProbeFailure.HostUnreachable => DestinationConnectionFailure.HostUnreachable,
+            DestinationProbeFailure.Unreachable => DestinationConnectionFailure.HostUnreachable,
             DestinationProbeFailure.CertificateError => DestinationConnectionFailure.CertificateError,
             DestinationProbeFailure.AuthenticationFailed => DestinationConnectionFailure.AuthenticationFailed,
             DestinationProbeFailure.NotFound => notFound,

@@ -1484,7 +1484,7 @@ public sealed class S3FileStore : IResumableFileStore, IChecksummedFileStore, IF
     }
 
     /// <summary>A body stream that stays registered with the watchdog for as long as it is being read, which the whole-request cancel of a buffered read cannot give.</summary>
-    private sealed class ResponseStream : Stream
+    internal sealed class ResponseStream : Stream
     {
         private readonly HttpResponseMessage _response;
         private readonly RequestDeadline _deadline;
