@@ -42,7 +42,7 @@ public static class OperationFactory
     {
         if (string.IsNullOrWhiteSpace(text))
         {
-            return EraseMethod.OnePass;
+            return EraseMethodInfo.Default;
         }
 
         if (!EraseMethodInfo.TryParse(text, out EraseMethod method))
@@ -140,7 +140,7 @@ public static class OperationFactory
         bool doClusterTips = request.Payload.TryGetValue("doClusterTips", out var tipsObj) && GetBooleanFromPayload(tipsObj);
         bool doFsRecords = request.Payload.TryGetValue("doFsRecords", out var articlesObj) && GetBooleanFromPayload(articlesObj);
         bool doFreeSpace = request.Payload.TryGetValue("doFreeSpace", out var freeObj) && GetBooleanFromPayload(freeObj);
-        var method = EraseMethod.OnePass;
+        var method = EraseMethodInfo.Default;
         if (request.Payload.TryGetValue("method", out var methodObj) && methodObj != null)
         {
             method = ToEraseMethod(GetInt32FromPayload(methodObj));
@@ -163,7 +163,7 @@ public static class OperationFactory
             : TrashOwner.ForClient(null, clientSid);
 
         bool analyzeOnly = request.Payload.TryGetValue("analyzeOnly", out var analyzeOnlyObj) && GetBooleanFromPayload(analyzeOnlyObj);
-        var method = EraseMethod.OnePass;
+        var method = EraseMethodInfo.Default;
         if (request.Payload.TryGetValue("method", out var methodObj) && methodObj != null)
         {
             method = ToEraseMethod(GetInt32FromPayload(methodObj));
@@ -189,7 +189,7 @@ public static class OperationFactory
 
         bool analyzeOnly = request.Payload.TryGetValue("analyzeOnly", out var analyzeOnlyObj) && GetBooleanFromPayload(analyzeOnlyObj);
         bool ignoreSSD = request.Payload.TryGetValue("ignoreSSD", out var ignoreSSDObj) && GetBooleanFromPayload(ignoreSSDObj);
-        var method = EraseMethod.OnePass;
+        var method = EraseMethodInfo.Default;
         if (request.Payload.TryGetValue("method", out var methodObj) && methodObj != null)
         {
             method = ToEraseMethod(GetInt32FromPayload(methodObj));
@@ -220,7 +220,7 @@ public static class OperationFactory
         var list = Helper.GetObjectFromPayload<List<string>>(listObj) ?? throw new ArgumentException("list cannot be null.");
         var target = Helper.GetObjectFromPayload<string>(targetObj) ?? throw new ArgumentException("target cannot be null.");
 
-        var method = EraseMethod.OnePass;
+        var method = EraseMethodInfo.Default;
         if (request.Payload.TryGetValue("method", out var methodObj) && methodObj != null)
         {
             method = ToEraseMethod(GetInt32FromPayload(methodObj));
@@ -252,7 +252,7 @@ public static class OperationFactory
         bool analyzeOnly = request.Payload.TryGetValue("analyzeOnly", out var analyzeOnlyObj) && GetBooleanFromPayload(analyzeOnlyObj);
         bool ignoreSSD = request.Payload.TryGetValue("ignoreSSD", out var ignoreSSDObj) && GetBooleanFromPayload(ignoreSSDObj);
         _ = request.Payload.TryGetValue("reportPath", out var reportPathObj) && GetStringFromPayload(reportPathObj) is { } reportPath;
-        var method = EraseMethod.OnePass;
+        var method = EraseMethodInfo.Default;
         if (request.Payload.TryGetValue("method", out var methodObj) && methodObj != null)
         {
             method = ToEraseMethod(GetInt32FromPayload(methodObj));
@@ -277,7 +277,7 @@ public static class OperationFactory
         uint driveId = GetUInt32FromPayload(deviceIdObj);
         bool analyzeOnly = request.Payload.TryGetValue("analyzeOnly", out var analyzeOnlyObj) && GetBooleanFromPayload(analyzeOnlyObj);
         bool ignoreSSD = request.Payload.TryGetValue("ignoreSSD", out var ignoreSSDObj) && GetBooleanFromPayload(ignoreSSDObj);
-        var method = EraseMethod.OnePass;
+        var method = EraseMethodInfo.Default;
         if (request.Payload.TryGetValue("method", out var methodObj) && methodObj != null)
         {
             method = ToEraseMethod(GetInt32FromPayload(methodObj));

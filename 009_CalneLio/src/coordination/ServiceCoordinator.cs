@@ -242,6 +242,11 @@ public class ServiceCoordinator : IDisposable
                     // Just acknowledge
                     break;
 
+                case "WriteToLog":
+                    // A client's entry for the agent log
+                    _logger.LogInformation("{Account}: {LogEntry}", client?.Name, request.Payload?.GetValueOrDefault("logEntry"));
+                    break;
+
                 case "BeginErasureRecord":
                     var start = AgentProtocol.GetErasureRecordStart(request);
                     if (start == null)
@@ -395,7 +400,7 @@ public class ServiceCoordinator : IDisposable
                     }
                     var cancelResult = _requestCancellation.Cancel(
                         cancelRequestId, client?.Sid, client?.IsAdministrator ?? false);
-                    if (cancelResult == AgentRequestCancellation.CancelResult.DifferentAccount)
+                    if (cancelResult == AgentRequestCancellation.CancelResult.Refused)
                     {
                         _logger.LogWarning("Cancel of request {CancelRequestId} refused: it belongs to another account", cancelRequestId);
                         response.Success = false;

@@ -2,7 +2,7 @@ using MelsaRa.SafeErase.Function;
 using MelsaRa.SafeErase.Function.Agent.Converters;
 using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Platform;
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 using MelsaRa.SafeErase.Function.Reporting.Records;
 
 namespace MelsaRa.SafeErase.Agent.Operations {

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using MelsaRa.SafeErase.Function;
 using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Reporting.Records;
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 using MelsaRa.SafeErase.Function.Agent.Models;
 
 namespace MelsaRa.SafeErase.Agent.Operations

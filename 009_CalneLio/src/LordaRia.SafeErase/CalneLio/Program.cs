@@ -40,6 +40,8 @@ internal class Program {
 				: (LogLevel)Math.Max((int)fileLogConfig.MinLogLevel, (int)LogLevel.Warning);
 			config.MaxFileSizeBytes = fileLogConfig.MaxFileSizeBytes;
 			config.MaxBackupFiles = fileLogConfig.MaxBackupFiles;
+			config.MaxLogAgeDays = fileLogConfig.MaxLogAgeDays;
+			config.UseTimestampArchives = fileLogConfig.UseTimestampArchives;
 		});
 		builder.Services.AddWindowsService(options =>
 			options.ServiceName = SharedGlobals.AgentName);

@@ -44,7 +44,7 @@ public class GetMillisecondsForGigabyteDeletionOperation : BaseAgentOperation
 
                 // Measure deletion time using SafeEraseCore with Fastest method
                 var startTime = DateTime.Now;
-                SafeEraseCore.WipeFile(tempFile, EraseMethod.Fastest, null);
+                SafeEraseCore.WipeFile(tempFile, EraseMethod.Zeros, null);
                 var elapsedMs = (DateTime.Now - startTime).TotalMilliseconds;
 
                 // Extrapolate to 1GB

@@ -283,7 +283,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Communication
         {
             try
             {
-                var response = _client.SendRequestAsync(AgentMessageTypes.GetVersion, null, CancellationToken.None).Result;
+                var response = _client.SendRequestAsync(AgentProtocol.GetVersionMessageType, null, CancellationToken.None).Result;
                 var versionInfo = AgentProtocol.ParseVersionResponse(response);
 
                 if (!versionInfo.IsCompatible)
