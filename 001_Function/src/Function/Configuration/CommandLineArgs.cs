@@ -1,5 +1,4 @@
 using MelsaRa.SafeErase.Function.Utilities;
-using MelsaRa.SafeErase.Function.Utilities.Logging;
 
 namespace MelsaRa.SafeErase.Function.Configuration
 {

@@ -3,7 +3,6 @@ using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.SafeErase.Function.Utilities.Common;
-using MelsaRa.SafeErase.Function.Utilities.Logging;
 using MelsaRa.SafeErase.Resources;
 
 namespace MelsaRa.SafeErase.Function.Configuration

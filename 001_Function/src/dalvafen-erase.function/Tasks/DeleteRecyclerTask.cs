@@ -1,26 +1,14 @@
 using System;
 using System.ComponentModel;
 using System.Security.Principal;
-using MelsaRa.SafeErase.Function.IO.DriveSupport.RawIo;
 using MelsaRa.SafeErase.Function.Utilities;
-using MelsaRa.Shared.Lib.Shell;
 using MelsaRa.Shared.Lib.Base;
-using MelsaRa.Shared.Lib.Base.Extensions;
-using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.Shell.Process;
 using MelsaRa.SafeErase.Function;
-using MelsaRa.SafeErase.Function.Browser.Helpers;
 using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.SafeErase.Function.Core;
-using MelsaRa.SafeErase.Function.Core.Engine;
-using MelsaRa.SafeErase.Function.Core.Extensions;
 using MelsaRa.SafeErase.Function.Utilities.Common;
 using MelsaRa.SafeErase.Function.Utilities.FileSystem;
-using MelsaRa.SafeErase.Function.Utilities.Helpers;
-using MelsaRa.SafeErase.Function.Utilities.Management;
-using MelsaRa.SafeErase.Function.Utilities.OfficeCleanup.WordString;
-using MelsaRa.SafeErase.Function.Utilities.Remnants.Browsers;
 using MelsaRa.SafeErase.Resources.Properties;
 using System.Runtime.Versioning;
 

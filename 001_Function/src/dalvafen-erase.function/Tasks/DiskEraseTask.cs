@@ -1,24 +1,14 @@
 using System;
 using System.ComponentModel;
 using System.Security.Principal;
-using MelsaRa.SafeErase.Function.IO.DriveSupport.RawIo;
 using MelsaRa.SafeErase.Function.Utilities;
-using MelsaRa.Shared.Lib.Shell;
 using MelsaRa.Shared.Lib.Base;
-using MelsaRa.Shared.Lib.Base.Extensions;
-using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.Shell.Process;
 using MelsaRa.SafeErase.Function;
 using MelsaRa.SafeErase.Function.Core;
-using MelsaRa.SafeErase.Function.Core.Extensions;
 using MelsaRa.SafeErase.Function.Reporting.Records;
 using MelsaRa.SafeErase.Function.Utilities.Common;
 using MelsaRa.SafeErase.Function.Utilities.FileSystem;
-using MelsaRa.SafeErase.Function.Utilities.Helpers;
-using MelsaRa.SafeErase.Function.Utilities.Management;
-using MelsaRa.SafeErase.Function.Utilities.OfficeCleanup.WordString;
-using MelsaRa.SafeErase.Function.Utilities.Remnants.Browsers;
 using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Function.Configuration;
@@ -107,10 +97,10 @@ namespace MelsaRa.SafeErase.Function.Tasks
 
             //first check whether the drive with this letter corresponds to one of the drives/regions that are listed.
             var drivesAndRegions = ManagedMethods.GetDrivesAndRegions(
-                readUserProfile: false,
-                showProgress: false,
-                addPartitions: false,
-                addUsbDriveAndPartitions: false);
+                excludeRawPartitions: false,
+                excludeUnpartitionedAreas: false,
+                disableDisks: false,
+                disableRegions: false);
             foreach (var target in drivesAndRegions)
             {
                 if (target is MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets.PartitionTarget partitionTarget)

@@ -3,26 +3,18 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Security.Principal;
-using MelsaRa.SafeErase.Function.IO.DriveSupport.RawIo;
 using MelsaRa.SafeErase.Function.Utilities;
-using MelsaRa.Shared.Lib.Shell;
 using MelsaRa.Shared.Lib.Base;
-using MelsaRa.Shared.Lib.Base.Extensions;
-using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.Shell.Process;
 using MelsaRa.SafeErase.Function;
 using MelsaRa.SafeErase.Function.Core;
-using MelsaRa.SafeErase.Function.Core.Extensions;
 using MelsaRa.SafeErase.Function.Utilities.Common;
 using MelsaRa.SafeErase.Function.Utilities.FileSystem;
-using MelsaRa.SafeErase.Function.Utilities.Helpers;
-using MelsaRa.SafeErase.Function.Utilities.Management;
-using MelsaRa.SafeErase.Function.Utilities.OfficeCleanup.WordString;
-using MelsaRa.SafeErase.Function.Utilities.Remnants.Browsers;
 using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Function.Configuration;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
+using Settings = MelsaRa.SafeErase.Function.Configuration.Settings;
 
 namespace MelsaRa.SafeErase.Function.Tasks
 {
@@ -120,10 +112,10 @@ namespace MelsaRa.SafeErase.Function.Tasks
         {
             List<EraseTarget> drivesAndRegions
                 = ManagedMethods.GetDrivesAndRegions(
-                    readUserProfile: false,
-                    showProgress: false,
-                    addPartitions:false,
-                    addUsbDriveAndPartitions: false);
+                    excludeRawPartitions: false,
+                excludeUnpartitionedAreas: false,
+                disableDisks: false,
+                disableRegions: false);
             foreach (string objectToAdd in objectsToAdd)
             {
                 foreach (EraseTarget drive in drivesAndRegions)
