@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Security.Principal;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.Shared.Lib.Base;
+using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.SafeErase.Function;
 using MelsaRa.SafeErase.Function.Configuration;

@@ -5,6 +5,7 @@ using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Reporting.Xml;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.Shared.Lib.Base;
+using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.SafeErase.Function;
 using MelsaRa.SafeErase.Function.Configuration;

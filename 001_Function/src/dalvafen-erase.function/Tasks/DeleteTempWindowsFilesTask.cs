@@ -1,4 +1,5 @@
 using MelsaRa.Shared.Lib.Base;
+using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.SafeErase.Function;
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;

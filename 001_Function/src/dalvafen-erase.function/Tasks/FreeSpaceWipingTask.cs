@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Security.Principal;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.Shared.Lib.Base;
+using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.SafeErase.Function;
 using MelsaRa.SafeErase.Function.Core;
