@@ -51,7 +51,7 @@ public sealed class ErasureRecordRecorder : IDisposable
 
     private static bool EraseWithEngine(string path)
     {
-        Platform.Eal.RunList([path], EraseMethod.DoD5EECallCloud, testRun: false, updateItem: null, dual: false);
+        Platform.Eal.RunList([path], EraseMethod.Random, analyzeOnly: false, callback: null, followLinks: false);
         return !File.Exists(path);
     }
 

@@ -16,7 +16,7 @@ public sealed class ErasureRecordStart
 
     /// <summary>The method the operator selected.</summary>
     [JsonPropertyName("selectedMethod")]
-    public EraseMethod SelectedMethod { get; set; } = EraseMethod.DoD5EECallCloud;
+    public EraseMethod SelectedMethod { get; set; } = EraseMethod.Random;
 
     /// <summary>The run type the operator chose (design §9.3 design.md).</summary>
     [JsonPropertyName("jobType")]
@@ -53,7 +53,7 @@ public sealed class ErasureRecordStart
     {
         return new ErasureRecordStart
         {
-            SelectedMethod = Enum.IsDefined(SelectedMethod) ? SelectedMethod : EraseMethod.DoD5EECallCloud,
+            SelectedMethod = Enum.IsDefined(SelectedMethod) ? SelectedMethod : EraseMethod.Random,
             JobType = Enum.IsDefined((RecordJobType)JobType) ? JobType : RecordJobType.DriveOverwrite,
             Anonymized = Anonymized,
             Operator = Operator is null ? null : new ReportOperatorDetails(

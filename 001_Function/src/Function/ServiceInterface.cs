@@ -7,7 +7,7 @@ using MelsaRa.SafeErase.Function.Agent.Executors;
 using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Platform;
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 using MelsaRa.SafeErase.Function.ResetForSale;
 using MelsaRa.SafeErase.Function.Reporting.Records;
 using MelsaRa.SafeErase.Function.Utilities;
@@ -48,7 +48,7 @@ public class ServiceInterface
     /// </summary>
     public static void InitializeDefault(OperationMode mode = OperationMode.AgentPreferred)
     {
-        Initialize(ExecutionStrategyFactory.Create(mode, timeoutMs: 5000));
+        Initialize(ExecutionStrategyFactory.Create(mode, connectionTimeoutMs: 5000));
     }
 
     /// <summary>

@@ -22,6 +22,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
     using MelsaRa.SafeErase.Function.Agent;
     using MelsaRa.SafeErase.Function.ResetForSale;
     using MelsaRa.Shared.Lib.Base;
+    using Logging = MelsaRa.Shared.Lib.Base.Logging;
     using System.Collections.Generic;
     using System.Linq;
     using System.Security.Principal;
@@ -72,7 +73,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
             try
             {
                 var session = ErasureRecordRecorder.Local.Begin(
-                    start, WindowsIdentity.GetCurrent().Name);
+                    start, WindowsIdentity.GetCurrent().Name, owner: null);
                 lock (_recordLock)
                 {
                     _record = session;
@@ -102,7 +103,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
             }
             try
             {
-                return ErasureRecordRecorder.Local.Complete(recordId, end);
+                return ErasureRecordRecorder.Local.Complete(recordId, end, owner: null);
             }
             catch (Exception ex)
             {
@@ -768,7 +769,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
 
                 if (File.Exists(tempfile))
                 {
-                    _engine.WipeFile(tempfile, EraseMethod.SHREDDED);
+                    _engine.WipeFile(tempfile, EraseMethod.Zeros);
                     var wipeTime = (DateTime.Now - start).TotalMilliseconds;
                     var fileSize = new FileInfo(tempfile).Length;
 

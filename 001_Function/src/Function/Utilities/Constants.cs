@@ -176,31 +176,31 @@ public class Constants
             return new Dictionary<EraseMethod, string>
             {
                 {
-                    EraseMethod.OverwriteWithZeros,
+                    EraseMethod.Zeros,
                     Strings.OverwriteWithZeros
                 },
                 {
-                    EraseMethod.NistClear,
+                    EraseMethod.Random,
                     Strings.Method_NistClear
                 },
                 {
-                    EraseMethod.DOD522E206_COMPLIANT,
+                    EraseMethod.Nsa3,
                     LegacyName(Strings.Method_Dod)
                 },
                 {
-                    EraseMethod.BSI2014_COMPLIANT,
+                    EraseMethod.Bsi,
                     LegacyName(Strings.Method_BsiPrevious)
                 },
                 {
-                    EraseMethod.ENISA2012_COMPLIANT,
+                    EraseMethod.Nsa7,
                     LegacyName(Strings.Method_DodEce)
                 },
                 {
-                    EraseMethod.GUTMANN_METHOD_COMPLIANT,
+                    EraseMethod.Gutmann,
                     LegacyName(Strings.Method_Gutmann)
                 },
                 {
-                    EraseMethod.SolidErase,
+                    EraseMethod.Solid,
                     Strings.Method_SolidErase
                 }
             };
@@ -227,13 +227,13 @@ public class Constants
         {
             return new Dictionary<EraseMethod, int>
             {
-                { EraseMethod.OverwriteWithZeros, 1 },
-                { EraseMethod.NistClear, 1 },
-                { EraseMethod.DOD522E206_COMPLIANT, 3 },
-                { EraseMethod.BSI2014_COMPLIANT, 6 },
-                { EraseMethod.ENISA2012_COMPLIANT, 7 },
-                { EraseMethod.GUTMANN_METHOD_COMPLIANT, 35 },
-                { EraseMethod.SolidErase, 1 },
+                { EraseMethod.Zeros, 1 },
+                { EraseMethod.Random, 1 },
+                { EraseMethod.Nsa3, 3 },
+                { EraseMethod.Bsi, 6 },
+                { EraseMethod.Nsa7, 7 },
+                { EraseMethod.Gutmann, 35 },
+                { EraseMethod.Solid, 1 },
             };
         }
     }
@@ -253,31 +253,31 @@ public class Constants
             _methodBriefDescriptions = new Dictionary<EraseMethod, string>
             {
                 {
-                    EraseMethod.OverwriteWithZeros,
+                    EraseMethod.Zeros,
                     Strings.OverwriteWithZerosBriefDescription
                 },
                 {
-                    EraseMethod.NistClear,
+                    EraseMethod.Random,
                     Strings.Method_NistClear_Description
                 },
                 {
-                    EraseMethod.DOD522E206_COMPLIANT,
+                    EraseMethod.Nsa3,
                     Strings.Method_Dod_Description
                 },
                 {
-                    EraseMethod.BSI2014_COMPLIANT,
+                    EraseMethod.Bsi,
                     Strings.Method_BsiPrevious_Description
                 },
                 {
-                    EraseMethod.ENISA2012_COMPLIANT,
+                    EraseMethod.Nsa7,
                     Strings.Method_DodEce_Description
                 },
                 {
-                    EraseMethod.GUTMANN_METHOD_COMPLIANT,
+                    EraseMethod.Gutmann,
                     Strings.Method_Gutmann_Description
                 },
                 {
-                    EraseMethod.SolidErase,
+                    EraseMethod.Solid,
                     Strings.UseSolidHint
                 }
             };

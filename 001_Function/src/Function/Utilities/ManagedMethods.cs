@@ -1,6 +1,6 @@
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Function.Browser.Configuration.Models;
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 using MelsaRa.SafeErase.Resources.Properties;
 using System;
 using System.Collections.Generic;
@@ -13,6 +13,24 @@ namespace MelsaRa.SafeErase.Function.Utilities
     public class ManagedMethods
     {
         public const uint userDefinedErrorMessageFlag = 0x60000000;
+
+        /// <summary>
+        /// Results of a browser data erase: 0 (OK) or 2 (OKClosedIEFirst) are success.
+        /// </summary>
+        public const int errOK = 0;
+        public const int errOKClosedIEFirst = 2;
+
+        /// <summary>
+        /// Win32 error codes and the codes of the engine (customer bit set) the callbacks report.
+        /// </summary>
+        public enum ERRORCODES : uint
+        {
+            ERROR_FILE_NOT_FOUND = 2,
+            ERROR_PATH_NOT_FOUND = 3,
+            ERROR_SHARING_VIOLATION = 32,
+            CANCELLED_BUT_PARTLY_OVERWRITTEN = 0x20000982,
+            FACILITY_USER_DEFINED_ERROR = 0x60000000
+        }
 
         /// <summary>
         /// check if region is in interest-region of OS for system files

@@ -2027,7 +2027,7 @@ public static class Eal
 
         // Without a phase, a step is taken as one of the free space pass.
         public static FreeSpaceWipingProcessingStep MapProcessingStep(CoreEraseProgressData.ProcessingStep step)
-            => MapProcessingStep(step, CoreEraseProgressData.FreeSpacePhase.FreeSpacePass, isNtfs: true);
+            => MapProcessingStep(step, CoreEraseProgressData.FreeSpacePhase.FreeSpace, isNtfs: true);
 
         // The free space phase tells which target a shared step belongs to; the run steps map by the step alone.
         public static FreeSpaceWipingProcessingStep MapProcessingStep(CoreEraseProgressData.ProcessingStep step, CoreEraseProgressData.FreeSpacePhase phase, bool isNtfs) => step switch
@@ -2066,7 +2066,7 @@ public static class Eal
                         _ => FreeSpaceWipingProcessingStep.None
                     },
 
-                CoreEraseProgressData.FreeSpacePhase.FreeSpacePass => step switch
+                CoreEraseProgressData.FreeSpacePhase.FreeSpace => step switch
                 {
                     CoreEraseProgressData.ProcessingStep.EraseStart => FreeSpaceWipingProcessingStep.FreeSpaceStartErase,
                     CoreEraseProgressData.ProcessingStep.Erase => FreeSpaceWipingProcessingStep.FreeSpaceErase,
@@ -2111,7 +2111,7 @@ public static class Eal
                     callbackData.ClusterTipFileTotal = data.ItemTotal;
                     break;
 
-                case CoreEraseProgressData.FreeSpacePhase.FreeSpacePass:
+                case CoreEraseProgressData.FreeSpacePhase.FreeSpace:
                     callbackData.FreeClusterTotalBytesErase = data.TotalBytesErase;
                     break;
 

@@ -108,7 +108,7 @@ public sealed class WindowsResetEnvironment : IResetEnvironment
 
 	public (long Free, long Size) VolumeSpace( string volume )
 	{
-		var drive = new DriveInfo( volume );
+		var drive = new System.IO.DriveInfo( volume );
 
 		return ( drive.AvailableFreeSpace, drive.TotalSize );
 	}

@@ -17,7 +17,7 @@ using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Orchestration.Commands;
 using MelsaRa.SafeErase.Function.Orchestration.Threading;
 using MelsaRa.SafeErase.Function.Platform;
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.SafeErase.Resources.Properties;
@@ -590,7 +590,7 @@ internal static class EraseOutcomeTexts
     {
         return outcome switch
         {
-            EraseOutcome.CloudOnlyFile => Strings.DeletedCloudOnly,
+            EraseOutcome.DeletedCloudOnly => Strings.DeletedCloudOnly,
             EraseOutcome.LinkRemoved => Strings.LinkRemoved,
             EraseOutcome.HardLinkNameRemoved => Strings.HardLinkNameRemoved,
             EraseOutcome.LinkFollowed => Strings.LinkFollowed,
@@ -603,7 +603,7 @@ internal static class EraseOutcomeTexts
     {
         var template = outcome switch
         {
-            EraseOutcome.CloudOnlyFile => Strings.DeletedObjectCloudOnly,
+            EraseOutcome.DeletedCloudOnly => Strings.DeletedObjectCloudOnly,
             EraseOutcome.LinkRemoved => Strings.DeletedObjectLinkRemoved,
             EraseOutcome.HardLinkNameRemoved => Strings.DeletedObjectHardLinkNameRemoved,
             EraseOutcome.LinkFollowed => Strings.DeletedObjectLinkFollowed,

@@ -9,6 +9,7 @@ using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.Base.Extensions;
 using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Logging;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Shell.Process;
 using MelsaRa.SafeErase.Function;
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;

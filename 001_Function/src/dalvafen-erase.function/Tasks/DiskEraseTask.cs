@@ -107,10 +107,10 @@ namespace MelsaRa.SafeErase.Function.Tasks
 
             //first check whether the drive with this letter corresponds to one of the drives/regions that are listed.
             var drivesAndRegions = ManagedMethods.GetDrivesAndRegions(
-                readUserProfile: false,
-                showProgress: false,
-                addPartitions: false,
-                addUsbDriveAndPartitions: false);
+                excludeRawPartitions: false,
+                excludeUnpartitionedAreas: false,
+                disableDisks: false,
+                disableRegions: false);
             foreach (var target in drivesAndRegions)
             {
                 if (target is MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets.PartitionTarget partitionTarget)

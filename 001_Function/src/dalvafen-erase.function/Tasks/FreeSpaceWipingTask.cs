@@ -10,6 +10,7 @@ using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.Base.Extensions;
 using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Logging;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Shell.Process;
 using MelsaRa.SafeErase.Function;
 using MelsaRa.SafeErase.Function.Core;
@@ -23,6 +24,7 @@ using MelsaRa.SafeErase.Function.Utilities.Remnants.Browsers;
 using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Function.Configuration;
+using Settings = MelsaRa.SafeErase.Function.Configuration.Settings;
 
 namespace MelsaRa.SafeErase.Function.Tasks
 {
@@ -120,10 +122,10 @@ namespace MelsaRa.SafeErase.Function.Tasks
         {
             List<EraseTarget> drivesAndRegions
                 = ManagedMethods.GetDrivesAndRegions(
-                    readUserProfile: false,
-                    showProgress: false,
-                    addPartitions:false,
-                    addUsbDriveAndPartitions: false);
+                    excludeRawPartitions: false,
+                    excludeUnpartitionedAreas: false,
+                    disableDisks: false,
+                    disableRegions: false);
             foreach (string objectToAdd in objectsToAdd)
             {
                 foreach (EraseTarget drive in drivesAndRegions)

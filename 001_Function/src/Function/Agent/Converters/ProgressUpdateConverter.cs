@@ -1,5 +1,5 @@
 using System;
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 
 namespace MelsaRa.SafeErase.Function.Agent.Converters
 {
@@ -14,7 +14,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Converters
         public static ListEraseCallbackData ToListEraseCallbackData(Models.ProgressUpdate progress)
         {
             var step = (ListEraseProcessingStep)(progress.ProcessStep != 0
-                ? progress.ProcessStep : (int)ListEraseProcessingStep.ListErase);
+                ? progress.ProcessStep : (int)ListEraseProcessingStep.Erase);
             bool isErase = step == ListEraseProcessingStep.Erase;
 
             return new ListEraseCallbackData

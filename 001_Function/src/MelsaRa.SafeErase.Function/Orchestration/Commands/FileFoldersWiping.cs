@@ -7,7 +7,7 @@ using MelsaRa.SafeErase.Function.Browser.WebCache;
 using Environment = System.Environment;
 using Path = System.IO.Path;
 using EraseMethod = MelsaRa.SafeErase.Function.Core.EraseMethod;
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 using System.Collections.Generic;
 using System.Linq;
 using MelsaRa.SafeErase.Function.Utilities.FileSystem;

@@ -160,7 +160,7 @@ internal sealed class ClusterTipJournal : IDisposable
 
 		try
 		{
-			var format = new DriveInfo(journal.Directory!.Root.FullName).DriveFormat;
+			var format = new System.IO.DriveInfo(journal.Directory!.Root.FullName).DriveFormat;
 			return format.StartsWith("FAT", StringComparison.OrdinalIgnoreCase) || format.Equals("exFAT", StringComparison.OrdinalIgnoreCase);
 		}
 		catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException) { return false; }

@@ -3,7 +3,7 @@ using MelsaRa.SafeErase.Function.Agent.Communication;
 using MelsaRa.SafeErase.Function.Agent.Converters;
 using MelsaRa.SafeErase.Function.Agent.Models;
 using MelsaRa.SafeErase.Function.Platform;
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 using MelsaRa.SafeErase.Function.ResetForSale;
 using MelsaRa.SafeErase.Function.Utilities;
 

@@ -103,7 +103,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Records
 		{
 			{ EraseMethod.Zeros, "Zeros1" },
 			{ EraseMethod.Random, "Random1" },
-			{ EraseMethod.RandomFast, "Random1" },
+			{ EraseMethod.Solid, "Random1" },
 			{ EraseMethod.Nsa3, "Nsa3" },
 			{ EraseMethod.Bsi, "Bsi6" },
 			{ EraseMethod.Nsa7, "Nsa7" },

@@ -20,6 +20,7 @@ using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 using MelsaRa.SafeErase.Resources.Properties;
 
 using TMethod = MelsaRa.SafeErase.Function.Utilities.Constants.TMethod;
+using EraseTargets = MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 
 namespace MelsaRa.SafeErase.Function.Orchestration;
 

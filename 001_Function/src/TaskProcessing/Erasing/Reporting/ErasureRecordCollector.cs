@@ -64,7 +64,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Records
 				effectiveMethod,
 				nistMethod,
 				SelectedMethod,
-				effectiveMethod == EraseMethod.SolidErase
+				effectiveMethod == EraseMethod.Solid
 					? RecordOverrideReason.SolidEraseForSsd
 					: null);
 		}

@@ -41,7 +41,7 @@ namespace MelsaRa.SafeErase.Function.Tasks
         public static string GetConfirmationName(EraseTarget target)
         {
             return target is DiskTarget disk
-                ? string.Format(Resources.Properties.Strings.Drives_ConfirmDiskName, disk.DisplayName, disk.DiskId, disk.Size.GetReadableFileSize())
+                ? string.Format(Resources.Properties.Strings.Drives_ConfirmDiskName, disk.DisplayName, disk.DiskId, Helper.GetReadableFileSize(disk.Size))
                 : target.DisplayName;
         }
 

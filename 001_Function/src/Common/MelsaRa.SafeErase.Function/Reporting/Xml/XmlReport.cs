@@ -362,7 +362,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
 					eventArgs.QuestionParameters.ButtonLeftText = Strings.Retry;
 					eventArgs.QuestionParameters.ButtonLeftResult = Strings.Retry;
 					eventArgs.QuestionParameters.MessageIcon = MessageChannel.EIcon.Error;
-					MessageChannel.SendQuestionEvent(eventArgs, waitForReceivers: true);
+					MessageChannel.SendQuestionEvent(eventArgs, waitForAnswer: true);
 					if (MessageChannel.PressedButtonResult == Strings.Retry)
 					{
 						path = ToFileSystem(report);

@@ -14,7 +14,7 @@ internal static class SolidEraseOverride
 {
     public static bool AppliesTo(EraseTarget target, EraseMethod selectedMethod, bool solidEraseEnabled)
     {
-        if (!solidEraseEnabled || selectedMethod == EraseMethod.SolidStateErase)
+        if (!solidEraseEnabled || selectedMethod == EraseMethod.Solid)
         {
             return false;
         }
@@ -30,7 +30,7 @@ internal static class SolidEraseOverride
     /// </summary>
     public static EraseMethod GetEffectiveMethod(EraseTarget target, EraseMethod selectedMethod, bool solidEraseEnabled)
     {
-        return AppliesTo(target, selectedMethod, solidEraseEnabled) ? EraseMethod.SolidStateErase : selectedMethod;
+        return AppliesTo(target, selectedMethod, solidEraseEnabled) ? EraseMethod.Solid : selectedMethod;
     }
 
     public static bool AppliesToAny(IEnumerable<BaseTask> tasks, EraseMethod selectedMethod, bool solidEraseEnabled)
@@ -49,7 +49,7 @@ internal static class SolidEraseOverride
     {
         return string.Format(
             Strings.SolidEraseOverride_ItemNote,
-            Constants.MethodTranslations[EraseMethod.SolidStateErase],
+            Constants.MethodTranslations[EraseMethod.Solid],
             Constants.MethodTranslations[selectedMethod]);
     }
 
@@ -76,7 +76,7 @@ internal static class SolidEraseOverride
     {
         report.DeleteMethod = FormatMethodWithOverride(
             Constants.MethodTranslations[selectedMethod],
-            Constants.MethodTranslations[EraseMethod.SolidStateErase]);
+            Constants.MethodTranslations[EraseMethod.Solid]);
         report.DeleteMethodBriefDescription = string.IsNullOrEmpty(report.DeleteMethodBriefDescription)
             ? Strings.SolidEraseOverride_ReportHint
             : report.DeleteMethodBriefDescription + " " + Strings.SolidEraseOverride_ReportHint;

@@ -1,4 +1,4 @@
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 
 namespace MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets
 {

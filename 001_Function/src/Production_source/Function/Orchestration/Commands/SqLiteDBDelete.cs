@@ -8,13 +8,11 @@ using System.Text.RegularExpressions;
 using MelsaRa.SafeErase.Function.Browser.Cookies;
 using MelsaRa.SafeErase.Function.Browser.Configuration.Models;
 using MelsaRa.SafeErase.Function.Configuration;
-using MelsaRa.SafeErase.Function.Orchestration.CommandsOptions;
 using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.Shared.Lib.Base.Model;
 using MelsaRa.Shared.Lib.File;
-using ExecuteOptions = MelsaRa.SafeErase.Function.Orchestration.CommandsOptions.ExecuteOptions;
 
 #endregion
 
@@ -100,7 +98,7 @@ internal static class SqLiteDBDelete
                 }
                 catch (Exception ex)
                 {
-                    ex.LogException();
+                    Helper.LogException(ex);
                     databasesCouldNotBeSanitized.Add(objectToModify.Path);
                     ChangedState?.Invoke(null,
                         new ExecutionEventArgs(taskToDo)
@@ -186,7 +184,7 @@ internal static class SqLiteDBDelete
             }
             catch (Exception ex)
             {
-                ex.LogException();
+                Helper.LogException(ex);
                 return false;
             }
             finally
@@ -222,7 +220,7 @@ internal static class SqLiteDBDelete
         }
         catch (Exception ex)
         {
-            ex.LogException();
+            Helper.LogException(ex);
         }
 
         if (!File.Exists(databasePath) && File.Exists(oldCopyPath))
@@ -233,7 +231,7 @@ internal static class SqLiteDBDelete
             }
             catch (Exception ex)
             {
-                ex.LogException();
+                Helper.LogException(ex);
             }
         }
 
@@ -264,7 +262,7 @@ internal static class SqLiteDBDelete
         }
         catch (Exception ex)
         {
-            ex.LogException();
+            Helper.LogException(ex);
         }
     }
 

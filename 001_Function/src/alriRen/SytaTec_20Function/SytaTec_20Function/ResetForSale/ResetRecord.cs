@@ -59,7 +59,7 @@ public static class ResetRecord
 				StartedUtc = preparedUtc,
 				Status = RecordStatus.Aborted
 			},
-			Method = ErasureMethodIds.Describe(EraseMethod.ZeroWin, NistMethod.Logical, null, null)
+			Method = ErasureMethodIds.Describe(EraseMethod.Zeros, NistMethod.Logical, null, null)
 		};
 
 		return record;

@@ -156,7 +156,7 @@ public sealed class ErasureRecordSession
             }
             else if (stopped || cancellationToken.IsCancellationRequested)
             {
-                _collector.End(target, aborted: true);
+                _collector.End(target, stopped: true);
             }
             else
             {
@@ -206,7 +206,7 @@ public sealed class ErasureRecordSession
             else if (data.IsItemDone)
             {
                 AddItem(taskName, data.ItemDoneName, data.ItemDoneSize,
-                    OutcomeText(EraseOutcome.OverwrittenAndDeleted), failed: false);
+                    OutcomeText(EraseOutcome.Overwritten), failed: false);
             }
             return callback?.Invoke(data) ?? true;
         };
@@ -502,11 +502,11 @@ public sealed class ErasureRecordSession
 
     internal static string OutcomeText(EraseOutcome outcome) => outcome switch
     {
-        EraseOutcome.CloudFileDeleted => "Deleted without overwriting: the content was only in the cloud.",
+        EraseOutcome.DeletedCloudOnly => "Deleted without overwriting: the content was only in the cloud.",
         EraseOutcome.LinkRemoved => "Only the link was removed; its target was not changed.",
-        EraseOutcome.HardLinkRemoved => "Only this name of a file with several names (hard links) was removed.",
-        EraseOutcome.TargetFollowedAndLinkRemoved => "Link followed: the link was removed and its target erased.",
-        EraseOutcome.CopyOnWriteOrCompressedNotOverwritten => "Overwritten and deleted; the file system (compression, deduplication or ReFS) may keep the old content elsewhere.",
+        EraseOutcome.HardLinkNameRemoved => "Only this name of a file with several names (hard links) was removed.",
+        EraseOutcome.LinkFollowed => "Link followed: the link was removed and its target erased.",
+        EraseOutcome.OverwrittenLocationNotGuaranteed => "Overwritten and deleted; the file system (compression, deduplication or ReFS) may keep the old content elsewhere.",
         _ => "Overwritten and deleted."
     };
 

@@ -126,7 +126,7 @@ namespace MelsaRa.SafeErase.Function.Browser.WebCache;
                 TryDelete(compacted, logFunc);
                 return false;
             }
-            var eraseResult = SafeEraseCore.WipeFile(old, EraseMethod.ZeroFill, null);
+            var eraseResult = SafeEraseCore.WipeFile(old, EraseMethod.Zeros, null);
             if (!eraseResult)
             {
                 logFunc($"The old copy of the DB could not be overwritten: {old}");
@@ -175,7 +175,7 @@ namespace MelsaRa.SafeErase.Function.Browser.WebCache;
             var allOverwritten = true;
             foreach (var logFile in TransactionLogs(folder).ToList())
             {
-                if (!SafeEraseCore.WipeFile(logFile, EraseMethod.ZeroFill, null))
+                if (!SafeEraseCore.WipeFile(logFile, EraseMethod.Zeros, null))
                 {
                     logFunc($@"Transaction log could not be overwritten: {logFile}");
                     allOverwritten = false;

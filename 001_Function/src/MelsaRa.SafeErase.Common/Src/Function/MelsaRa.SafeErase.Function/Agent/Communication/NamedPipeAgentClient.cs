@@ -1,7 +1,7 @@
 using Newtonsoft.Json.Linq;
 using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Platform;
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 using MelsaRa.SafeErase.Function.ResetForSale;
 using MelsaRa.SafeErase.Function.Reporting.Records;
 using MelsaRa.SafeErase.Function.Reporting.Records.Signing;

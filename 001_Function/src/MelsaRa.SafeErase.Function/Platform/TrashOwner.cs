@@ -1,0 +1,51 @@
+using System;
+using System.Security.Principal;
+
+namespace MelsaRa.SafeErase.Function.Platform;
+
+/// <summary>
+/// Whose recycle bins an erase of the recycle bin reaches.
+/// </summary>
+public static class TrashOwner
+{
+    /// <summary>The recycle bins of all users.</summary>
+    public const string AllUsers = "*";
+
+    /// <summary>
+    /// Whether the owner names the recycle bins of one user (a SID) or of all users ("*").
+    /// </summary>
+    public static bool IsValid(string userSid)
+    {
+        if (string.IsNullOrWhiteSpace(userSid))
+            return false;
+
+        if (userSid == AllUsers)
+            return true;
+
+        try
+        {
+            _ = new SecurityIdentifier(userSid);
+            return true;
+        }
+        catch (ArgumentException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// The owner whose recycle bins a client may reach: the one it asked for when that is the client itself,
+    /// the client when it asked for none.
+    /// </summary>
+    /// <exception cref="ArgumentException">The client asked for the recycle bins of another user.</exception>
+    public static string ForClient(string? requested, string? clientSid)
+    {
+        if (string.IsNullOrEmpty(requested))
+            return clientSid ?? string.Empty;
+
+        if (clientSid == null || string.Equals(requested, clientSid, StringComparison.OrdinalIgnoreCase))
+            return requested;
+
+        throw new ArgumentException($"The recycle bin of {requested} was asked for by {clientSid}; a request may only ever name the user it came from.");
+    }
+}
