@@ -40,6 +40,34 @@ public class S3StoreTests : IDisposable
     }
 
     [Fact]
+    public void BucketStore_ShipsALargeFileInPartsAndClearsItsResumeState()
+    {
+        var large = Path.GetTempFileName();
+        try
+        {
+            var content = new byte[S3FileStore.MultipartThreshold + 1];
+            for (var i = 0; i < content.Length; i++) content[i] = (byte)(i % 251);
+            File.WriteAllBytes(large, content);
+            var saved = new List<ResumableUploadState?>();
+            using var store = FileStoreFactory.Create(TestServers.S3());
+
+            var sha = ((IResumableFileStore)store).WriteFileResumable(large, _run + "\\large.bin", overwrite: false, new UploadResume(null, saved.Add));
+
+            Assert.Equal(2, saved.Count);
+            Assert.Equal(S3FileStore.PartSize, saved[0]!.PartSize);
+            Assert.Null(saved[1]);
+            Assert.Equal(sha, ((IChecksummedFileStore)store).GetStoredSha256(_run + "\\large.bin"));
+            using var read = store.OpenRead(_run + "\\large.bin");
+            Assert.Equal(sha, Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(read)).ToLowerInvariant());
+            store.DeleteFile(_run + "\\large.bin");
+        }
+        finally
+        {
+            File.Delete(large);
+        }
+    }
+
+    [Fact]
     public void BucketStore_CreatesMovesAndDeletesFolders()
     {
         using var store = FileStoreFactory.Create(TestServers.S3());
