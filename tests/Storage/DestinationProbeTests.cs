@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using MelsaRa.Shared.Lib.Base.Storage;
 
 namespace MelsaRa.SafeErase.Tests.Storage;
@@ -14,12 +16,16 @@ public class DestinationProbeTests
         { "webdav missing folder", DestinationProbeFailure.NotFound },
         { "webdav wrong password", DestinationProbeFailure.AuthenticationFailed },
         { "webdav nobody listening", DestinationProbeFailure.Unreachable },
+        { "webdav server never answers", DestinationProbeFailure.Timeout },
     };
 
     [Theory]
     [MemberData(nameof(Destinations))]
     public void Run_ClassifiesTheDestination(string destination, DestinationProbeFailure expected)
     {
+        // Takes connections (the backlog does) and never answers them.
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
         var endpoint = destination switch
         {
             "s3" => TestServers.S3(),
@@ -28,7 +34,8 @@ public class DestinationProbeTests
             "webdav" => TestServers.WebDav(),
             "webdav missing folder" => TestServers.WebDav(folder: "no-such-folder"),
             "webdav wrong password" => TestServers.WebDav(password: "wrong"),
-            _ => TestServers.WebDav() with { Location = "http://127.0.0.1:9" }
+            "webdav nobody listening" => TestServers.WebDav() with { Location = "http://127.0.0.1:9" },
+            _ => TestServers.WebDav() with { Location = "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port, Timeout = TimeSpan.FromSeconds(1) }
         };
         using var store = FileStoreFactory.Create(endpoint);
 
