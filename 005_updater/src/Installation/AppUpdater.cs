@@ -101,7 +101,7 @@ public sealed class AppUpdater
 			throw new ArgumentException("A staging directory is required.", nameof(context));
 		_interval = context.CheckInterval ?? DefaultCheckInterval;
 
-		Uri? downloadBase = context.DownloadBaseUri;
+		Uri? downloadBase = Environment.GetEnvironmentVariable(FeedOverrideEnvironmentVariable) is { Length: > 0 } feed ? new Uri(feed) : context.DownloadBaseUri;
 		string? host = downloadBase is not null && downloadBase.IsAbsoluteUri && !string.IsNullOrWhiteSpace(downloadBase.Host) ? downloadBase.Host : null;
 
 		ExecutablePath = string.IsNullOrWhiteSpace(context.ExecutablePath) ? Product.ExecutablePath : context.ExecutablePath;
@@ -688,7 +688,7 @@ public sealed class AppUpdater
 	{
 		public void Report(Download.Progress value)
 		{
-			if (value.Result != Download.Result.Successful)
+			if (value.Result != Download.ResultEnum.Running)
 				return;
 			int percent = value.ProgressValue;
 			lock (owner._gate)

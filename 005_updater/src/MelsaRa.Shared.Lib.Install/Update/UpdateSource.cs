@@ -15,7 +15,7 @@ public sealed class UntrustedUpdateSourceException : Exception
    }
 
 
-   public string Source { get; }
+   public new string Source { get; }
 }
 
 
