@@ -480,8 +480,8 @@ namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination
             return DriveRecommendations.Evaluate(
                 KindOf(candidate),
                 freeSpace: candidate.FreeSpace,
-                everUsed: false,
-                estimatedBackupSize: _estimatedBackupSize);
+                holdsBackupSource: false,
+                proposedBackupSize: _estimatedBackupSize);
         }
 
         /// <summary>

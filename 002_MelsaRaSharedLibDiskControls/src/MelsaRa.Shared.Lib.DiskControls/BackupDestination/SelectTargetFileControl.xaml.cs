@@ -53,13 +53,13 @@ public partial class SelectTargetFileControl : UserControl
     {
         bool folder = _kind == TargetKind.Folder;
         this.FileNameLabel.Text = folder
-            ? Resources.SummaryBackupControl_Destination_FolderNameLabel
-            : Resources.SummaryBackupControl_Destination_FileNameLabel;
+            ? Properties.Resources.SummaryBackupControl_Destination_FolderNameLabel
+            : Properties.Resources.SummaryBackupControl_Destination_FileNameLabel;
         this.ManageTemplatesLink.Content = folder
-            ? Resources.SummaryBackupControl_Destination_ManageFolderTemplates
-            : Resources.SummaryBackupControl_Destination_ManageTemplates;
+            ? Properties.Resources.SummaryBackupControl_Destination_ManageFolderTemplates
+            : Properties.Resources.SummaryBackupControl_Destination_ManageTemplates;
         UI.Support.TextBlockHelper.SetFormattedText(this.PathWillBeCreatedText,
-            folder ? Resources.SelectTargetFileControl_FolderWillBeCreated : Resources.SelectTargetFileControl_PathWillBeCreated);
+            folder ? Properties.Resources.SelectTargetFileControl_FolderWillBeCreated : Properties.Resources.SelectTargetFileControl_PathWillBeCreated);
     }
 
     /// <summary>Whether the host window is currently holding the full path dialog open over this control.</summary>
@@ -152,10 +152,10 @@ public partial class SelectTargetFileControl : UserControl
     /// </summary>
     private static (string Text, PillTone Tone)? TagFor(BackupDestinationSuitability suitability) => suitability switch
     {
-        BackupDestinationSuitability.RecommendedExternal => (Resources.SummaryBackupControl_Destination_Tag_Recommended, PillTone.Positive),
-        BackupDestinationSuitability.SameDiskAsWindows => (Resources.SummaryBackupControl_Destination_Tag_SameDiskWindows, PillTone.Critical),
-        BackupDestinationSuitability.SameDiskAsSource => (Resources.SummaryBackupControl_Destination_Tag_SameDiskSource, PillTone.Critical),
-        BackupDestinationSuitability.NetworkFolder => (Resources.SummaryBackupControl_Destination_Tag_Network, PillTone.Neutral),
+        BackupDestinationSuitability.RecommendedExternal => (Properties.Resources.SummaryBackupControl_Destination_Tag_Recommended, PillTone.Positive),
+        BackupDestinationSuitability.SameDiskAsWindows => (Properties.Resources.SummaryBackupControl_Destination_Tag_SameDiskWindows, PillTone.Critical),
+        BackupDestinationSuitability.SameDiskAsSource => (Properties.Resources.SummaryBackupControl_Destination_Tag_SameDiskSource, PillTone.Critical),
+        BackupDestinationSuitability.NetworkFolder => (Properties.Resources.SummaryBackupControl_Destination_Tag_Network, PillTone.Neutral),
         _ => null,
     };
 
@@ -304,15 +304,15 @@ public partial class SelectTargetFileControl : UserControl
                 }
             }
 
-            items.Add(new DestinationComboItem { Display = Resources.SummaryBackupControl_Destination_ChooseAnotherFolder, DotVisibility = Visibility.Collapsed, IsBrowseItem = true });
+            items.Add(new DestinationComboItem { Display = Properties.Resources.SummaryBackupControl_Destination_ChooseAnotherFolder, DotVisibility = Visibility.Collapsed, IsBrowseItem = true });
             if (this.AddDestinationRequested != null && !_isCompact)
             {
                 // The full layout only: the compact picker stays a pure choose-a-folder surface.
                 items.Add(new DestinationComboItem
                 {
                     Display = BackupDestinationFeatures.CloudDestinations
-                        ? Resources.SummaryBackupControl_Destination_AddDestination
-                        : Resources.SummaryBackupControl_Destination_AddNetworkDestination,
+                        ? Properties.Resources.SummaryBackupControl_Destination_AddDestination
+                        : Properties.Resources.SummaryBackupControl_Destination_AddNetworkDestination,
                     DotVisibility = Visibility.Collapsed,
                     IsAddDestinationItem = true,
                 });
@@ -612,7 +612,7 @@ public partial class SelectTargetFileControl : UserControl
         catch { folder = state.Path; }
         if (state.Result == PathCheckResult.WillBeCreated)
         {
-            folder = string.Format(Resources.SelectTargetFileControl_Compact_WillBeCreated, folder);
+            folder = string.Format(Properties.Resources.SelectTargetFileControl_Compact_WillBeCreated, folder);
         }
 
         var parts = new List<string>();
@@ -620,21 +620,21 @@ public partial class SelectTargetFileControl : UserControl
         bool doesNotFit = state.MissingBytes > 0;
         // Exactly one problem pill when one exists; the rest of the meaning is the sentence, so a bad
         // path is never painted as free space and an invalid destination never says "fits".
-        string? problem = invalid ? Resources.SelectTargetFileControl_Compact_InvalidPath
-            : doesNotFit ? string.Format(Resources.SelectTargetFileControl_Compact_DoesNotFit, ConvertBytes(state.MissingBytes))
+        string? problem = invalid ? Properties.Resources.SelectTargetFileControl_Compact_InvalidPath
+            : doesNotFit ? string.Format(Properties.Resources.SelectTargetFileControl_Compact_DoesNotFit, ConvertBytes(state.MissingBytes))
             : null;
         this.CompactProblemPill.Text = problem ?? string.Empty;
         this.CompactProblemPill.Visibility = problem != null ? Visibility.Visible : Visibility.Collapsed;
 
         if (!invalid)
         {
-            if (state.SameDisk) { parts.Add(Resources.SelectTargetFileControl_Compact_SameDisk); }
+            if (state.SameDisk) { parts.Add(Properties.Resources.SelectTargetFileControl_Compact_SameDisk); }
             if (!doesNotFit && !state.SameDisk && state.FreeBytes is { } free)
             {
                 // The host's note goes with a successful fit only.
                 parts.Add(string.IsNullOrWhiteSpace(_compactFitNote)
-                    ? string.Format(Resources.SelectTargetFileControl_Compact_Fits, ConvertBytes(free))
-                    : string.Format(Resources.SelectTargetFileControl_Compact_FitsWithNote, ConvertBytes(free), _compactFitNote));
+                    ? string.Format(Properties.Resources.SelectTargetFileControl_Compact_Fits, ConvertBytes(free))
+                    : string.Format(Properties.Resources.SelectTargetFileControl_Compact_FitsWithNote, ConvertBytes(free), _compactFitNote));
             }
         }
         parts.Add(folder);
@@ -740,22 +740,22 @@ public partial class SelectTargetFileControl : UserControl
         this.VerdictDetail.Visibility = both ? Visibility.Collapsed : Visibility.Visible;
         if (both)
         {
-            this.VerdictTitle.Text = string.Format(Resources.SummaryBackupControl_Storage_Verdict_Title, DriveDisplayName());
-            this.DoesNotFitLead.Text = string.Format(Resources.SummaryBackupControl_Storage_Reason_DoesNotFit_Lead, ConvertBytes(missing));
-            this.DoesNotFitDetail.Text = Resources.SummaryBackupControl_Storage_Reason_DoesNotFit_Detail;
-            this.VerdictAdvice.Text = string.Format(Resources.SummaryBackupControl_Storage_Verdict_Advice, ConvertBytes(missing));
+            this.VerdictTitle.Text = string.Format(Properties.Resources.SummaryBackupControl_Storage_Verdict_Title, DriveDisplayName());
+            this.DoesNotFitLead.Text = string.Format(Properties.Resources.SummaryBackupControl_Storage_Reason_DoesNotFit_Lead, ConvertBytes(missing));
+            this.DoesNotFitDetail.Text = Properties.Resources.SummaryBackupControl_Storage_Reason_DoesNotFit_Detail;
+            this.VerdictAdvice.Text = string.Format(Properties.Resources.SummaryBackupControl_Storage_Verdict_Advice, ConvertBytes(missing));
             return;
         }
         if (doesNotFit)
         {
             this.VerdictTitle.Text = this.Kind == TargetKind.Folder
-                ? Resources.SummaryRestoreControl_Storage_DoesNotFit_Title
-                : Resources.SummaryBackupControl_Storage_DoesNotFit_Title;
-            this.VerdictDetail.Text = string.Format(Resources.SummaryBackupControl_Storage_DoesNotFit_Detail, ConvertBytes(missing));
+                ? Properties.Resources.SummaryRestoreControl_Storage_DoesNotFit_Title
+                : Properties.Resources.SummaryBackupControl_Storage_DoesNotFit_Title;
+            this.VerdictDetail.Text = string.Format(Properties.Resources.SummaryBackupControl_Storage_DoesNotFit_Detail, ConvertBytes(missing));
             return;
         }
-        this.VerdictTitle.Text = Resources.SummaryBackupControl_Storage_SameDisk_Title;
-        this.VerdictDetail.Text = Resources.SummaryBackupControl_Storage_SameDisk_Detail;
+        this.VerdictTitle.Text = Properties.Resources.SummaryBackupControl_Storage_SameDisk_Title;
+        this.VerdictDetail.Text = Properties.Resources.SummaryBackupControl_Storage_SameDisk_Detail;
     }
 
     /// <summary>
@@ -861,11 +861,11 @@ public partial class SelectTargetFileControl : UserControl
         this.OtherSegment.Value = (double)otherUsed / total * 100d;
         this.EstimatedSegment.Value = (double)estimated / total * 100d;
 
-        this.StorageTitle.Text = string.Format(Resources.SummaryBackupControl_Storage_Title, DriveDisplayName());
+        this.StorageTitle.Text = string.Format(Properties.Resources.SummaryBackupControl_Storage_Title, DriveDisplayName());
         // The caption states free and total space; the amounts below name what is being chosen between.
-        this.CapacityCaption.Text = string.Format(Resources.BackupDestinations_FreeOfTotal,
+        this.CapacityCaption.Text = string.Format(Properties.Resources.BackupDestinations_FreeOfTotal,
             ConvertBytes(freeRaw), ConvertBytes(total));
-        this.EstimatedValue.Text = string.Format(this.Kind == TargetKind.Folder ? Resources.SummaryRestoreControl_Storage_TheseFiles : Resources.BackupDestinations_ThisBackup, ConvertBytes(estimated));
+        this.EstimatedValue.Text = string.Format(this.Kind == TargetKind.Folder ? Properties.Resources.SummaryRestoreControl_Storage_TheseFiles : Properties.Resources.BackupDestinations_ThisBackup, ConvertBytes(estimated));
         this.EstimatedLegendItem.Visibility = estimated > 0 ? Visibility.Visible : Visibility.Collapsed;
         // Hidden when zero.
         this.UsedByBackupsValue.Text = LegendValue(UI.Properties.Resources.BackupDestinations_Detail_UsedByBackups, usedByBackups);
@@ -877,7 +877,7 @@ public partial class SelectTargetFileControl : UserControl
         this.MissingLegendItem.Visibility = insufficient ? Visibility.Collapsed : Visibility.Visible;
         if (!insufficient)
         {
-            this.MissingValue.Text = LegendValue(Resources.SummaryBackupControl_Storage_MissingSpace, missing);
+            this.MissingValue.Text = LegendValue(Properties.Resources.SummaryBackupControl_Storage_MissingSpace, missing);
         }
 
         return missing;

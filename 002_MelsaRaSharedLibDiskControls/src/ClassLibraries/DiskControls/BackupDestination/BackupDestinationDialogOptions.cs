@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MelsaRa.Shared.Lib.Storage;
 
 namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination
 {

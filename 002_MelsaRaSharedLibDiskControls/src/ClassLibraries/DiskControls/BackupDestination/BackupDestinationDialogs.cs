@@ -1,5 +1,4 @@
 using System.Windows;
-using MelsaRa.Shared.Lib.Storage;
 
 namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination
 {

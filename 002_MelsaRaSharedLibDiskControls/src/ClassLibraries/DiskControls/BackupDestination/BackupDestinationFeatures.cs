@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using MelsaRa.Shared.Lib.Storage;
 
 namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination
 {

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
-using MelsaRa.Shared.Lib.Storage;
 using MelsaRa.Shared.Lib.Support;
 using MelsaRa.Shared.Lib.UI;
 using MelsaRa.Shared.Lib.UI.Controls;

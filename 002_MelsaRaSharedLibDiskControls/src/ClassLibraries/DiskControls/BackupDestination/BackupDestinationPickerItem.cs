@@ -1,5 +1,4 @@
 using System.IO;
-using MelsaRa.Shared.Lib.Storage;
 using MelsaRa.Shared.Lib.UI;
 
 namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination
