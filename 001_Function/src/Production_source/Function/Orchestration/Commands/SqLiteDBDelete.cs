@@ -8,12 +8,10 @@ using System.Text.RegularExpressions;
 using MelsaRa.SafeErase.Function.Browser.Cookies;
 using MelsaRa.SafeErase.Function.Browser.Configuration.Models;
 using MelsaRa.SafeErase.Function.Configuration;
-using MelsaRa.SafeErase.Function.Orchestration.CommandsOptions;
 using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.Shared.Lib.File;
-using ExecuteOptions = MelsaRa.SafeErase.Function.Orchestration.CommandsOptions.ExecuteOptions;
 
 #endregion
 
@@ -99,7 +97,7 @@ internal static class SqLiteDBDelete
                 }
                 catch (Exception ex)
                 {
-                    ex.LogException();
+                    Helper.LogException(ex);
                     databasesCouldNotBeSanitized.Add(objectToModify.Path);
                     ChangedState?.Invoke(null,
                         new ExecutionEventArgs(taskToDo)
@@ -185,7 +183,7 @@ internal static class SqLiteDBDelete
             }
             catch (Exception ex)
             {
-                ex.LogException();
+                Helper.LogException(ex);
                 return false;
             }
             finally
@@ -221,7 +219,7 @@ internal static class SqLiteDBDelete
         }
         catch (Exception ex)
         {
-            ex.LogException();
+            Helper.LogException(ex);
         }
 
         if (!File.Exists(databasePath) && File.Exists(oldCopyPath))
@@ -232,7 +230,7 @@ internal static class SqLiteDBDelete
             }
             catch (Exception ex)
             {
-                ex.LogException();
+                Helper.LogException(ex);
             }
         }
 
@@ -263,7 +261,7 @@ internal static class SqLiteDBDelete
         }
         catch (Exception ex)
         {
-            ex.LogException();
+            Helper.LogException(ex);
         }
     }
 
