@@ -51,7 +51,7 @@ public sealed class ErasureRecordRecorder : IDisposable
 
     private static bool EraseWithEngine(string path)
     {
-        Platform.Eal.RunList([path], EraseMethod.DoD5EECallCloud, testRun: false, updateItem: null, dual: false);
+        Platform.Eal.RunList([path], EraseMethod.DoD5EECallCloud, analyzeOnly: false, callback: null);
         return !File.Exists(path);
     }
 

@@ -72,7 +72,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
             try
             {
                 var session = ErasureRecordRecorder.Local.Begin(
-                    start, WindowsIdentity.GetCurrent().Name);
+                    start, WindowsIdentity.GetCurrent().Name, owner: null);
                 lock (_recordLock)
                 {
                     _record = session;
@@ -102,7 +102,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
             }
             try
             {
-                return ErasureRecordRecorder.Local.Complete(recordId, end);
+                return ErasureRecordRecorder.Local.Complete(recordId, end, owner: null);
             }
             catch (Exception ex)
             {

@@ -44,7 +44,7 @@ namespace MelsaRa.SafeErase.Agent.Operations {
 					bool success = _record == null || _analyzeOnly
 						? SafeEraseEngine.WipeDisk(_driveId, _method, _analyzeOnly, ObserveCallback, cancellationToken, _identity, _formatAfterErase)
 						: _record.EraseDiskOrPartition(
-							RecordTargetKind.Disk, (int)_driveId, -1, _method, _identity, ObserveCallback,
+							RecordTargetKind.PhysicalDisk, (int)_driveId, -1, _method, _identity, ObserveCallback,
 							observe => SafeEraseEngine.WipeDisk(_driveId, _method, _analyzeOnly, observe, cancellationToken, _identity, _formatAfterErase),
 							cancellationToken);
 					return cancellationToken.IsCancellationRequested

@@ -87,7 +87,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Records
 				categories.Add(task switch
 				{
 					DiskEraseTask diskTask => diskTask.PredefinedAndUserEraseTargets.All(target => target is DiskTarget)
-						? RecordJobType.DiskErase
+						? RecordJobType.DriveErase
 						: RecordJobType.Mixed,
 					FreeSpaceWipingTask => RecordJobType.FreeSpaceErase,
 					_ => RecordJobType.FileErase

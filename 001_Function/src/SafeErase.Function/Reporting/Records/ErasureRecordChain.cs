@@ -124,7 +124,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Records
 				return ChainState.NotInChain;
 			}
 
-			ChainElement? own = Elements.FirstOrDefault(e => e.Kind == ChainElementKind.ErasureRecord && e.Id == record.RecordId);
+			ChainElement? own = Elements.FirstOrDefault(e => e.Kind == ChainElementKind.Record && e.Id == record.RecordId);
 
 			if (own != null)
 			{

@@ -56,7 +56,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Records
 		/// </summary>
 		internal RecordMethod DescribeMethod(RecordTargetKind kind, EraseMethod effectiveMethod)
 		{
-			NistMethod nistMethod = kind == RecordTargetKind.Disk
+			NistMethod nistMethod = kind == RecordTargetKind.PhysicalDisk
 				? NistMethod.Solid
 				: NistMethod.StandardMethod;
 

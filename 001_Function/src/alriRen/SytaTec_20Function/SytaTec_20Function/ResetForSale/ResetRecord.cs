@@ -80,9 +80,9 @@ public static class ResetRecord
 		template.Job.StartedUtc = outcome.StartedUtc;
 		template.Job.EndedUtc = outcome.EndedUtc;
 		template.Job.Status = completed
-			? RecordStatus.Completed
+			? RecordStatus.Success
 			: outcome.Completed
-				? RecordStatus.CompletedWithErrors
+				? RecordStatus.Error
 				: RecordStatus.Aborted;
 
 		var errors = new List<RecordError>();
@@ -96,7 +96,7 @@ public static class ResetRecord
 			new()
 			{
 				Kind = RecordTargetKind.FreeSpace,
-				MediaType = outcome.IsSsd ? RecordMediaType.Ssd : RecordMediaType.Hdd,
+				MediaType = outcome.IsSsd ? RecordMediaType.SSD : RecordMediaType.HDD,
 				Partition = new RecordPartition
 				{
 					SizeBytes = outcome.VolumeSizeBytes,
@@ -105,13 +105,13 @@ public static class ResetRecord
 						? null
 						: outcome.Volume.TrimEnd('\\')
 				},
-				Result = completed ? RecordTargetResult.Ok : RecordTargetResult.Incomplete,
+				Result = completed ? RecordTargetResult.Success : RecordTargetResult.Failed,
 				BytesWritten = outcome.BytesWritten,
 				Errors = errors,
 				Verification = new RecordVerification
 				{
 					Method = VerificationMethod.CompletionStatus,
-					Result = completed ? VerificationResult.Pass : VerificationResult.Fail,
+					Result = completed ? VerificationResult.Passed : VerificationResult.Failed,
 					Note = VerificationNote
 				}
 			}

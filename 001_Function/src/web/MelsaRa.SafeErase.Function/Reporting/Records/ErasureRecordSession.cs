@@ -156,7 +156,7 @@ public sealed class ErasureRecordSession
             }
             else if (stopped || cancellationToken.IsCancellationRequested)
             {
-                _collector.End(target, aborted: true);
+                _collector.End(target, stopped: true);
             }
             else
             {
@@ -348,11 +348,11 @@ public sealed class ErasureRecordSession
 
             var targets = ManagedMethods.CreateEraseTargets(
                 [drive],
-                isRecycleBin: false,
-                isEncryptedFile: false,
-                goUnmounted: false,
-                isExceptionExternalDrive: false,
-                bootDriveIsRecoveryEnvironment: _isRecoveryEnvironment);
+                excludeRawPartitions: false,
+                excludeUnpartitionedAreas: false,
+                disableDisks: false,
+                disableRegions: false,
+                isRecoveryEnvironment: _isRecoveryEnvironment);
 
             if (isDisk)
             {
@@ -413,11 +413,11 @@ public sealed class ErasureRecordSession
         {
             drives = ManagedMethods.CreateEraseTargets(
                 _drives(),
-                isRecycleBin: false,
-                isEncryptedFile: false,
-                goUnmounted: false,
-                isExceptionExternalDrive: false,
-                bootDriveIsRecoveryEnvironment: _isRecoveryEnvironment);
+                excludeRawPartitions: false,
+                excludeUnpartitionedAreas: false,
+                disableDisks: false,
+                disableRegions: false,
+                isRecoveryEnvironment: _isRecoveryEnvironment);
         }
         catch (Exception exception)
         {
