@@ -22,6 +22,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
     using MelsaRa.SafeErase.Function.Agent;
     using MelsaRa.SafeErase.Function.ResetForSale;
     using MelsaRa.Shared.Lib.Base;
+    using Logging = MelsaRa.Shared.Lib.Base.Logging;
     using System.Collections.Generic;
     using System.Linq;
     using System.Security.Principal;
@@ -768,7 +769,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
 
                 if (File.Exists(tempfile))
                 {
-                    _engine.WipeFile(tempfile, EraseMethod.SHREDDED);
+                    _engine.WipeFile(tempfile, EraseMethod.Zeros);
                     var wipeTime = (DateTime.Now - start).TotalMilliseconds;
                     var fileSize = new FileInfo(tempfile).Length;
 
