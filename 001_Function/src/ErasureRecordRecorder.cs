@@ -51,11 +51,7 @@ public sealed class ErasureRecordRecorder : IDisposable
 
     private static bool EraseWithEngine(string path)
     {
-<<<<<<< HEAD
-        Platform.Eal.RunList([path], EraseMethod.DoD5EECallCloud, analyzeOnly: false, callback: null);
-=======
         Platform.Eal.RunList([path], EraseMethod.Random, analyzeOnly: false, callback: null, followLinks: false);
->>>>>>> main
         return !File.Exists(path);
     }
 
