@@ -79,7 +79,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Records
 		/// <summary>The item inventory — inline up to <see cref="MaxInlineItems"/> items, otherwise summarized.</summary>
 		[JsonPropertyName("items")]
 		[JsonRequired]
-		public RecordItems Items { get; set; }
+		public RecordItems? Items { get; set; }
 
 		/// <summary>
 		/// Whether the record was anonymized.

@@ -1,0 +1,56 @@
+using MelsaRa.SafeErase.Function.Reporting.Records;
+using MelsaRa.SafeErase.Function.Reporting.Records.Signing;
+
+namespace MelsaRa.SafeErase.Tests.Records;
+
+/// <summary>
+/// A record signed with the ephemeral key gets an RFC 3161 time stamp from the authority .ci/run starts on this machine
+/// (stubs/TimestampAuthority: real tokens from `openssl ts`, its CA trusted nowhere).
+/// </summary>
+public class RecordTimestampTests
+{
+    private static Uri AuthorityUrl => new(Environment.GetEnvironmentVariable("MELSARA_TEST_TSA_URL") ?? "http://127.0.0.1:47318/");
+
+    [Fact]
+    public void A_timestamp_from_the_authority_is_added_to_the_signature_and_checked()
+    {
+        var before = DateTime.UtcNow.AddSeconds(-2);
+        var signed = RecordCms.Sign(ErasureRecordSerializer.SerializeCanonical(RecordSamples.Record()),
+            new EphemeralSigningKeyProvider(EphemeralSigningKeyProvider.WithoutService).GetSigningIdentity(), DateTime.UtcNow);
+        Assert.False(RecordTimestamping.HasTimestamp(signed));
+
+        var stamped = RecordTimestamping.AddTimestamp(signed, new HttpTimestampAuthority(AuthorityUrl));
+
+        Assert.True(RecordTimestamping.HasTimestamp(stamped));
+        var check = ErasureRecordVerifier.Verify(stamped);
+        Assert.Equal(RecordSignatureState.Valid, check.State);
+        // The token belongs to this signature; its authority's CA is not trusted here, so the time cannot be vouched for.
+        Assert.Equal(RecordTimestampState.Unverifiable, check.Timestamp!.State);
+        Assert.False(check.HasValidTimestamp);
+        Assert.InRange(check.Timestamp.TimeUtc!.Value, before, DateTime.UtcNow.AddSeconds(2));
+        Assert.False(check.Timestamp.AddedLater);
+        Assert.Contains("Test Timestamp Authority", check.Timestamp.Authority!.Subject);
+    }
+
+    [Fact]
+    public void A_token_moved_to_another_signature_is_invalid()
+    {
+        var identity = new EphemeralSigningKeyProvider(EphemeralSigningKeyProvider.WithoutService).GetSigningIdentity();
+        var first = RecordTimestamping.AddTimestamp(
+            RecordCms.Sign(ErasureRecordSerializer.SerializeCanonical(RecordSamples.Record()), identity, DateTime.UtcNow),
+            new HttpTimestampAuthority(AuthorityUrl));
+        var other = RecordCms.Sign(ErasureRecordSerializer.SerializeCanonical(RecordSamples.Record()), identity, DateTime.UtcNow);
+
+        var firstCms = new System.Security.Cryptography.Pkcs.SignedCms();
+        firstCms.Decode(first);
+        var otherCms = new System.Security.Cryptography.Pkcs.SignedCms();
+        otherCms.Decode(other);
+        var token = firstCms.SignerInfos[0].UnsignedAttributes[0].Values[0];
+        otherCms.SignerInfos[0].AddUnsignedAttribute(new System.Security.Cryptography.AsnEncodedData(RecordTimestamping.TokenOid, token.RawData));
+
+        var check = ErasureRecordVerifier.Verify(otherCms.Encode());
+
+        Assert.Equal(RecordTimestampState.Invalid, check.Timestamp!.State);
+        Assert.False(check.HasValidTimestamp);
+    }
+}
