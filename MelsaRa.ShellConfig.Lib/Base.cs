@@ -1,0 +1,22 @@
+namespace MelsaRa.ShellConfig.Lib
+{
+    /// <summary>
+    /// One configuration area of the recovery environment (drivers, BitLocker, partitions, target Windows, network, screen ...).
+    /// </summary>
+    public abstract class Base
+    {
+        public delegate void OnFinished();
+
+        /// <summary>Called at the end of <see cref="Scan"/>, e.g. to show the area's state.</summary>
+        public OnFinished? _onFinished;
+
+        /// <summary>Reads the area's state, then calls <see cref="_onFinished"/>.</summary>
+        public abstract void Scan();
+
+        /// <summary>Applies the area's automatic settings; true when the configuration changed (another pass is needed).</summary>
+        public virtual bool Automate()
+        {
+            return false;
+        }
+    }
+}
