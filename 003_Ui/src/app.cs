@@ -265,7 +265,7 @@ namespace MelsaRa.ShellConfig.WinApp
             {
                 Internals.Log?.Warning("Not running in Windows PE/RE - this application only configures a recovery environment. Exiting.");
                 Support.AppLog.Finish("not running in Windows PE/RE");
-                MessageBoxEx.Show(Properties.Resources.ErrorNotInWindowsPE, Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBoxEx.Show(WinApp.Properties.Resources.ErrorNotInWindowsPE, WinApp.Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
                 Shutdown();
                 return;
             }
@@ -322,7 +322,7 @@ namespace MelsaRa.ShellConfig.WinApp
                 {
                     Internals.Log?.Error("No valid BlueCon license found - exiting.");
                     Support.AppLog.Finish("no valid license");
-                    MessageBoxEx.Show(Properties.Resources.ErrorInvalidLicence, Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBoxEx.Show(WinApp.Properties.Resources.ErrorInvalidLicence, WinApp.Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
                     Current.Shutdown();
                     return;
                 }
@@ -335,7 +335,7 @@ namespace MelsaRa.ShellConfig.WinApp
 
                 if (!AutomaticMode)
                 {
-                    MessageBoxEx.Show(Properties.Resources.NoValidProductFound, Properties.Resources.NoValidProductFound_Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBoxEx.Show(WinApp.Properties.Resources.NoValidProductFound, WinApp.Properties.Resources.NoValidProductFound_Title, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
 
                 Shutdown();

@@ -103,7 +103,7 @@ namespace MelsaRa.ShellConfig.WinApp
                     return;
                 }
 
-                if (App.network.NetworkDevices.Select(device => device.Configuration != null && device.Configuration.IPAddress.Any()).Any())
+                if (App.network.NetworkDevices.Any(device => device.Configuration != null && device.Configuration.IPAddress.Any()))
                 {
                     NetworkStatusControl.Text = Properties.Resources.NetworkAndNoInternet;
                     NetworkStatusControl.Status = StatusEnum.Warning;

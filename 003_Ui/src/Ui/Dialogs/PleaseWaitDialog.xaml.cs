@@ -1,6 +1,7 @@
 namespace MelsaRa.ShellConfig.WinApp.UI.Dialogs
 {
     using MelsaRa.Shared.Lib.Base.Logging;
+    using Logging = MelsaRa.Shared.Lib.Base.Logging;
     using MelsaRa.ShellConfig.Lib;
     using MelsaRa.ShellConfig.WinApp.Configuration;
     using MelsaRa.ShellConfig.WinApp.Support;

@@ -1,7 +1,7 @@
 namespace MelsaRa.ShellConfig.WinApp.UI.Dialogs
 {
     using MelsaRa.Shared.Lib.UI.Support;
-    using MelsaRa.ShellConfig.Lib.Screen;
+    using static MelsaRa.ShellConfig.Lib.Screen;
     using System.Collections.ObjectModel;
     using System.Linq;
     using System.Windows;

@@ -1,7 +1,7 @@
 namespace MelsaRa.ShellConfig.WinApp.UI.Dialogs
 {
     using MelsaRa.Shared.Lib.UI.Support;
-    using MelsaRa.ShellConfig.Lib.TargetSystem;
+    using static MelsaRa.ShellConfig.Lib.TargetSystem;
     using System.Windows;
     using System.Windows.Controls;
 

@@ -1,7 +1,5 @@
 using MelsaRa.Shared.Lib.UI.Support;
-using MelsaRa.ShellConfig.Lib.Partition;
-using MelsaRa.ShellConfig.WinApp.Helper;
-using MelsaRa.ShellConfig.WinApp.Lib.OS.Storage;
+using static MelsaRa.ShellConfig.Lib.Partition;
 using MelsaRa.ShellConfig.WinApp.UI.Support;
 using ROOT.CIMV2.Win32;
 using System.IO;

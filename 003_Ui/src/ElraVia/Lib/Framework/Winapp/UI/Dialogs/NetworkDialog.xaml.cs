@@ -1,9 +1,8 @@
 using ManagedNativeWifi;
 using MelsaRa.Shared.Lib.UI.Support;
-using MelsaRa.ShellConfig.Lib.Network;
+using static MelsaRa.ShellConfig.Lib.Network;
 using MelsaRa.ShellConfig.WinApp.Configuration;
 using MelsaRa.ShellConfig.WinApp.Properties;
-using MelsaRa.ShellConfig.WinApp.Lib.OS;
 using ROOT.CIMV2.Win32;
 using System.Collections.ObjectModel;
 using System.Linq;

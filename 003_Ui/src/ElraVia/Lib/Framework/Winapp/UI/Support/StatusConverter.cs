@@ -1,7 +1,4 @@
 using Microsoft.Win32;
-using MelsaRa.ShellConfig.Lib.Win;
-using MelsaRa.ShellConfig.WinApp.Helper;
-using MelsaRa.ShellConfig.WinApp.Lib.OS;
 using MelsaRa.ShellConfig.WinApp.UI.Dialogs;
 using MelsaRa.ShellConfig.WinApp.UI.Support;
 using System.Windows;
