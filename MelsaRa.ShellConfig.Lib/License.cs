@@ -1,8 +1,9 @@
+using MelsaRa.License.ClientLib;
+
 namespace MelsaRa.ShellConfig.Lib
 {
     /// <summary>
-    /// The BlueCon licence check. A BlueCon licence is validated by the licence client library, which is not part of this
-    /// repository; without it no licence is accepted: <see cref="IsLicensed"/> stays false.
+    /// The BlueCon licence check: the licence client confirms a valid licence for this computer.
     /// </summary>
     public class License : Base
     {
@@ -10,8 +11,11 @@ namespace MelsaRa.ShellConfig.Lib
 
         public override void Scan()
         {
-            IsLicensed = false;
-            Diagnostics.Report(Diagnostics.Severity.Warning, nameof(License), "No licence client: the BlueCon licence cannot be validated");
+            ClientLicense clientLicense = new ClientLicense();
+            clientLicense.ValidateLicense();
+            IsLicensed = clientLicense.LicenseExists && clientLicense.IsLicenseValid;
+
+            Diagnostics.Report(IsLicensed ? Diagnostics.Severity.Info : Diagnostics.Severity.Warning, nameof(License), IsLicensed ? "Licence valid" : "No valid licence");
             _onFinished?.Invoke();
         }
     }
