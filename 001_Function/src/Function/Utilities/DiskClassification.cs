@@ -1,3 +1,5 @@
+using static MelsaRa.SafeErase.Function.Platform.Eal;
+
 namespace MelsaRa.SafeErase.Function.Utilities;
 
 // What a physical disk is attached over, for "Wipe all internal disks".

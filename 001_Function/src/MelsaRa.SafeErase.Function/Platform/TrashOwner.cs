@@ -1,5 +1,5 @@
 using System;
-using System.Security.Principal;
+using System.Text.RegularExpressions;
 
 namespace MelsaRa.SafeErase.Function.Platform;
 
@@ -22,16 +22,11 @@ public static class TrashOwner
         if (userSid == AllUsers)
             return true;
 
-        try
-        {
-            _ = new SecurityIdentifier(userSid);
-            return true;
-        }
-        catch (ArgumentException)
-        {
-            return false;
-        }
+        return SidFormat.IsMatch(userSid);
     }
+
+    // The string form of a SID: S-1-<authority>-<sub authorities>, as the recycle bin folders are named.
+    private static readonly Regex SidFormat = new(@"^S-1-\d+(-\d+)+$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <summary>
     /// The owner whose recycle bins a client may reach: the one it asked for when that is the client itself,

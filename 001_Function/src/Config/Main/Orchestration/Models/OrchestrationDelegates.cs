@@ -1,8 +1,5 @@
 namespace MelsaRa.SafeErase.Function.Orchestration;
 
-/// <summary>A question of the engine to the user (MessageChannel.QuestionEvent).</summary>
-public delegate void QuestionEvent(object? sender, MessageChannel.QuestionEventArgs e);
-
 /// <summary>The progress of a run of the controller (Controller.EngineProgressMessage).</summary>
 public delegate void EngineProgressMessage(object? sender, Controller.EngineProgressEventArgs e);
 
