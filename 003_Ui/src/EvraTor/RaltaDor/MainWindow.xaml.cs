@@ -115,6 +115,33 @@ namespace MelsaRa.ShellConfig.WinApp
             });
         }
 
+        private void EvaluateDrivers()
+        {
+            Dispatcher.BeginInvoke(() =>
+            {
+                int withoutDriver = App.driverLoader.PnPClassNames_Device.SelectMany(entry => entry.Value).Count(device => device.Driver == null);
+                DriverStatusControl.Text = withoutDriver == 0 ? Properties.Resources.AllDriversFound : $"{Properties.Resources.DevicesWithoutDrivers} {withoutDriver}";
+                DriverStatusControl.Status = withoutDriver == 0 ? StatusEnum.OK : StatusEnum.Warning;
+            });
+        }
+
+        private void EvaluateBitLocker()
+        {
+            Dispatcher.BeginInvoke(() =>
+            {
+                if (App.bitLocker.Drives.Count == 0)
+                {
+                    BitLockerStatusControl.Text = Properties.Resources.NoBitLockerDrivesFound;
+                    BitLockerStatusControl.Status = StatusEnum.OK;
+                    return;
+                }
+
+                BitLockerStatusControl.Text = $"{Properties.Resources.BitLockerDrivesFound} {String.Join(", ", App.bitLocker.Drives.SelectMany(drive => drive.RecoveryKeyIds))}";
+                // 2: protection status unknown, the volume is locked
+                BitLockerStatusControl.Status = App.bitLocker.Drives.Any(drive => drive.EncryptableVolume?.ProtectionStatus == 2u) ? StatusEnum.Warning : StatusEnum.OK;
+            });
+        }
+
         private void EvaluateScreen()
         {
             Dispatcher.BeginInvoke(() =>
@@ -179,6 +206,27 @@ namespace MelsaRa.ShellConfig.WinApp
             new UI.Dialogs.ScreenDialog().ShowDialog();
         }
 
+        // The pages rescan their area themselves, and the row follows through the area's _onFinished.
+        private void Driver_Click(object sender, RoutedEventArgs e)
+        {
+            ShowPage(Properties.Resources.Driver_Title, Properties.Resources.Driver_Explanation, new DriverManager());
+        }
+
+        private void BitLocker_Click(object sender, RoutedEventArgs e)
+        {
+            ShowPage(Properties.Resources.BitLocker_Title, Properties.Resources.BitLocker_Text, new BitLockerWindow());
+        }
+
+        private void ShowPage(string title, string text, UIElement page)
+        {
+            DockPanel panel = new DockPanel { Margin = new Thickness(12) };
+            TextBlock explanation = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) };
+            DockPanel.SetDock(explanation, Dock.Top);
+            panel.Children.Add(explanation);
+            panel.Children.Add(page);
+            new Window { Title = title, Content = panel, Owner = this, Width = 640, Height = 480, WindowStartupLocation = WindowStartupLocation.CenterOwner }.ShowDialog();
+        }
+
         private void TargetOS_Action(object sender, RoutedEventArgs e)
         {
             LoadDriversForPurpose(() =>
@@ -232,6 +280,8 @@ namespace MelsaRa.ShellConfig.WinApp
             if (actualWidth > CurrentActualWidth)
             {
                 CurrentActualWidth = actualWidth;
+                DriverStatusControl.SetTitleWidth(actualWidth);
+                BitLockerStatusControl.SetTitleWidth(actualWidth);
                 TargetOSStatusControl.SetTitleWidth(actualWidth);
                 NetworkStatusControl.SetTitleWidth(actualWidth);
                 ScreenStatusControl.SetTitleWidth(actualWidth);
@@ -521,9 +571,9 @@ namespace MelsaRa.ShellConfig.WinApp
                 do
                 {
                     Shared.Lib.Base.Logging.Internals.Log?.Info($"Configuration pass {++pass} of at most 3 starting");
-                    repeatNeeded = ScanAndEvaluate(App.driverLoader, null) | repeatNeeded;
+                    repeatNeeded = ScanAndEvaluate(App.driverLoader, EvaluateDrivers) | repeatNeeded;
 
-                    repeatNeeded = ScanAndEvaluate(App.bitLocker, null) | repeatNeeded;
+                    repeatNeeded = ScanAndEvaluate(App.bitLocker, EvaluateBitLocker) | repeatNeeded;
 
                     repeatNeeded = ScanAndEvaluate(App.partition, null) | repeatNeeded;
                     repeatNeeded = ScanAndEvaluate(App.targetSystem, EvaluateTarget) | repeatNeeded;
