@@ -137,7 +137,7 @@ namespace MelsaRa.ShellConfig.Lib
 
         // "\DosDevices\C:" carries a letter, "\??\Volume{GUID}" none. The data is the MBR disk signature and partition
         // offset (12 bytes), "DMIO:ID:" and the GPT partition GUID, or a device path in UTF-16.
-        private static MountedDevice ToMountedDevice(string name, byte[] data)
+        internal static MountedDevice ToMountedDevice(string name, byte[] data)
         {
             MountedDevice device = new MountedDevice();
             if (name.StartsWith(@"\DosDevices\", StringComparison.OrdinalIgnoreCase))
