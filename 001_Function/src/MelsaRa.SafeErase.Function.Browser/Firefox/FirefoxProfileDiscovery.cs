@@ -1,4 +1,5 @@
 using MelsaRa.SafeErase.Function.Browser.Configuration;
+using MelsaRa.SafeErase.Function.Browser.Configuration.Models;
 using MelsaRa.SafeErase.Function.Utilities.Common;
 
 namespace MelsaRa.SafeErase.Function.Browser.Firefox;
