@@ -12,6 +12,7 @@ using MelsaRa.SafeErase.Function.Orchestration.Commands;
 using MelsaRa.SafeErase.Function.Orchestration.Models;
 using MelsaRa.SafeErase.Function.Platform;
 using MelsaRa.SafeErase.Function.Platform.NativeTypes;
+using MelsaRa.SafeErase.Function.Reporting;
 using MelsaRa.SafeErase.Function.Reporting.Records;
 using MelsaRa.SafeErase.Function.Reporting.Xml;
 using MelsaRa.SafeErase.Function.Tasks;

@@ -11,7 +11,6 @@ using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.SafeErase.Resources.Properties;
-using MelsaRa.Shared.Lib.File;
 
 #endregion
 
