@@ -11,6 +11,7 @@ using static MelsaRa.SafeErase.Function.Platform.Eal;
 using System.Collections.Generic;
 using System.Linq;
 using MelsaRa.SafeErase.Function.Utilities.FileSystem;
+using MelsaRa.SafeErase.Function.Tasks;
 
 namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 {

@@ -27,6 +27,9 @@ public sealed class GlobalSettings
   /// <summary>Whether the agent writes its log in detail.</summary>
   public bool DetailedServiceLog { get; set; }
 
+  /// <summary>Whether the policy allows the erase of free space.</summary>
+  public static bool Policy_AllowFreeSpaceWiping => ErasePolicy.IsAllowed (ErasePolicy.Kind.FreeSpace);
+
   /// <summary>The settings for the agent service, null when they cannot be read.</summary>
   public static GlobalSettings? TryLoadForService() => TryLoad (DefaultPath, out _);
 

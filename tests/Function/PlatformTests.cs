@@ -1,0 +1,203 @@
+using MelsaRa.SafeErase.Function;
+using MelsaRa.SafeErase.Function.Core;
+using MelsaRa.SafeErase.Function.Platform;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
+
+namespace MelsaRa.SafeErase.Tests.Function;
+
+// The jobs of the command line and the agent, run in this process (no agent executor set).
+public class PlatformTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("se-platform-").FullName;
+
+    public PlatformTests() => SafeEraseEngine.UseAgent(null);
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_root)) Directory.Delete(_root, true);
+    }
+
+    private string NewFile(string relativePath, string content)
+    {
+        var path = Path.Combine(_root, relativePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, content);
+        return path;
+    }
+
+    [Fact]
+    public void WipeFile_ThroughTheEngine_RemovesTheFileAndReportsProgress()
+    {
+        var file = NewFile("secret.txt", new string('x', 5000));
+        using var engine = new SafeEraseEngine();
+        var reports = new List<EraseProgressData>();
+        engine.ProgressChanged += data => { reports.Add(data); return true; };
+
+        Assert.True(engine.WipeFile(file, EraseMethod.Zeros));
+
+        Assert.False(File.Exists(file));
+        Assert.Contains(reports, data => data.ItemName == file);
+    }
+
+    [Fact]
+    public void WipeDirectory_ThroughTheEngine_RemovesTheTree()
+    {
+        NewFile(Path.Combine("tree", "top.txt"), "top");
+        NewFile(Path.Combine("tree", "a", "b", "deep.txt"), "deep");
+        using var engine = new SafeEraseEngine();
+
+        Assert.True(engine.WipeDirectory(Path.Combine(_root, "tree"), EraseMethod.Random, followLinks: false));
+
+        Assert.Empty(Directory.GetFileSystemEntries(_root));
+    }
+
+    [Fact]
+    public void RunList_ErasesEachPathAndReportsTheRun()
+    {
+        var file = NewFile("one.txt", "one");
+        NewFile(Path.Combine("folder", "two.txt"), "two");
+        var steps = new List<ListEraseProcessingStep>();
+
+        var result = SafeEraseEngine.WipeList([file, Path.Combine(_root, "folder") + Path.DirectorySeparatorChar], EraseMethod.Nsa3, false,
+            data => { steps.Add(data.ProcessStep); return true; });
+
+        Assert.True(result);
+        Assert.Empty(Directory.GetFileSystemEntries(_root));
+        Assert.Equal(ListEraseProcessingStep.RunStart, steps[0]);
+        Assert.Equal(ListEraseProcessingStep.RunComplete, steps[^1]);
+    }
+
+    [Fact]
+    public void RunList_AMissingPathFailsTheRunButNotTheOthers()
+    {
+        var file = NewFile("kept-going.txt", "data");
+        var errors = new List<uint>();
+
+        var result = Eal.RunList([Path.Combine(_root, "missing.txt"), file], EraseMethod.Zeros, false,
+            data => { if (data.IsErrorOccurred) errors.Add(data.Win32Error); return true; });
+
+        Assert.False(result);
+        Assert.False(File.Exists(file));
+        Assert.Equal([ErrorFileNotFound], errors);
+    }
+
+    [Fact]
+    public void RunList_RefusesAProtectedLocation()
+    {
+        // not there: had the refusal failed, the item would only be reported as missing
+        var protectedPath = Path.Combine(OperatingSystem.IsWindows()
+            ? Environment.GetFolderPath(Environment.SpecialFolder.Windows)
+            : "/usr", "se-" + Guid.NewGuid().ToString("N"));
+        var errors = new List<uint>();
+
+        var result = SafeEraseEngine.WipeList([protectedPath], EraseMethod.Zeros, false,
+            data => { if (data.IsErrorOccurred) errors.Add(data.Win32Error); return true; });
+
+        Assert.False(result);
+        Assert.Equal([ErrorProtectedLocation], errors);
+    }
+
+    [Fact]
+    public void MoveFiles_CopiesVerifiesAndErasesTheOriginals()
+    {
+        var file = NewFile(Path.Combine("source", "letter.txt"), "dear");
+        NewFile(Path.Combine("source", "album", "photo.bin"), "pixels");
+        var target = Path.Combine(_root, "target");
+
+        Assert.True(SafeEraseEngine.MoveFilesSecurely([file, Path.Combine(_root, "source", "album")], target, EraseMethod.Zeros));
+
+        Assert.Equal("dear", File.ReadAllText(Path.Combine(target, "letter.txt")));
+        Assert.Equal("pixels", File.ReadAllText(Path.Combine(target, "album", "photo.bin")));
+        Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(_root, "source")));
+    }
+
+    [Fact]
+    public void MoveFiles_KeepsTheOriginalWhenTheTargetHasTheName()
+    {
+        var file = NewFile(Path.Combine("source", "letter.txt"), "original");
+        var target = Path.Combine(_root, "target");
+        NewFile(Path.Combine("target", "letter.txt"), "older copy");
+
+        Assert.False(Eal.MoveFiles([file], target, EraseMethod.Zeros, null));
+
+        Assert.Equal("original", File.ReadAllText(file));
+        Assert.Equal("older copy", File.ReadAllText(Path.Combine(target, "letter.txt")));
+    }
+
+    private static DriveProperty Disk(string serial = "WD-123", long size = 1000, string uniqueId = "U1", string layoutId = "MBR:0000ABCD") => new()
+    {
+        SerialNumber = serial,
+        Size = size,
+        UniqueId = uniqueId,
+        LayoutId = layoutId,
+        Regions =
+        [
+            new RegionProperty { Type = RegionType.Allocated, RegionId = 1, Start = 100, Size = 400 },
+            new RegionProperty { Type = RegionType.Free, RegionId = 1000, Start = 500, Size = 500 }
+        ]
+    };
+
+    [Theory]
+    [InlineData(" wd-123 ", 1000, "U1", "MBR:0000ABCD", true)]   // serial trimmed, case ignored
+    [InlineData("WD-124", 1000, "U1", "MBR:0000ABCD", false)]    // another serial
+    [InlineData("WD-123", 2000, "U1", "MBR:0000ABCD", false)]    // another size
+    [InlineData("WD-123", 1000, "U2", "MBR:0000ABCD", false)]    // another unique id
+    [InlineData("WD-123", 1000, "", "MBR:0000ABCD", true)]       // unique id not known now
+    [InlineData("WD-123", 1000, "U1", "MBR:FFFF0000", false)]    // another layout
+    public void EraseTargetIdentity_MatchesOnlyTheConfirmedDisk(string serial, long size, string uniqueId, string layoutId, bool matches)
+    {
+        var confirmed = EraseTargetIdentity.Of(Disk());
+
+        Assert.Equal(matches, confirmed.MatchesDisk(Disk(serial, size, uniqueId, layoutId)));
+    }
+
+    [Fact]
+    public void EraseTargetIdentity_UnknownSizeAndClearedLayoutAreNotCompared()
+    {
+        Assert.True(new EraseTargetIdentity("WD-123", -1).MatchesDisk(Disk(size: 4242)));
+        Assert.True(EraseTargetIdentity.Of(Disk()).WithoutLayout().MatchesDisk(Disk(layoutId: "{NEW-GPT-GUID}")));
+        Assert.False(EraseTargetIdentity.Of(Disk()).MatchesDisk(null));
+    }
+
+    [Fact]
+    public void EraseTargetIdentity_FindsThePartitionAtItsConfirmedPlace()
+    {
+        var drive = Disk();
+        var partition = EraseTargetIdentity.Of(drive, drive.Regions[0]);
+
+        Assert.True(partition.HasPartition);
+        Assert.Same(drive.Regions[0], partition.FindPartition(drive));
+        Assert.Null(new EraseTargetIdentity("WD-123", 1000, 100, 300).FindPartition(drive));   // resized
+        Assert.Null(new EraseTargetIdentity("WD-123", 1000, 500, 500).FindPartition(drive));   // free area, no partition
+        Assert.Null(EraseTargetIdentity.Of(drive).FindPartition(drive));                       // a whole disk
+    }
+
+    [Theory]
+    [InlineData("*", true)]
+    [InlineData("S-1-5-21-3623811015-3361044348-30300820-1013", true)]
+    [InlineData("s-1-5-18", true)]
+    [InlineData("", false)]
+    [InlineData("S-1-5-21-1\\..\\..", false)]
+    [InlineData("Administrator", false)]
+    public void TrashOwner_IsValidOnlyForASidOrAllUsers(string owner, bool valid)
+    {
+        Assert.Equal(valid, TrashOwner.IsValid(owner));
+    }
+
+    [Fact]
+    public void TrashOwner_AClientMayOnlyNameItself()
+    {
+        const string client = "S-1-5-21-1-2-3-1001";
+
+        Assert.Equal(client, TrashOwner.ForClient(null, client));
+        Assert.Equal("s-1-5-21-1-2-3-1001", TrashOwner.ForClient("s-1-5-21-1-2-3-1001", client));
+        Assert.Equal("S-1-5-18", TrashOwner.ForClient("S-1-5-18", null));
+        Assert.Throws<ArgumentException>(() => TrashOwner.ForClient("S-1-5-21-1-2-3-1002", client));
+    }
+
+    [Fact]
+    public void ProcessTrash_WithoutAnOwnerErasesNothing()
+    {
+        Assert.False(SafeEraseEngine.WipeTrash("", EraseMethod.Zeros, false, null!));
+    }
+}
