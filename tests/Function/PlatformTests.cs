@@ -1,6 +1,7 @@
 using MelsaRa.SafeErase.Function;
 using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Platform;
+using MelsaRa.SafeErase.Function.Utilities;
 using static MelsaRa.SafeErase.Function.Platform.Eal;
 
 namespace MelsaRa.SafeErase.Tests.Function;
@@ -199,5 +200,57 @@ public class PlatformTests : IDisposable
     public void ProcessTrash_WithoutAnOwnerErasesNothing()
     {
         Assert.False(SafeEraseEngine.WipeTrash("", EraseMethod.Zeros, false, null!));
+    }
+
+    private const long MiB = 1024 * 1024;
+
+    [Fact]
+    public void DiskLayout_FreeAreasAreTheAlignedGapsBetweenThePartitions()
+    {
+        // GPT: the usable area of the header; a gap of 2 MiB between the partitions and the rest of the disk
+        var gpt = new DiskLayout(DiskLayout.PartitionStyle.Gpt, (17408, 1000 * MiB - 34816),
+            [(1 * MiB, 99 * MiB), (102 * MiB, 400 * MiB)]);
+
+        Assert.Equal([Tuple.Create(100 * MiB, 2 * MiB), Tuple.Create(502 * MiB, 497 * MiB)], gpt.FreeAreas(1000 * MiB, 512));
+
+        // MBR: everything behind the boot sector; a gap below 1 MiB is no area
+        var mbr = new DiskLayout(DiskLayout.PartitionStyle.Mbr, null, [(1 * MiB, 10 * MiB), (11 * MiB + 4096, 89 * MiB - 4096)]);
+
+        Assert.Empty(mbr.FreeAreas(100 * MiB, 512));
+        Assert.Empty(new DiskLayout(DiskLayout.PartitionStyle.Raw, null, []).FreeAreas(100 * MiB, 512));
+    }
+
+    private static RegionProperty Partition(uint id, bool isSystem = false, bool hasPageFile = false, bool windows = false,
+        string gptType = "", int mbrType = 0) => new()
+    {
+        Type = RegionType.Allocated, RegionId = id, IsSystem = isSystem, HasPageFile = hasPageFile, ContainsWindows = windows,
+        GptType = gptType, MbrType = mbrType
+    };
+
+    [Fact]
+    public void OperatingSystemDetection_TellsTheRunningWindowsOnlyOutsideTheRescueEnvironment()
+    {
+        var drive = Disk();
+        drive.Regions = [Partition(1, isSystem: true), Partition(2, windows: true, hasPageFile: true), Partition(3)];
+
+        Assert.True(OperatingSystemDetection.CheckErase(drive).IsRunningSystem);
+        Assert.True(OperatingSystemDetection.CheckErase(drive, 2).IsRunningSystem);
+        Assert.False(OperatingSystemDetection.CheckErase(drive, 3).IsRunningSystem);
+        Assert.Equal(DetectedOperatingSystem.Windows, OperatingSystemDetection.CheckErase(drive).OperatingSystem);
+        Assert.False(OperatingSystemDetection.CheckErase(drive, isRecoveryEnvironment: true).IsRunningSystem);
+        Assert.False(OperatingSystemDetection.CheckErase(drive, 7).IsRunningSystem);   // no such region
+    }
+
+    [Theory]
+    [InlineData("{0FC63DAF-8483-4772-8E79-3D69D8477DE4}", 0, DetectedOperatingSystem.Linux)]
+    [InlineData("", 0x83, DetectedOperatingSystem.Linux)]
+    [InlineData("{7c3457ef-0000-11aa-aa11-00306543ecac}", 0, DetectedOperatingSystem.MacOS)]
+    [InlineData("{ebd0a0a2-b9e5-4433-87c0-68b99b26c7e7}", 0, DetectedOperatingSystem.None)]
+    public void OperatingSystemDetection_ReadsThePartitionType(string gptType, int mbrType, DetectedOperatingSystem expected)
+    {
+        var drive = Disk();
+        drive.Regions = [Partition(1, gptType: gptType, mbrType: mbrType)];
+
+        Assert.Equal(expected, OperatingSystemDetection.Detect(drive));
     }
 }
