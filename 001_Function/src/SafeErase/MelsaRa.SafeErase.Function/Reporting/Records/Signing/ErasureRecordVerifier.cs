@@ -44,14 +44,11 @@ public static class ErasureRecordVerifier
         SignerInfo signer = cms.SignerInfos[0];
         DateTime? signingTime = SigningTimeOf(signer);
         byte[] content = cms.ContentInfo.Content;
-        string? error = CheckSignedData(file, signer, RecordCms.DataContentType, true);
+        string? signatureError = CheckSignedData(file, signer, RecordCms.DataContentType, true);
 
-        ErasureRecord? record = null;
-        ErasureRecordDeletionNote? note = null;
-        if (error is null)
-        {
-            error = Read(content, out record, out note);
-        }
+        // The content is read even under a broken signature: the chain shows the element as changed, `verify` shows what it says.
+        string? error = Read(content, out ErasureRecord? record, out ErasureRecordDeletionNote? note);
+        error = signatureError ?? error;
 
         RecordTimestamp? timestamp = error is null ? RecordTimestamping.Check(cms, signingTime) : null;
         X509Certificate2? authorizer = record?.Reset?.Authorization is { } authorization ? AuthorizerOf(authorization) : null;
