@@ -15,14 +15,16 @@ public class RecordTimestampTests
     public void A_timestamp_from_the_authority_is_added_to_the_signature_and_checked()
     {
         var before = DateTime.UtcNow.AddSeconds(-2);
-        var signed = RecordCms.Sign(ErasureRecordSerializer.SerializeCanonical(RecordSamples.Record()),
-            new EphemeralSigningKeyProvider(EphemeralSigningKeyProvider.WithoutService).GetSigningIdentity(), DateTime.UtcNow);
-        Assert.False(RecordTimestamping.HasTimestamp(signed));
+        // The sealer of ErasureRecordSigning.ForLocalExecutor: the ephemeral key, time-stamped by the configured authority.
+        var sealer = new CmsErasureRecordSealer(new EphemeralSigningKeyProvider(EphemeralSigningKeyProvider.WithoutService),
+            timestamps: () => new HttpTimestampAuthority(AuthorityUrl));
 
-        var stamped = RecordTimestamping.AddTimestamp(signed, new HttpTimestampAuthority(AuthorityUrl));
+        var seal = sealer.Seal(RecordSamples.Record());
 
-        Assert.True(RecordTimestamping.HasTimestamp(stamped));
-        var check = ErasureRecordVerifier.Verify(stamped);
+        Assert.Equal(".oose", seal.FileExtension);
+        Assert.Null(seal.TimestampError);
+        Assert.True(RecordTimestamping.HasTimestamp(seal.Content));
+        var check = ErasureRecordVerifier.Verify(seal.Content);
         Assert.Equal(RecordSignatureState.Valid, check.State);
         // The token belongs to this signature; its authority's CA is not trusted here, so the time cannot be vouched for.
         Assert.Equal(RecordTimestampState.Unverifiable, check.Timestamp!.State);
@@ -30,6 +32,20 @@ public class RecordTimestampTests
         Assert.InRange(check.Timestamp.TimeUtc!.Value, before, DateTime.UtcNow.AddSeconds(2));
         Assert.False(check.Timestamp.AddedLater);
         Assert.Contains("Test Timestamp Authority", check.Timestamp.Authority!.Subject);
+    }
+
+    [Fact]
+    public void An_authority_that_cannot_be_reached_leaves_the_record_signed_and_says_why()
+    {
+        var sealer = new CmsErasureRecordSealer(new EphemeralSigningKeyProvider(EphemeralSigningKeyProvider.WithoutService),
+            timestamps: () => new HttpTimestampAuthority(new Uri("http://127.0.0.1:9/"), TimeSpan.FromSeconds(5)));
+
+        var seal = sealer.Seal(RecordSamples.Record());
+
+        Assert.Equal(".oose", seal.FileExtension);
+        Assert.NotNull(seal.TimestampError);
+        Assert.Equal(RecordSignatureState.Valid, ErasureRecordVerifier.Verify(seal.Content).State);
+        Assert.Equal(RecordTimestampState.None, ErasureRecordVerifier.Verify(seal.Content).Timestamp!.State);
     }
 
     [Fact]

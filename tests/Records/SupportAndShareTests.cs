@@ -1,0 +1,104 @@
+using MelsaRa.SafeErase.Function.Reporting;
+
+namespace MelsaRa.SafeErase.Tests.Records;
+
+/// <summary>The support QR payload of a run, and the rules of the network log location.</summary>
+public class SupportAndShareTests
+{
+    private static SupportRunInfo Run(int errors) => new()
+    {
+        Product = "QUALERIO",
+        Version = "22.0.10100.0",
+        Edition = "Pro",
+        Environment = "Win11",
+        Start = new DateTime(2026, 7, 14, 18, 2, 33),
+        Duration = new TimeSpan(0, 12, 41),
+        Method = "DoD 5220.22-M (E)",
+        Status = SupportRunStatus.Warnings,
+        ErrorCount = errors,
+        Logs = SupportLogLocation.RamDisk,
+        Disks =
+        [
+            new SupportDisk(1, "Virtual Disk", 200_000_000_000, 3, false, SupportDiskResult.Failed, 0x80070005),
+            new SupportDisk(0, "SAMSUNG MZVLB1T0HALR-000AL", 954_000_000_000, 17, true, SupportDiskResult.Erased)
+        ],
+        Errors = [.. Enumerable.Range(0, errors).Select(i => new SupportError(1, 0x80070005, $@"Access denied: C:\Users\erik\file{i}.txt"))]
+    };
+
+    [Fact]
+    public void The_support_payload_lists_the_run_its_disks_and_anonymized_errors()
+    {
+        var lines = SupportQrPayload.Build(Run(1)).Split('\n');
+
+        Assert.Equal(
+        [
+            SupportQrPayload.Header,
+            "P=QUALERIO 22.0.10100.0 Pro Win11",
+            "T=2026-07-14T18:02:33 0:12:41",
+            "M=DoD 5220.22-M (E)",
+            "S=WARN 1",
+            "L=R",
+            "D0=SAMSUNG MZVLB1T0HALR-000AL|954GB|NVMe SSD|OK",
+            "D1=Virtual Disk|200GB|ATA HDD|ERR 0x80070005",
+            @"E=1 0x80070005 Access denied: C:\*\*\*"
+        ], lines);
+    }
+
+    [Fact]
+    public void A_payload_over_the_limit_leaves_out_the_oldest_errors_and_counts_them()
+    {
+        var payload = SupportQrPayload.Build(Run(8), maxBytes: 400);
+
+        Assert.True(System.Text.Encoding.UTF8.GetByteCount(payload) <= 400);
+        var lines = payload.Split('\n');
+        var shown = lines.Count(line => line.StartsWith("E="));
+        Assert.Equal("X=+" + (8 - shown), lines[^1]);
+        Assert.Equal(@"E=1 0x80070005 Access denied: C:\*\*\*", lines[^2]);
+        Assert.Contains("D1=Virtual Disk|200GB|ATA HDD|ERR 0x80070005", lines);
+    }
+
+    [Theory]
+    [InlineData(@"  \\nas01\logs\safeerase\ ", true, NetworkSharePathError.None, @"\\nas01\logs\safeerase", @"\\nas01\logs")]
+    [InlineData("//nas01/logs", true, NetworkSharePathError.None, @"\\nas01\logs", @"\\nas01\logs")]
+    [InlineData("", false, NetworkSharePathError.Empty, "", "")]
+    [InlineData(@"C:\logs", false, NetworkSharePathError.NotUnc, "", "")]
+    [InlineData(@"\\?\UNC\nas01\logs", false, NetworkSharePathError.DevicePath, "", "")]
+    [InlineData(@"\\nas01", false, NetworkSharePathError.MissingShareName, "", "")]
+    [InlineData(@"\\\logs", false, NetworkSharePathError.MissingServerName, "", "")]
+    [InlineData(@"\\nas01\logs\..\admin$", false, NetworkSharePathError.RelativeSegment, "", "")]
+    [InlineData(@"\\nas01\logs\run.", false, NetworkSharePathError.InvalidName, "", "")]
+    public void A_log_location_is_accepted_only_as_a_plain_unc_path(string input, bool accepted, NetworkSharePathError error, string path, string remoteName)
+    {
+        Assert.Equal(accepted, NetworkLogShare.TryNormalize(input, out var normalized, out var remote, out var reason));
+        Assert.Equal(error, reason);
+        Assert.Equal(path, normalized);
+        Assert.Equal(remoteName, remote);
+    }
+
+    [Fact]
+    public void A_path_longer_than_the_limit_is_refused()
+    {
+        Assert.False(NetworkLogShare.TryNormalize(@"\\nas01\logs\" + new string('a', NetworkLogShare.MaxPathLength), out _, out _, out var reason));
+        Assert.Equal(NetworkSharePathError.TooLong, reason);
+    }
+
+    [Theory]
+    [InlineData(0, NetworkShareFailure.None)]
+    [InlineData(1222, NetworkShareFailure.NoNetwork)]
+    [InlineData(67, NetworkShareFailure.NotFound)]
+    [InlineData(1326, NetworkShareFailure.LogonFailure)]
+    [InlineData(5, NetworkShareFailure.AccessDenied)]
+    [InlineData(1219, NetworkShareFailure.CredentialConflict)]
+    [InlineData(87, NetworkShareFailure.Other)]
+    public void Connection_errors_are_told_apart_for_the_operator(int win32Error, NetworkShareFailure failure)
+    {
+        Assert.Equal(failure, NetworkLogShare.Classify(win32Error));
+    }
+
+    [Fact]
+    public void The_run_folder_lies_in_the_logs_folder_of_the_share()
+    {
+        Assert.Equal(Path.Combine(@"\\nas01\logs", "Logs", "PC_1_20261210_093000"),
+            NetworkLogShare.GetRunFolder(@"\\nas01\logs", "PC/1", new DateTime(2026, 12, 10, 9, 30, 0)));
+    }
+}

@@ -1,0 +1,74 @@
+using System.Xml.Serialization;
+using MelsaRa.SafeErase.Function.Configuration;
+using MelsaRa.SafeErase.Function.Reporting;
+using MelsaRa.SafeErase.Function.Reporting.Xml;
+
+namespace MelsaRa.SafeErase.Tests.Records;
+
+/// <summary>
+/// An anonymized XML report written to the reports folder, found again by the history list (XmlReportLite, ReportSummary) and read back.
+/// </summary>
+public sealed class XmlReportTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("melsara-reports-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    [Fact]
+    public void A_report_is_written_listed_summarized_and_read_back_anonymized()
+    {
+        var report = new XmlReport
+        {
+            ProductName = "MelsaRa SafeErase",
+            ProductVersion = "22.0.10100.0",
+            Username = "erik",
+            ComputerName = "PC1",
+            DeleteMethod = "Random (1 pass)",
+            StartTime = "2026-12-10 09:30:00",
+            EndTime = "2026-12-10 09:31:05",
+            Status = XmlReportStatus.Warning,
+            IsAnonymized = true,
+            XmlReportTask = [new XmlReportTask { Name = "Files and folders" }]
+        };
+        report.InsertNewReportTaskObject(@"C:\Users\erik\Documents\salary.xlsx", 18_432, new DateTime(2026, 12, 10, 9, 30, 40), "Erased", false, -1);
+        report.InsertNewReportTaskObject(@"C:\Users\erik\secret.txt", 0, default, "Access denied", false, -1);
+
+        XmlReport.ToFileSystem(report, Path.Combine(_folder, "Report_20261210_093000"));
+        SharedConfig.UserSettings.ReportsFolder = _folder;
+
+        var lite = Assert.Single(XmlReportLite.GetAllReports());
+        Assert.Equal(XmlReportStatus.Warning, lite.ReportStatus);
+        Assert.Equal(["Files and folders"], lite.XmlReportTasks);
+        Assert.Equal(2, lite.ItemCount);
+        Assert.False(lite.IsAnalyse);
+
+        var summary = ReportSummary.FromReport(lite);
+        Assert.Equal(ReportKind.Erasure, summary.Kind);
+        Assert.Equal(XmlReportStatus.Warning, summary.Status);
+        Assert.Equal(2, summary.ItemCount);
+        Assert.Equal(TimeSpan.FromSeconds(65), summary.Duration);
+        Assert.Equal("Random (1 pass)", summary.Method);
+
+        XmlReport readBack;
+        // Read as text, the way the history list reads it: the declaration names the UTF-16 of the writer, the file is UTF-8.
+        using (var stream = new StreamReader(lite.FileName))
+        {
+            readBack = (XmlReport)new XmlSerializer(typeof(XmlReport)).Deserialize(stream)!;
+        }
+
+        var names = readBack.XmlReportTask.Single().XmlReportDeletedObject.Select(deleted => deleted.ObjectName).ToList();
+        Assert.Equal([@"C:\*\*\*\*", @"C:\*\*\*"], names);
+        Assert.True(ReportAnonymizer.IsAnonymized(readBack));
+        Assert.Equal(18_432L, report.XmlReportTask[0].XmlReportDeletedObject[0].SizeBytes);
+        Assert.Null(ReportVerification.FindRecord(lite.FileName));
+    }
+
+    [Theory]
+    [InlineData(@"Could not open C:\Users\erik\secret.txt: denied", @"Could not open C:\*\*\*: denied")]
+    [InlineData(@"\\server\share\folder\file.docx", @"\\*\*\*\*")]
+    [InlineData("no path here", "no path here")]
+    public void The_anonymizer_keeps_drive_letters_and_replaces_path_components(string text, string expected)
+    {
+        Assert.Equal(expected, ReportAnonymizer.Anonymize(text));
+    }
+}
