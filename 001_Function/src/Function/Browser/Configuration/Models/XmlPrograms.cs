@@ -115,6 +115,8 @@ namespace MelsaRa.SafeErase.Function.Browser.Configuration.Models
         [XmlArray("EraseTargets")]
         [XmlArrayItem("File", typeof(FileTarget))]
         [XmlArrayItem("Folder", typeof(FolderTarget))]
+        [XmlArrayItem("Disk", typeof(DiskTarget))]
+        [XmlArrayItem("Partition", typeof(PartitionTarget))]
         [XmlArrayItem("Registry", typeof(RegistryTarget))]
         public List<EraseTarget> EraseTargets { get; set; } = [];
 
