@@ -1,6 +1,9 @@
+using System.Reflection;
 using MelsaRa.SafeErase.Function;
+using MelsaRa.SafeErase.Function.Agent;
 using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Platform;
+using MelsaRa.SafeErase.Function.Reporting.Records;
 using MelsaRa.SafeErase.Function.Utilities;
 using static MelsaRa.SafeErase.Function.Platform.Eal;
 
@@ -15,6 +18,8 @@ public class PlatformTests : IDisposable
 
     public void Dispose()
     {
+        SafeEraseEngine.UseAgent(null);
+        SafeEraseEngine.RecordStart = null;
         if (Directory.Exists(_root)) Directory.Delete(_root, true);
     }
 
@@ -252,5 +257,47 @@ public class PlatformTests : IDisposable
         drive.Regions = [Partition(1, gptType: gptType, mbrType: mbrType)];
 
         Assert.Equal(expected, OperatingSystemDetection.Detect(drive));
+    }
+
+    // The agent as the engine sees it: each call is noted, erasing calls succeed.
+    public class AgentExecutor : DispatchProxy
+    {
+        public List<(string Name, object?[] Args)> Calls { get; } = [];
+        public Guid RecordId { get; } = Guid.NewGuid();
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            Calls.Add((method!.Name, args!));
+            return method.Name switch
+            {
+                nameof(IOperationExecutor.BeginErasureRecord) => RecordId,
+                nameof(IOperationExecutor.GetDriveProperty) => new DriveProperty(),   // the agent's answer for an unknown disk
+                _ => method.ReturnType == typeof(bool) ? true : null
+            };
+        }
+    }
+
+    [Fact]
+    public void WithAnAgent_TheRecordIsBegunAtTheFirstEraseAndCompletedOnce()
+    {
+        var executor = DispatchProxy.Create<IOperationExecutor, AgentExecutor>();
+        var agent = (AgentExecutor)(object)executor;
+        SafeEraseEngine.UseAgent(executor);
+        SafeEraseEngine.RecordStart = new ErasureRecordStart();
+        using var engine = new SafeEraseEngine();
+
+        Assert.Null(SafeEraseEngine.GetCurrentDrive(3));
+        Assert.False(SafeEraseEngine.HasRecord);
+
+        Assert.True(engine.WipeFile("/data/a.txt", EraseMethod.Bsi));
+        Assert.True(SafeEraseEngine.WipeList(["/data/b"], EraseMethod.Bsi, false, null!));
+        SafeEraseEngine.CompleteRecord(RecordStatus.Warning);
+
+        Assert.Equal(["RefreshDrives", "GetDriveProperty", "BeginErasureRecord", "RunList", "RunList", "CompleteErasureRecord"],
+            agent.Calls.Select(call => call.Name));
+        Assert.Equal(["/data/a.txt"], (string[])agent.Calls[3].Args[0]!);
+        Assert.Equal(agent.RecordId, agent.Calls[5].Args[0]);
+        Assert.Equal(RecordStatus.Warning, ((ErasureRecordEnd)agent.Calls[5].Args[1]!).Status);
+        Assert.False(SafeEraseEngine.HasRecord);
     }
 }
