@@ -1477,7 +1477,8 @@ public static class Eal
     {
         Unknown = 0,
         Free = 1,
-        Allocated = 2
+        Allocated = 2,
+        WholeDisk = 3
     }
 
     public static bool EraseDisk(uint driveId, EraseMethod method, bool analyzeOnly, DiskCallback? callback, CancellationToken cancellationToken = default, EraseTargetIdentity? identity = null, bool formatAfterErase = false)
