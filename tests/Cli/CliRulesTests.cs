@@ -116,17 +116,17 @@ public class CliRulesTests
     }
 
     [Theory]
-    [InlineData(true, false, false, EraseConfirmation.SecurityCode)]
-    [InlineData(true, true, false, EraseConfirmation.SecurityCode)]
-    [InlineData(true, true, true, EraseConfirmation.NotPossible)]
-    [InlineData(true, false, true, EraseConfirmation.NotPossible)]
-    [InlineData(false, true, true, EraseConfirmation.Skip)]
-    [InlineData(false, true, false, EraseConfirmation.Skip)]
-    [InlineData(false, false, true, EraseConfirmation.NotPossible)]
-    [InlineData(false, false, false, EraseConfirmation.AnyKey)]
-    public void Confirmation_YesNeverReplacesTheSecurityCode(bool operatingSystem, bool yes, bool redirected, EraseConfirmation expected)
+    [InlineData(true, false, false, nameof(EraseConfirmation.SecurityCode))]
+    [InlineData(true, true, false, nameof(EraseConfirmation.SecurityCode))]
+    [InlineData(true, true, true, nameof(EraseConfirmation.NotPossible))]
+    [InlineData(true, false, true, nameof(EraseConfirmation.NotPossible))]
+    [InlineData(false, true, true, nameof(EraseConfirmation.Skip))]
+    [InlineData(false, true, false, nameof(EraseConfirmation.Skip))]
+    [InlineData(false, false, true, nameof(EraseConfirmation.NotPossible))]
+    [InlineData(false, false, false, nameof(EraseConfirmation.AnyKey))]
+    public void Confirmation_YesNeverReplacesTheSecurityCode(bool operatingSystem, bool yes, bool redirected, string expected)
     {
-        Assert.Equal(expected, EraseConfirmationRule.Decide(operatingSystem, yes, redirected));
+        Assert.Equal(expected, EraseConfirmationRule.Decide(operatingSystem, yes, redirected).ToString());
     }
 
     [Theory]

@@ -18,13 +18,17 @@ public class SafeEraseCmdTests : IClassFixture<SafeEraseCmdTests.InstalledSettin
     public sealed class InstalledSettings : IDisposable
     {
         readonly bool _made;
+        readonly string _madeFolder;
 
         public InstalledSettings()
         {
             if (File.Exists(GlobalSettings.DefaultPath))
                 return;
 
-            Directory.CreateDirectory(Path.GetDirectoryName(GlobalSettings.DefaultPath));
+            var folder = Path.GetDirectoryName(GlobalSettings.DefaultPath);
+            var company = Path.GetDirectoryName(folder);
+            _madeFolder = !Directory.Exists(company) ? company : !Directory.Exists(folder) ? folder : null;
+            Directory.CreateDirectory(folder);
             using (var stream = File.Create(GlobalSettings.DefaultPath))
                 new XmlSerializer(typeof(GlobalSettings)).Serialize(stream, new GlobalSettings());
             _made = true;
@@ -32,8 +36,11 @@ public class SafeEraseCmdTests : IClassFixture<SafeEraseCmdTests.InstalledSettin
 
         public void Dispose()
         {
-            if (_made)
-                File.Delete(GlobalSettings.DefaultPath);
+            if (!_made)
+                return;
+            File.Delete(GlobalSettings.DefaultPath);
+            if (_madeFolder != null)
+                Directory.Delete(_madeFolder, true);
         }
     }
 

@@ -17,7 +17,7 @@ internal static class CliErasureRecord
             SelectedMethod = method,
             JobType = command switch
             {
-                "wipe-disk" => RecordJobType.DiskErase,
+                "wipe-disk" => RecordJobType.DriveErase,
                 // a disk task with partition targets, as ErasureRecordContext.GetJobType gives it
                 "wipe-region" or "wipe-partition" => RecordJobType.Mixed,
                 "wipe-freespace" => RecordJobType.FreeSpaceErase,
