@@ -106,4 +106,43 @@ public sealed class RecordChainTests : IDisposable
         Assert.Equal(ReportSignatureState.ChainGap, ReportVerification.EvaluateRecord(File.ReadAllBytes(results[2].StorePath), report).State);
         Assert.Equal(ReportSignatureState.ValidWithoutTimestamp, ReportVerification.EvaluateRecord(File.ReadAllBytes(results[0].StorePath), report).State);
     }
+
+    [Fact]
+    public void A_record_deleted_with_a_deletion_note_leaves_no_gap()
+    {
+        var (store, chain, results) = CompleteRecords(CmsSealer(), 2);
+        var deleted = File.ReadAllBytes(results[0].StorePath);
+        var sealer = CmsSealer();
+
+        // ErasureRecordRecorder.DeleteRecord: the note takes the next number, the record's file is erased.
+        chain.Append(link =>
+        {
+            var element = chain.FindRecord(results[0].RecordId)!;
+            var note = new ErasureRecordDeletionNote
+            {
+                NoteId = Guid.NewGuid(),
+                Sequence = link.Sequence,
+                PreviousRecordHash = link.PreviousHash,
+                DeletedRecordId = results[0].RecordId,
+                DeletedSequence = element.Sequence,
+                DeletedRecordHash = element.Hash,
+                DeletedUtc = DateTime.UtcNow,
+                Account = @"PC\erik",
+                Product = RecordSamples.Record().Product,
+                Host = RecordSamples.Record().Host,
+            };
+            var seal = sealer.Seal(note);
+            store.Save(note, seal.Content, seal.FileExtension);
+            File.Delete(element.Path!);
+            return (note, ErasureRecordSerializer.ComputeHash(ErasureRecordSerializer.SerializeCanonical(note)));
+        });
+
+        var report = chain.Verify();
+        var outcome = ReportVerification.EvaluateRecord(deleted, report);
+
+        Assert.Empty(report.Gaps);
+        Assert.Contains(report.Elements, element => element.Kind == ChainElementKind.DeletionNote && element.DeletedRecordId == results[0].RecordId);
+        Assert.Equal(ChainState.Deleted, outcome.Chain);
+        Assert.Equal(ReportSignatureState.ValidWithoutTimestamp, outcome.State);
+    }
 }
