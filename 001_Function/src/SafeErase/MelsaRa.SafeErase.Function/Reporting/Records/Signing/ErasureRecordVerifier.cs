@@ -51,7 +51,9 @@ public static class ErasureRecordVerifier
         error = signatureError ?? error;
 
         RecordTimestamp? timestamp = error is null ? RecordTimestamping.Check(cms, signingTime) : null;
-        X509Certificate2? authorizer = record?.Reset?.Authorization is { } authorization ? AuthorizerOf(authorization) : null;
+        X509Certificate2? authorizer = record?.Reset?.Authorization is { } authorization && signer.Certificate is { } recordSigner
+            ? AuthorizerOf(authorization, recordSigner)
+            : null;
 
         return new RecordSignatureCheck
         {
@@ -241,8 +243,11 @@ public static class ErasureRecordVerifier
         return null;
     }
 
-    /// <summary>The signer of a reset authorization (Base64 of a SignedCms) when its signature holds; null otherwise.</summary>
-    private static X509Certificate2? AuthorizerOf(string authorization)
+    /// <summary>
+    /// The signer of a reset authorization (Base64 of the SignedCms ResetAuthorization makes) when its signature holds and it
+    /// authorizes the key that signed the record (its "recordKey"); null otherwise.
+    /// </summary>
+    private static X509Certificate2? AuthorizerOf(string authorization, X509Certificate2 recordSigner)
     {
         try
         {
@@ -254,9 +259,13 @@ public static class ErasureRecordVerifier
             }
 
             cms.CheckSignature(verifySignatureOnly: true);
-            return cms.SignerInfos[0].Certificate;
+            using JsonDocument content = JsonDocument.Parse(cms.ContentInfo.Content);
+            string authorizedKey = content.RootElement.GetProperty("recordKey").GetString() ?? string.Empty;
+            return authorizedKey == Convert.ToBase64String(recordSigner.PublicKey.ExportSubjectPublicKeyInfo())
+                ? cms.SignerInfos[0].Certificate
+                : null;
         }
-        catch (Exception ex) when (ex is CryptographicException or FormatException)
+        catch (Exception ex) when (ex is CryptographicException or FormatException or JsonException or KeyNotFoundException or InvalidOperationException)
         {
             return null;
         }
