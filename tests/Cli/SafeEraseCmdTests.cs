@@ -1,6 +1,10 @@
 using System.Diagnostics;
+using System.Text;
 using System.Xml.Serialization;
 using MelsaRa.SafeErase.Function.Configuration.Settings;
+using MelsaRa.SafeErase.Function.Reporting.Records;
+using MelsaRa.SafeErase.Function.Reporting.Records.Signing;
+using MelsaRa.SafeErase.Tests.Records;
 
 namespace MelsaRa.SafeErase.Tests.Cli;
 
@@ -128,5 +132,43 @@ public class SafeEraseCmdTests : IClassFixture<SafeEraseCmdTests.InstalledSettin
         Assert.Equal(2, run.ExitCode);
         Assert.Contains("SafeErase is not activated on this computer.", run.Error);
         Assert.Contains("Activate a license with: SafeEraseCmd license activate <serial number>", run.Error);
+    }
+
+    [Theory]
+    [InlineData("record.oose", false, 0, "VALID (without timestamp)")]
+    [InlineData("report.xml", false, 0, "VALID (without timestamp)")]
+    [InlineData("record.oose", true, 20, "CHANGED")]
+    [InlineData("legacy.xml", false, 22, "UNSIGNED - legacy report")]
+    public void Verify_ChecksTheSignedRecord(string file, bool changed, int exitCode, string status)
+    {
+        var folder = Directory.CreateTempSubdirectory("se-cli-verify-").FullName;
+        try
+        {
+            // Signed as the product signs a record without the agent: the ephemeral key, no time stamp.
+            var seal = new CmsErasureRecordSealer(new EphemeralSigningKeyProvider(EphemeralSigningKeyProvider.WithoutService))
+                .Seal(RecordSamples.Record());
+            var content = seal.Content;
+            if (changed)
+            {
+                var name = Encoding.UTF8.GetBytes("salary.xlsx");
+                var at = content.AsSpan().IndexOf(name);
+                Assert.True(at >= 0);
+                content[at] = (byte)'S';
+            }
+            File.WriteAllBytes(Path.Combine(folder, "record" + seal.FileExtension), content);
+            // An XML report has its record beside it, under its own name.
+            File.WriteAllBytes(Path.Combine(folder, "report" + seal.FileExtension), content);
+            File.WriteAllText(Path.Combine(folder, "report.xml"), "<Report />");
+            File.WriteAllText(Path.Combine(folder, "legacy.xml"), "<Report />");
+
+            var run = Run("verify", Path.Combine(folder, file));
+
+            Assert.Equal(exitCode, run.ExitCode);
+            Assert.Contains("Status:    " + status, run.Output);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
     }
 }
