@@ -35,6 +35,42 @@ public class RecordTimestampTests
     }
 
     [Fact]
+    public void Records_stored_without_a_timestamp_are_stamped_later_and_stay_in_the_chain()
+    {
+        var folder = Directory.CreateTempSubdirectory("melsara-stamp-").FullName;
+        try
+        {
+            var store = new ErasureRecordStore(folder);
+            var chain = new ErasureRecordChain(store);
+            var sealer = new CmsErasureRecordSealer(new EphemeralSigningKeyProvider(EphemeralSigningKeyProvider.WithoutService));
+            store.EnsureFolder();
+            for (var i = 0; i < 2; i++)
+            {
+                var record = RecordSamples.Record();
+                chain.Append(link =>
+                {
+                    record.Sequence = link.Sequence;
+                    record.PreviousRecordHash = link.PreviousHash;
+                    var seal = sealer.Seal(record);
+                    return (store.Save(record, seal.Content, seal.FileExtension), ErasureRecordSerializer.ComputeHash(ErasureRecordSerializer.SerializeCanonical(record)));
+                });
+            }
+
+            var (stamped, failure) = RecordTimestamping.StampPending(folder, new HttpTimestampAuthority(AuthorityUrl));
+
+            Assert.Null(failure);
+            Assert.Equal(2, stamped.Count);
+            Assert.All(stamped, file => Assert.Equal(RecordTimestampState.Unverifiable, ErasureRecordVerifier.Verify(File.ReadAllBytes(file)).Timestamp!.State));
+            Assert.Empty(chain.Verify().Gaps);
+            Assert.Empty(RecordTimestamping.StampPending(folder, new HttpTimestampAuthority(AuthorityUrl)).Stamped);
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [Fact]
     public void An_authority_that_cannot_be_reached_leaves_the_record_signed_and_says_why()
     {
         var sealer = new CmsErasureRecordSealer(new EphemeralSigningKeyProvider(EphemeralSigningKeyProvider.WithoutService),
