@@ -231,10 +231,10 @@ public class SafeEraseEngine : IDisposable
     {
         var path = volumePath.Trim().TrimEnd('\\');
 
-        if (path.Length <= 2 && char.IsAsciiLetter(path[0]) && (path.Length == 1 || path[1] == ':'))
+        if (path.Length is 1 or 2 && char.IsAsciiLetter(path[0]) && (path.Length == 1 || path[1] == ':'))
             return region.DriveLetter != 0 && char.ToUpperInvariant((char)region.DriveLetter) == char.ToUpperInvariant(path[0]);
 
-        return string.Equals(region.VolumeName.TrimEnd('\\'), path, StringComparison.OrdinalIgnoreCase);
+        return string.Equals(region.VolumeName?.TrimEnd('\\'), path, StringComparison.OrdinalIgnoreCase);
     }
 
     private bool OnProgress(EraseProgressData data) => ProgressChanged?.Invoke(data) ?? true;
