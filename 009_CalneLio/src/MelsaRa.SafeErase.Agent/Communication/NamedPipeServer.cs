@@ -187,19 +187,7 @@ public class NamedPipeServer : IDisposable
         using (pipe)
         using (var connection = new AgentRequestConnection(stopToken))
         {
-            ClientAccount client;
-            try
-            {
-                client = IdentifyClient(pipe);
-            }
-            catch (Exception ex)
-            {
-                _logger.LogWarning(ex, "Connection closed: the client's account could not be determined");
-                return;
-            }
-            _logger.LogDebug("Session {SessionId}: {Account} connected, administrator: {IsAdministrator}",
-                sessionId, client.Name, client.IsAdministrator);
-
+            ClientAccount? client = null;
             var writeLock = new object();
             void Send(AgentResponse response) => connection.TrySend(
                 () =>
@@ -228,6 +216,22 @@ public class NamedPipeServer : IDisposable
                 if (message.Length == 0)
                 {
                     break;
+                }
+
+                // Windows lets a pipe server take on its client's identity only after it read from the pipe
+                if (client is null)
+                {
+                    try
+                    {
+                        client = IdentifyClient(pipe);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogWarning(ex, "Session {SessionId}: connection closed, the client's account could not be determined", sessionId);
+                        break;
+                    }
+                    _logger.LogDebug("Session {SessionId}: {Account} connected, administrator: {IsAdministrator}",
+                        sessionId, client.Name, client.IsAdministrator);
                 }
 
                 AgentRequest request;
@@ -325,7 +329,7 @@ public class NamedPipeServer : IDisposable
     private static ClientAccount IdentifyClient(NamedPipeServerStream pipe)
     {
         WindowsIdentity? identity = null;
-        pipe.RunAsClient(() => identity = WindowsIdentity.GetCurrent(TokenAccessLevels.Query));
+        pipe.RunAsClient(() => identity = WindowsIdentity.GetCurrent());
         using (identity)
         {
             return new ClientAccount(
