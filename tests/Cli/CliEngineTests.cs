@@ -22,7 +22,7 @@ public class CliEngineTests : IDisposable
     [Theory]
     [InlineData(false, "only the link was removed, its target was not changed")]
     [InlineData(true, null)]
-    public void WipeFolder_ALinkIsOnlyRemovedUnlessFollowed(bool followLinks, string note)
+    public void WipeFolder_ALinkIsOnlyRemovedUnlessFollowed(bool followLinks, string? note)
     {
         var outside = Path.Combine(_root, "outside.txt");
         File.WriteAllText(outside, "kept unless followed");

@@ -16,7 +16,7 @@ public class CliRulesTests
     [InlineData("wipe-file", "--file", "list", "wipe-file")]
     [InlineData("wipe-disk", "-d", "-5", "wipe-disk")]
     [InlineData(null, "--verbose", "-m", "Random")]
-    public void FindCommand_SkipsOptionsAndTheirValues(string expected, params string[] args)
+    public void FindCommand_SkipsOptionsAndTheirValues(string? expected, params string[] args)
     {
         Assert.Equal(expected, CliArguments.FindCommand(args));
     }
@@ -35,7 +35,7 @@ public class CliRulesTests
     [InlineData("more than once", "list-methods", "--quiet", "-q")]
     [InlineData("needs a value", "wipe-file", "--file")]
     [InlineData("needs a value", "wipe-file", "--file", "--force")]
-    public void Check_RefusesOptionsTheHelpDoesNotList(string expectedError, params string[] args)
+    public void Check_RefusesOptionsTheHelpDoesNotList(string? expectedError, params string[] args)
     {
         var error = CliArguments.Check(args, CliArguments.FindCommand(args));
 
@@ -89,7 +89,7 @@ public class CliRulesTests
     [InlineData("4C530001230", 1000L, "4C530001231", null, false)]
     [InlineData(null, 1000L, "4C530001230", null, false)]
     [InlineData("4C530001230", 1000L, "4C530001230", 1001L, false)]
-    public void DiskGuard_ErasesOnlyTheExpectedDisk(string actualSerial, long actualSize, string expectedSerial, long? expectedSize, bool passes)
+    public void DiskGuard_ErasesOnlyTheExpectedDisk(string? actualSerial, long actualSize, string? expectedSerial, long? expectedSize, bool passes)
     {
         var refusal = CliDiskGuard.Check("Disk 3", actualSerial, actualSize, expectedSerial, expectedSize);
 
