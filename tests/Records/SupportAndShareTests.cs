@@ -101,4 +101,74 @@ public class SupportAndShareTests
         Assert.Equal(Path.Combine(@"\\nas01\logs", "Logs", "PC_1_20261210_093000"),
             NetworkLogShare.GetRunFolder(@"\\nas01\logs", "PC/1", new DateTime(2026, 12, 10, 9, 30, 0)));
     }
+
+    private sealed class FakeConnector(int connectError, Exception? probeFailure) : INetworkShareConnector
+    {
+        public List<string> Calls { get; } = [];
+
+        public int Connect(string remoteName, string? userName, nint password)
+        {
+            Calls.Add($"connect {remoteName} {userName} {(password == 0 ? "no password" : "password")}");
+            return connectError;
+        }
+
+        public int Disconnect(string remoteName)
+        {
+            Calls.Add("disconnect " + remoteName);
+            return 0;
+        }
+
+        public void Probe(string path)
+        {
+            Calls.Add("probe " + path);
+            if (probeFailure is not null)
+            {
+                throw probeFailure;
+            }
+        }
+
+        public string CreateFolder(string path, string computerName, DateTime time) => path + "|" + computerName;
+
+        public bool IsNetworkAvailable() => true;
+    }
+
+    [Fact]
+    public void A_share_that_takes_no_logs_is_disconnected_again()
+    {
+        var connector = new FakeConnector(0, new UnauthorizedAccessException("read-only"));
+
+        var result = NetworkLogSession.Connect(@"\\nas01\logs\run", " ", null, connector);
+
+        Assert.False(result.Success);
+        Assert.Equal(NetworkShareFailure.AccessDenied, result.Failure);
+        Assert.Equal([@"connect \\nas01\logs  no password", @"probe \\nas01\logs\run", @"disconnect \\nas01\logs"], connector.Calls);
+    }
+
+    [Fact]
+    public void A_connected_session_writes_until_it_is_disposed()
+    {
+        var connector = new FakeConnector(0, null);
+        var password = new System.Security.SecureString();
+        password.AppendChar('x');
+
+        var session = NetworkLogSession.Connect(@"\\nas01\logs", "erik", password, connector).Session!;
+
+        Assert.Equal(@"\\nas01\logs|PC1", session.CreateRunFolder("PC1", DateTime.Now));
+        session.Dispose();
+        Assert.Throws<InvalidOperationException>(() => session.CreateRunFolder("PC1", DateTime.Now));
+        Assert.Equal([@"connect \\nas01\logs erik password", @"probe \\nas01\logs", @"disconnect \\nas01\logs"], connector.Calls);
+    }
+
+    [Fact]
+    public void A_refused_logon_is_reported_without_a_session()
+    {
+        var connector = new FakeConnector(1326, null);
+
+        var result = NetworkLogSession.Connect(@"\\nas01\logs", "erik", null, connector);
+
+        Assert.Null(result.Session);
+        Assert.Equal(NetworkShareFailure.LogonFailure, result.Failure);
+        Assert.Equal(1326, result.Win32Error);
+        Assert.Single(connector.Calls);
+    }
 }
