@@ -23,9 +23,6 @@ public static class SharedGlobals
   /// <summary>The service name of the agent.</summary>
   public const string AgentName = "MelsaRaSafeEraseAgent";
 
-  /// <summary>The name of the pipe on which the agent serves its clients.</summary>
-  public const string AgentPipeName = "MelsaRa.SafeErase.Agent";
-
   /// <summary>The log file of the agent, below the common application data folder.</summary>
   public const string AgentLogRelativePath = @"MelsaRa\SafeErase\Logs\SafeEraseAgent.log";
 
