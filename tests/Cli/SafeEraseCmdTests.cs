@@ -17,34 +17,22 @@ public class SafeEraseCmdTests : IClassFixture<SafeEraseCmdTests.InstalledSettin
     /// <summary>
     /// The computer's settings file that an installation of SafeErase leaves (GlobalSettings.xml in the common
     /// application data folder): without it the command line stops at "settings could not be read" before it asks
-    /// the licence. Made only when there is none, and removed again.
+    /// the licence. Made empty when there is none, and left there as an installation leaves it: test runs of this
+    /// machine overlap, and one that removed it would pull it away from the other.
     /// </summary>
-    public sealed class InstalledSettings : IDisposable
+    public sealed class InstalledSettings
     {
-        readonly bool _made;
-        readonly string _madeFolder;
-
         public InstalledSettings()
         {
             if (File.Exists(GlobalSettings.DefaultPath))
                 return;
 
-            var folder = Path.GetDirectoryName(GlobalSettings.DefaultPath);
-            var company = Path.GetDirectoryName(folder);
-            _madeFolder = !Directory.Exists(company) ? company : !Directory.Exists(folder) ? folder : null;
-            Directory.CreateDirectory(folder);
-            using (var stream = File.Create(GlobalSettings.DefaultPath))
+            Directory.CreateDirectory(Path.GetDirectoryName(GlobalSettings.DefaultPath));
+            var made = GlobalSettings.DefaultPath + "." + Guid.NewGuid().ToString("N");
+            using (var stream = File.Create(made))
                 new XmlSerializer(typeof(GlobalSettings)).Serialize(stream, new GlobalSettings());
-            _made = true;
-        }
-
-        public void Dispose()
-        {
-            if (!_made)
-                return;
-            File.Delete(GlobalSettings.DefaultPath);
-            if (_madeFolder != null)
-                Directory.Delete(_madeFolder, true);
+            // Another run may have made it meanwhile: the file is never seen half written.
+            File.Move(made, GlobalSettings.DefaultPath, overwrite: true);
         }
     }
 
