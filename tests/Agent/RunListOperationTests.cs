@@ -5,6 +5,8 @@ using MelsaRa.SafeErase.Function.Agent.Models;
 
 namespace MelsaRa.SafeErase.Tests.Agent;
 
+// SafeEraseEngine's executor is static: the classes that set it never run at the same time.
+[Collection("SafeEraseEngine")]
 public class RunListOperationTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("se-agentlist-").FullName;

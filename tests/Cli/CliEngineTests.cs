@@ -8,6 +8,8 @@ namespace MelsaRa.SafeErase.Tests.Cli;
 /// Behind the licence check: the engine as wipe-folder and list call it, and what the command line makes of the items
 /// it reports (exit code 6 when an item was not overwritten).
 /// </summary>
+// SafeEraseEngine's executor is static: the classes that set it never run at the same time.
+[Collection("SafeEraseEngine")]
 public class CliEngineTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("se-cli-engine-").FullName;

@@ -10,6 +10,8 @@ using static MelsaRa.SafeErase.Function.Platform.Eal;
 namespace MelsaRa.SafeErase.Tests.Function;
 
 // The jobs of the command line and the agent, run in this process (no agent executor set).
+// SafeEraseEngine's executor is static: the classes that set it never run at the same time.
+[Collection("SafeEraseEngine")]
 public class PlatformTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("se-platform-").FullName;
