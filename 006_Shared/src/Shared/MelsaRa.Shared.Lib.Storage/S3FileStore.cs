@@ -1284,7 +1284,7 @@ public sealed class S3FileStore : IResumableFileStore, IChecksummedFileStore, IF
     /// Reads the whole body with the watchdog looking on. Without this an answer that
     /// stopped after its headers would block inside a buffered read forever.
     /// </summary>
-    private static string ReadBody(HttpResponseMessage response, RequestDeadline deadline, string what)
+    internal static string ReadBody(HttpResponseMessage response, RequestDeadline deadline, string what)
     {
         try
         {

@@ -204,7 +204,7 @@ public sealed class WebDavFileStore : IFileStore
         using var request = CreatePropFind(BuildUri(string.Empty, collection: true), "0", QuotaPropFindBody);
         using var response = Send(request, deadline, what);
         EnsureSuccess(response, what);
-        var document = ParseMultiStatus(ReadBody(response, deadline, what), what);
+        var document = ParseMultiStatus(S3FileStore.ReadBody(response, deadline, what), what);
         var available = FindLong(document, "quota-available-bytes");
         var used = FindLong(document, "quota-used-bytes");
         if (available is null or < 0 || used is null or < 0)
@@ -257,7 +257,7 @@ public sealed class WebDavFileStore : IFileStore
             if (response.StatusCode == HttpStatusCode.NotFound)
                 return entries;
             EnsureSuccess(response, what);
-            body = ReadBody(response, deadline, what);
+            body = S3FileStore.ReadBody(response, deadline, what);
         }
 
         foreach (var answer in ParseMultiStatus(body, what).Descendants())
@@ -304,18 +304,6 @@ public sealed class WebDavFileStore : IFileStore
         try
         {
             return _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, deadline.Token).GetAwaiter().GetResult();
-        }
-        catch (Exception error) when (deadline.Expired)
-        {
-            throw deadline.TimedOut(what, error);
-        }
-    }
-
-    private static string ReadBody(HttpResponseMessage response, RequestDeadline deadline, string what)
-    {
-        try
-        {
-            return response.Content.ReadAsStringAsync(deadline.Token).GetAwaiter().GetResult();
         }
         catch (Exception error) when (deadline.Expired)
         {
