@@ -245,7 +245,6 @@ namespace MelsaRa.ShellConfig.WinApp
             AppResourceManager.ReplacementTexts replacementTexts = new AppResourceManager.ReplacementTexts();
             replacementTexts.AddReplacement("#APPNAME#", Configuration.Globals.ProductName);
             replacementTexts.AddReplacement("#COMPANY#", "Fabrikam");
-            replacementTexts.AddReplacement("#BLUECON#", Configuration.Globals.BlueConName);
             replacementTexts.AddReplacement("#HOMEURI#", "https://www.fabrikam.example/");
             replacementTexts.AddReplacement("#PRODUCTNAME#", Configuration.Globals.ProductName);
             replacementTexts.Finish();
