@@ -135,7 +135,7 @@ namespace MelsaRa.ShellConfig.WinApp
 
             Driver.Text = selectedDevice?.Driver?.Description;
             Status.Text = selectedDevice?.Driver?.Status;
-            Device.Text = GetFriendlyName(selectedDevice?.HardwareIDs?.First());
+            Device.Text = GetFriendlyName(selectedDevice?.HardwareIDs?.FirstOrDefault() ?? selectedDevice?.DeviceId);
         }
 
         private void Load_Click(object sender, RoutedEventArgs e)
@@ -159,7 +159,7 @@ namespace MelsaRa.ShellConfig.WinApp
 
             if (result == DialogResult.OK)
             {
-                string id = selectedDevice?.HardwareIDs?.First();
+                string id = selectedDevice?.HardwareIDs?.FirstOrDefault();
 
                 if (id == null)
                     return;
