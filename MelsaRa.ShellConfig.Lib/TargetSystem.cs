@@ -59,7 +59,8 @@ namespace MelsaRa.ShellConfig.Lib
         /// <summary>The target: the only installation found, else the one chosen with <see cref="SetTargetRoot"/>, else null.</summary>
         public WindowsSystem? PreferredWindows { get; private set; }
 
-        private string? _targetRoot;
+        // The chosen installation's volume ("\\?\Volume{GUID}\"): the drive letters, and so the paths, change when they are put back.
+        private string? _targetVolume;
 
         public override void Scan()
         {
@@ -95,14 +96,14 @@ namespace MelsaRa.ShellConfig.Lib
                 WindowsList.Add(windows);
             }
 
-            PreferredWindows = found.Count == 1 ? found[0] : found.FirstOrDefault(windows => string.Equals(windows.Fullpath, _targetRoot, StringComparison.OrdinalIgnoreCase));
+            PreferredWindows = found.Count == 1 ? found[0] : found.FirstOrDefault(windows => _targetVolume != null && string.Equals(NativeMethods.GetVolumeNameForVolumeMountPoint(Path.GetPathRoot(windows.Fullpath)!), _targetVolume, StringComparison.OrdinalIgnoreCase));
             _onFinished?.Invoke();
         }
 
         /// <summary>Makes the installation in that Windows folder the target.</summary>
         public void SetTargetRoot(string fullpath)
         {
-            _targetRoot = fullpath;
+            _targetVolume = NativeMethods.GetVolumeNameForVolumeMountPoint(Path.GetPathRoot(fullpath)!);
             PreferredWindows = WindowsList.FirstOrDefault(windows => string.Equals(windows.Fullpath, fullpath, StringComparison.OrdinalIgnoreCase)) ?? PreferredWindows;
             Diagnostics.Report(Diagnostics.Severity.Info, nameof(TargetSystem), "Target Windows: " + fullpath);
         }

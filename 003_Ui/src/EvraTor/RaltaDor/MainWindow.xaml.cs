@@ -194,6 +194,17 @@ namespace MelsaRa.ShellConfig.WinApp
         private void TargetOS_Click(object sender, RoutedEventArgs e)
         {
             new UI.Dialogs.TargetOSDialog().ShowDialog();
+
+            // The choice decides the drive letters: put them back as RunConfiguration does, then show the target.
+            if (FixupDriveLetters())
+            {
+                ScanAndEvaluate(App.targetSystem, EvaluateTarget);
+            }
+            else
+            {
+                EvaluateTarget();
+            }
+            ScanAndEvaluate(App.partition, null);
         }
 
         private void Network_Click(object sender, RoutedEventArgs e)
