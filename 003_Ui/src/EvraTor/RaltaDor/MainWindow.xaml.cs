@@ -210,11 +210,13 @@ namespace MelsaRa.ShellConfig.WinApp
         private void Network_Click(object sender, RoutedEventArgs e)
         {
             new UI.Dialogs.NetworkDialog().ShowDialog();
+            ScanAndEvaluate(App.network, EvaluateNetwork);
         }
 
         private void Screen_Click(object sender, RoutedEventArgs e)
         {
             new UI.Dialogs.ScreenDialog().ShowDialog();
+            ScanAndEvaluate(App.screen, EvaluateScreen);
         }
 
         // The pages rescan their area themselves, and the row follows through the area's _onFinished.
