@@ -12,6 +12,8 @@ namespace MelsaRa.ShellConfig.Lib
         public class PartitionEntry
         {
             public Volume? Partition { get; set; }
+
+            public override string ToString() => $"{Partition?.DriveLetter} {Partition?.DeviceID}".Trim();
         }
 
         public ObservableCollection<PartitionEntry> Partitions { get; } = new ObservableCollection<PartitionEntry>();

@@ -14,6 +14,10 @@ namespace ROOT.CIMV2.Win32
             PrivateLateBoundObject = theObject;
         }
 
+        public string? DeviceID => PrivateLateBoundObject["DeviceID"] as string;
+
+        public string? DriveLetter => PrivateLateBoundObject["DriveLetter"] as string;
+
         /// <summary>Mounts the volume at the directory or drive letter ("X:"); 0 = success.</summary>
         public uint AddMountPoint(string Directory)
         {

@@ -142,6 +142,15 @@ namespace MelsaRa.ShellConfig.WinApp
             });
         }
 
+        private void EvaluateDrives()
+        {
+            Dispatcher.BeginInvoke(() =>
+            {
+                DrivesStatusControl.Text = String.Join(", ", App.partition.Partitions.Select(entry => entry.Partition?.DriveLetter).Where(letter => !String.IsNullOrEmpty(letter)));
+                DrivesStatusControl.Status = StatusEnum.OK;
+            });
+        }
+
         private void EvaluateScreen()
         {
             Dispatcher.BeginInvoke(() =>
@@ -204,7 +213,7 @@ namespace MelsaRa.ShellConfig.WinApp
             {
                 EvaluateTarget();
             }
-            ScanAndEvaluate(App.partition, null);
+            ScanAndEvaluate(App.partition, EvaluateDrives);
         }
 
         private void Network_Click(object sender, RoutedEventArgs e)
@@ -230,6 +239,11 @@ namespace MelsaRa.ShellConfig.WinApp
             ShowPage(Properties.Resources.BitLocker_Title, Properties.Resources.BitLocker_Text, new BitLockerWindow());
         }
 
+        private void Drives_Click(object sender, RoutedEventArgs e)
+        {
+            ShowPage(Properties.Resources.Drives, Properties.Resources.Drives_Text, new DrivesWindow());
+        }
+
         private void ShowPage(string title, string text, UIElement page)
         {
             DockPanel panel = new DockPanel { Margin = new Thickness(12) };
@@ -244,7 +258,7 @@ namespace MelsaRa.ShellConfig.WinApp
         {
             LoadDriversForPurpose(() =>
             {
-                ScanAndEvaluate(App.partition, null);
+                ScanAndEvaluate(App.partition, EvaluateDrives);
                 ScanAndEvaluate(App.targetSystem, EvaluateTarget);
             });
         }
@@ -295,6 +309,7 @@ namespace MelsaRa.ShellConfig.WinApp
                 CurrentActualWidth = actualWidth;
                 DriverStatusControl.SetTitleWidth(actualWidth);
                 BitLockerStatusControl.SetTitleWidth(actualWidth);
+                DrivesStatusControl.SetTitleWidth(actualWidth);
                 TargetOSStatusControl.SetTitleWidth(actualWidth);
                 NetworkStatusControl.SetTitleWidth(actualWidth);
                 ScreenStatusControl.SetTitleWidth(actualWidth);
@@ -588,7 +603,7 @@ namespace MelsaRa.ShellConfig.WinApp
 
                     repeatNeeded = ScanAndEvaluate(App.bitLocker, EvaluateBitLocker) | repeatNeeded;
 
-                    repeatNeeded = ScanAndEvaluate(App.partition, null) | repeatNeeded;
+                    repeatNeeded = ScanAndEvaluate(App.partition, EvaluateDrives) | repeatNeeded;
                     repeatNeeded = ScanAndEvaluate(App.targetSystem, EvaluateTarget) | repeatNeeded;
                     repeatNeeded = ScanAndEvaluate(App.network, EvaluateNetwork) | repeatNeeded;
                     repeatNeeded = ScanAndEvaluate(App.screen, EvaluateScreen) | repeatNeeded;
@@ -604,7 +619,7 @@ namespace MelsaRa.ShellConfig.WinApp
                 {
                     ScanAndEvaluate(App.targetSystem, EvaluateTarget);
                 }
-                ScanAndEvaluate(App.partition, null);
+                ScanAndEvaluate(App.partition, EvaluateDrives);
 
                 // Automatic mode is switched on by a marker file on any drive.
                 if (App.IsBlueConImage)
