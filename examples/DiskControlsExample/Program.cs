@@ -30,9 +30,13 @@ public static class Program
         {
             BrowseForFolderHandler = folder => environment.BrowseForFolder(folder),
         };
-        target.SetDestinations(DriveInfo.GetDrives().Where(d => d.IsReady).Select(d =>
-            new SelectTargetFileControl.DestinationOption(d.Name, d.RootDirectory.FullName, d.TotalSize, d.AvailableFreeSpace, Available: true)));
-        target.Init(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Backup.mbk"), 2UL * 1024 * 1024 * 1024);
+        // Once the application runs, so the status update continues on the dispatcher's context.
+        app.Startup += (_, _) =>
+        {
+            target.SetDestinations(DriveInfo.GetDrives().Where(d => d.IsReady).Select(d =>
+                new SelectTargetFileControl.DestinationOption(d.Name, d.RootDirectory.FullName, d.TotalSize, d.AvailableFreeSpace, Available: true)));
+            target.Init(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Backup.mbk"), 2UL * 1024 * 1024 * 1024);
+        };
 
         var panel = new DockPanel { Margin = new Thickness(12) };
         DockPanel.SetDock(target, Dock.Top);
