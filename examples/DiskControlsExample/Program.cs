@@ -30,6 +30,12 @@ public static class Program
         {
             BrowseForFolderHandler = folder => environment.BrowseForFolder(folder),
         };
+        // The host's part of a drive choice: the chosen folder becomes the target path's folder.
+        target.DestinationChosen += (_, folder) =>
+        {
+            target.Path = Path.Combine(folder, Path.GetFileName(target.Path));
+            target.UpdateStatus();
+        };
         // Once the application runs, so the status update continues on the dispatcher's context.
         app.Startup += (_, _) =>
         {
