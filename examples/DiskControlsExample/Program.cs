@@ -82,6 +82,10 @@ internal sealed class InMemoryDestinationService : IBackupDestinationService
         if (index >= 0)
         {
             _destinations[index] = destination;
+            if (destination.IsPrimary)
+            {
+                SetPrimary(destination.Id);
+            }
         }
     }
 
