@@ -171,6 +171,7 @@ public partial class SelectTargetFileControl : UserControl
     public SelectTargetFileControl()
     {
         this.InitializeComponent();
+        this.ApplyKind();
         _debounceTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
         _debounceTimer.Tick += this.DebounceTimer_Tick;
     }
