@@ -4,10 +4,10 @@ using System.Windows.Controls;
 namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination;
 
 /// <summary>
-/// Adds (or edits) an S3-compatible destination: service URL, region, bucket, path prefix and access keys.
+/// Adds (or edits) an S3-compatible destination: service URL, bucket and access keys.
 /// "Test connection" writes, reads and deletes a probe in the bucket
-/// (<see cref="S3DestinationConnector.TestAccessAsync"/>); the keys are saved through the host under the
-/// destination's credential key.
+/// (<see cref="S3DestinationConnector.TestAccessAsync"/>) with only what the destination saves (the store finds
+/// the region itself); the keys are saved through the host under the destination's credential key.
 /// </summary>
 public class AddS3DestinationDialog : Window
 {
@@ -15,9 +15,7 @@ public class AddS3DestinationDialog : Window
     private readonly BackupDestination? _existing;
     private readonly TextBox _displayName;
     private readonly TextBox _serviceUrl;
-    private readonly TextBox _region;
     private readonly TextBox _bucket;
-    private readonly TextBox _prefix;
     private readonly TextBox _accessKeyId;
     private readonly PasswordBox _secret;
     private readonly CheckBox _useSsl;
@@ -46,9 +44,7 @@ public class AddS3DestinationDialog : Window
             Properties.Resources.BackupDestinations_AddS3_Desc);
         _displayName = DestinationDialogForm.AddField(panel, Properties.Resources.BackupDestinations_AddS3_DisplayName, existing?.Name ?? string.Empty);
         _serviceUrl = DestinationDialogForm.AddField(panel, Properties.Resources.BackupDestinations_AddS3_ServiceUrl, existing?.S3Endpoint ?? string.Empty);
-        _region = DestinationDialogForm.AddField(panel, Properties.Resources.BackupDestinations_AddS3_Region, string.Empty);
         _bucket = DestinationDialogForm.AddField(panel, Properties.Resources.BackupDestinations_AddS3_BucketName, existing?.S3BucketName ?? string.Empty);
-        _prefix = DestinationDialogForm.AddField(panel, Properties.Resources.BackupDestinations_AddS3_PathPrefix, string.Empty);
         _accessKeyId = DestinationDialogForm.AddField(panel, Properties.Resources.BackupDestinations_AddS3_AccessKeyId, accessKeyId ?? string.Empty);
         _secret = DestinationDialogForm.AddPassword(panel, Properties.Resources.BackupDestinations_AddS3_SecretAccessKey, secret ?? string.Empty);
         _useSsl = DestinationDialogForm.AddCheck(panel, Properties.Resources.BackupDestinations_AddS3_UseSsl, existing?.S3UseSsl ?? true);
@@ -60,8 +56,8 @@ public class AddS3DestinationDialog : Window
         {
             _test.IsEnabled = false;
             DestinationConnectionStatusView.ShowTesting(_status);
-            var result = await S3DestinationConnector.TestAccessAsync(_serviceUrl.Text.Trim(), _region.Text.Trim(), _bucket.Text.Trim(),
-                _prefix.Text.Trim(), _accessKeyId.Text.Trim(), _secret.Password, _useSsl.IsChecked == true);
+            var result = await S3DestinationConnector.TestAccessAsync(_serviceUrl.Text.Trim(), string.Empty, _bucket.Text.Trim(),
+                string.Empty, _accessKeyId.Text.Trim(), _secret.Password, _useSsl.IsChecked == true);
             DestinationConnectionStatusView.Show(_status, result);
             _test.IsEnabled = true;
         };
