@@ -30,9 +30,19 @@ public static class Program
         {
             BrowseForFolderHandler = folder => environment.BrowseForFolder(folder),
         };
-        target.SetDestinations(DriveInfo.GetDrives().Where(d => d.IsReady).Select(d =>
-            new SelectTargetFileControl.DestinationOption(d.Name, d.RootDirectory.FullName, d.TotalSize, d.AvailableFreeSpace, Available: true)));
-        target.Init(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Backup.mbk"), 2UL * 1024 * 1024 * 1024);
+        // The host's part of a drive choice: the chosen folder becomes the target path's folder.
+        target.DestinationChosen += (_, folder) =>
+        {
+            target.Path = Path.Combine(folder, Path.GetFileName(target.Path));
+            target.UpdateStatus();
+        };
+        // Once the application runs, so the status update continues on the dispatcher's context.
+        app.Startup += (_, _) =>
+        {
+            target.SetDestinations(DriveInfo.GetDrives().Where(d => d.IsReady).Select(d =>
+                new SelectTargetFileControl.DestinationOption(d.Name, d.RootDirectory.FullName, d.TotalSize, d.AvailableFreeSpace, Available: true)));
+            target.Init(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Backup.mbk"), 2UL * 1024 * 1024 * 1024);
+        };
 
         var panel = new DockPanel { Margin = new Thickness(12) };
         DockPanel.SetDock(target, Dock.Top);
@@ -72,6 +82,10 @@ internal sealed class InMemoryDestinationService : IBackupDestinationService
         if (index >= 0)
         {
             _destinations[index] = destination;
+            if (destination.IsPrimary)
+            {
+                SetPrimary(destination.Id);
+            }
         }
     }
 
