@@ -193,7 +193,7 @@ public class PlatformTests : IDisposable
     }
 
     [Fact]
-    public void TrashOwner_AClientMayOnlyNameItself()
+    public void TrashOwner_AClientMayOnlyNameItself_AnAdministratorAlsoAllUsers()
     {
         const string client = "S-1-5-21-1-2-3-1001";
 
@@ -201,6 +201,8 @@ public class PlatformTests : IDisposable
         Assert.Equal("s-1-5-21-1-2-3-1001", TrashOwner.ForClient("s-1-5-21-1-2-3-1001", client));
         Assert.Equal("S-1-5-18", TrashOwner.ForClient("S-1-5-18", null));
         Assert.Throws<ArgumentException>(() => TrashOwner.ForClient("S-1-5-21-1-2-3-1002", client));
+        Assert.Throws<ArgumentException>(() => TrashOwner.ForClient(TrashOwner.AllUsers, client));
+        Assert.Equal(TrashOwner.AllUsers, TrashOwner.ForClient(TrashOwner.AllUsers, client, isAdministrator: true));
     }
 
     [Fact]

@@ -158,8 +158,9 @@ public static class OperationFactory
             throw new ArgumentException("ProcessTrash operation requires a payload.", nameof(request));
         }
 
+        // ProcessTrash comes only from a client started as administrator (NamedPipeServer refuses it to others)
         var userSid = request.Payload.TryGetValue("userSid", out var sidObj)
-            ? TrashOwner.ForClient(GetStringFromPayload(sidObj), clientSid)
+            ? TrashOwner.ForClient(GetStringFromPayload(sidObj), clientSid, isAdministrator: true)
             : TrashOwner.ForClient(null, clientSid);
 
         bool analyzeOnly = request.Payload.TryGetValue("analyzeOnly", out var analyzeOnlyObj) && GetBooleanFromPayload(analyzeOnlyObj);

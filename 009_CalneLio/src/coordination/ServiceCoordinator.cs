@@ -562,8 +562,8 @@ public class ServiceCoordinator : IDisposable
                         string trashOwner;
                         try
                         {
-                            // The request may only ever name the user it came from
-                            trashOwner = TrashOwner.ForClient(userSidValue?.ToString(), client?.Sid);
+                            // The request may only ever name the user it came from, or all users for an administrator
+                            trashOwner = TrashOwner.ForClient(userSidValue?.ToString(), client?.Sid, client?.IsAdministrator ?? false);
                         }
                         catch (ArgumentException ex)
                         {

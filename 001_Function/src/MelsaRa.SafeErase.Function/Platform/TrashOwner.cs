@@ -30,15 +30,16 @@ public static class TrashOwner
 
     /// <summary>
     /// The owner whose recycle bins a client may reach: the one it asked for when that is the client itself,
-    /// the client when it asked for none.
+    /// or all users ("*") for a client started as administrator; the client when it asked for none.
     /// </summary>
     /// <exception cref="ArgumentException">The client asked for the recycle bins of another user.</exception>
-    public static string ForClient(string? requested, string? clientSid)
+    public static string ForClient(string? requested, string? clientSid, bool isAdministrator = false)
     {
         if (string.IsNullOrEmpty(requested))
             return clientSid ?? string.Empty;
 
-        if (clientSid == null || string.Equals(requested, clientSid, StringComparison.OrdinalIgnoreCase))
+        if (clientSid == null || string.Equals(requested, clientSid, StringComparison.OrdinalIgnoreCase)
+            || (isAdministrator && requested == AllUsers))
             return requested;
 
         throw new ArgumentException($"The recycle bin of {requested} was asked for by {clientSid}; a request may only ever name the user it came from.");
