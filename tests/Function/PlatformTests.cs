@@ -176,7 +176,7 @@ public class PlatformTests : IDisposable
         Assert.True(partition.HasPartition);
         Assert.Same(drive.Regions[0], partition.FindPartition(drive));
         Assert.Null(new EraseTargetIdentity("WD-123", 1000, 100, 300).FindPartition(drive));   // resized
-        Assert.Null(new EraseTargetIdentity("WD-123", 1000, 500, 500).FindPartition(drive));   // free area, no partition
+        Assert.Same(drive.Regions[1], new EraseTargetIdentity("WD-123", 1000, 500, 500).FindPartition(drive));   // a free area
         Assert.Null(EraseTargetIdentity.Of(drive).FindPartition(drive));                       // a whole disk
     }
 

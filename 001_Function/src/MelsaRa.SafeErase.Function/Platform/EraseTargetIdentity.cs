@@ -70,11 +70,11 @@ public sealed class EraseTargetIdentity
         && KnownEqual(DiskUniqueId, uniqueId)
         && KnownEqual(DiskLayoutId, layoutId);
 
-    /// <summary>The partition at the confirmed offset with the confirmed size on the disk as read; null when there is none.</summary>
+    /// <summary>The partition or free area at the confirmed offset with the confirmed size on the disk as read; null when there is none.</summary>
     public RegionProperty? FindPartition(DriveProperty? drive) =>
         !HasPartition || drive == null
             ? null
-            : drive.Regions.FirstOrDefault(region => region.Type == RegionType.Allocated
+            : drive.Regions.FirstOrDefault(region => region.Type is RegionType.Allocated or RegionType.Free
                                                      && region.Start == PartitionOffset && region.Size == PartitionSize);
 
     private static bool KnownEqual(string? confirmed, string? current) =>
