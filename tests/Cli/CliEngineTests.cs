@@ -46,4 +46,24 @@ public class CliEngineTests : IDisposable
         Assert.Equal(!followLinks, File.Exists(outside));
         Assert.Equal(note == null ? [] : [note], notes);
     }
+
+    [Fact]
+    public void List_ForcedErasesAProtectedEntry()
+    {
+        // The common application data folder (C:\ProgramData, /usr/share here) is protected
+        var folder = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            "se-cli-force-" + Guid.NewGuid().ToString("N"))).FullName;
+        var file = Path.Combine(folder, "a.txt");
+        File.WriteAllText(file, "protected");
+        try
+        {
+            Assert.False(SafeEraseEngine.WipeList([file], EraseMethod.Zeros, false, _ => true));
+            Assert.True(SafeEraseEngine.WipeList([file], EraseMethod.Zeros, false, _ => true, force: true));
+            Assert.False(File.Exists(file));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
 }

@@ -163,12 +163,12 @@ public class SafeEraseEngine : IDisposable
             : executor.EraseRegion(driveId, regionNumber, method, analyzeOnly, callback, cancellationToken, identity);
     }
 
-    public static bool WipeList(string[] paths, EraseMethod method, bool analyzeOnly, ListCallback callback, bool followLinks = false)
+    public static bool WipeList(string[] paths, EraseMethod method, bool analyzeOnly, ListCallback callback, bool followLinks = false, bool force = false)
     {
         var executor = ErasingExecutor();
 
         return executor == null
-            ? Eal.RunList(paths, method, analyzeOnly, callback, followLinks)
+            ? Eal.RunList(paths, method, analyzeOnly, callback, followLinks, force)
             : executor.RunList(paths, method, analyzeOnly, callback, followLinks);
     }
 

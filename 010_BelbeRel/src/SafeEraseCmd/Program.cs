@@ -898,7 +898,7 @@ class Program
         {
             TrackOutcome(data.IsItemDone, data.Outcome, data.ItemName);
             return true;
-        }, followLinks: followLinks);
+        }, followLinks: followLinks, force: HasFlag(args, ForceFlag));
 
         if (!analyzeOnly)
             WarnAboutImageCacheInUse(items);

@@ -10,13 +10,16 @@ namespace MelsaRa.SafeErase.Function.Configuration
     {
         /// <summary>A path SafeErase will actually operate on: not blank, without quotes, fully qualified, no device
         /// path, and neither a volume root nor a protected location.</summary>
-        public static bool IsUsable(string path)
+        public static bool IsUsable(string path) => IsUsable(path, false);
+
+        /// <summary>As <see cref="IsUsable(string)"/>; a forced path may be a protected location.</summary>
+        public static bool IsUsable(string path, bool force)
             => !string.IsNullOrWhiteSpace(path)
                 && path.IndexOf('"') < 0
                 && Path.IsPathFullyQualified(path)
                 && !IsDevicePath(path)
                 && !IsRoot(path)
-                && !ProtectedLocations.IsProtected(path);
+                && (force || !ProtectedLocations.IsProtected(path));
 
         /// <summary>A path into a device namespace rather than the file system: "\\.\…" and "\??\…" address raw block devices and
         /// driver objects, and a \\?\ prefix that does not introduce a drive letter ("\\?\GLOBALROOT\Device\…") bypasses the

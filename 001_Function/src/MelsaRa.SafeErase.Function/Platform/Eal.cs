@@ -680,7 +680,7 @@ public static class Eal
         return Path.TrimEndingDirectorySeparator(path.TrimStart().TrimEnd('\r', '\n').TrimStart('"'));
     }
 
-    public static bool RunList(string[] list, EraseMethod method, bool analyzeOnly, ListCallback? callback, bool followLinks = false)
+    public static bool RunList(string[] list, EraseMethod method, bool analyzeOnly, ListCallback? callback, bool followLinks = false, bool force = false)
     {
         CallbackHandler callbackHandler = new()
         {
@@ -729,7 +729,8 @@ public static class Eal
 
             callbackHandler.currentItem++;
 
-            if (Configuration.ProtectedLocations.IsProtected(trimmedPath))
+            // Forced (SafeEraseCmd's --force), a protected location is erased too
+            if (!force && Configuration.ProtectedLocations.IsProtected(trimmedPath))
             {
                 Internals.Log?.Error("RunList: refused, a protected folder: " + trimmedPath);
                 callbackHandler.CallCallback(ItemError(trimmedPath, ErrorProtectedLocation, callbackHandler.currentItem, callbackHandler.totalItems));
@@ -737,7 +738,7 @@ public static class Eal
                 continue;
             }
 
-            if (!Configuration.CommandLinePaths.IsUsable(trimmedPath))
+            if (!Configuration.CommandLinePaths.IsUsable(trimmedPath, force))
             {
                 Internals.Log?.Error("RunList: refused, not a complete path or a root: " + trimmedPath);
                 callbackHandler.CallCallback(ItemError(trimmedPath, ErrorBadPathName, callbackHandler.currentItem, callbackHandler.totalItems));
