@@ -85,7 +85,7 @@ public class CliRulesTests
     [Theory]
     [InlineData("  4C530001230 ", 1000L, "4c530001230", null, true)]
     [InlineData("4C530001230", 1000L, null, 1000L, true)]
-    [InlineData("4C530001230", 1000L, " ", null, true)]
+    [InlineData("4C530001230", 1000L, "", null, false)]   // an empty --serial is refused
     [InlineData("4C530001230", 1000L, "4C530001231", null, false)]
     [InlineData(null, 1000L, "4C530001230", null, false)]
     [InlineData("4C530001230", 1000L, "4C530001230", 1001L, false)]

@@ -7,9 +7,13 @@ namespace MelsaRa.SafeErase.CLI;
 /// </summary>
 internal static class CliDiskGuard
 {
-    /// <summary>Null when nothing is expected or every given value matches; else the error line.</summary>
+    /// <summary>Null when nothing is expected or every given value matches; else the error line. A blank --serial is refused.</summary>
     public static string Check(string target, string actualSerial, long actualSize, string expectedSerial, long? expectedSize)
     {
+        // An empty variable in a script must not turn the guard off
+        if (expectedSerial != null && string.IsNullOrWhiteSpace(expectedSerial))
+            return $"{target} was not erased: --serial is empty; give the serial number as list-disks shows it.";
+
         if (!string.IsNullOrWhiteSpace(expectedSerial)
             && !string.Equals((actualSerial ?? string.Empty).Trim(), expectedSerial.Trim(), StringComparison.OrdinalIgnoreCase))
         {
