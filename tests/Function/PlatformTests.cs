@@ -291,17 +291,18 @@ public class PlatformTests : IDisposable
         using var engine = new SafeEraseEngine();
 
         Assert.Null(SafeEraseEngine.GetCurrentDrive(3));
+        Assert.True(SafeEraseEngine.WipeList(["/data/b"], EraseMethod.Bsi, true, null!));   // an analysis erases nothing
         Assert.False(SafeEraseEngine.HasRecord);
 
         Assert.True(engine.WipeFile("/data/a.txt", EraseMethod.Bsi));
         Assert.True(SafeEraseEngine.WipeList(["/data/b"], EraseMethod.Bsi, false, null!));
         SafeEraseEngine.CompleteRecord(RecordStatus.Warning);
 
-        Assert.Equal(["RefreshDrives", "GetDriveProperty", "BeginErasureRecord", "RunList", "RunList", "CompleteErasureRecord"],
+        Assert.Equal(["RefreshDrives", "GetDriveProperty", "RunList", "BeginErasureRecord", "RunList", "RunList", "CompleteErasureRecord"],
             agent.Calls.Select(call => call.Name));
-        Assert.Equal(["/data/a.txt"], (string[])agent.Calls[3].Args[0]!);
-        Assert.Equal(agent.RecordId, agent.Calls[5].Args[0]);
-        Assert.Equal(RecordStatus.Warning, ((ErasureRecordEnd)agent.Calls[5].Args[1]!).Status);
+        Assert.Equal(["/data/a.txt"], (string[])agent.Calls[4].Args[0]!);
+        Assert.Equal(agent.RecordId, agent.Calls[6].Args[0]);
+        Assert.Equal(RecordStatus.Warning, ((ErasureRecordEnd)agent.Calls[6].Args[1]!).Status);
         Assert.False(SafeEraseEngine.HasRecord);
     }
 }

@@ -146,7 +146,7 @@ public class SafeEraseEngine : IDisposable
     public static bool WipeDisk(uint driveId, EraseMethod method, bool analyzeOnly, DiskCallback callback,
         CancellationToken cancellationToken = default, EraseTargetIdentity? identity = null, bool formatAfterErase = false)
     {
-        var executor = ErasingExecutor();
+        var executor = ErasingExecutor(analyzeOnly);
 
         return executor == null
             ? Eal.EraseDisk(driveId, method, analyzeOnly, callback, cancellationToken, identity, formatAfterErase)
@@ -156,7 +156,7 @@ public class SafeEraseEngine : IDisposable
     public static bool WipePartition(uint driveId, uint regionNumber, EraseMethod method, bool analyzeOnly, DiskCallback callback,
         CancellationToken cancellationToken = default, EraseTargetIdentity? identity = null)
     {
-        var executor = ErasingExecutor();
+        var executor = ErasingExecutor(analyzeOnly);
 
         return executor == null
             ? Eal.EraseRegion(driveId, regionNumber, method, analyzeOnly, callback, cancellationToken, identity)
@@ -165,7 +165,7 @@ public class SafeEraseEngine : IDisposable
 
     public static bool WipeList(string[] paths, EraseMethod method, bool analyzeOnly, ListCallback callback, bool followLinks = false, bool force = false)
     {
-        var executor = ErasingExecutor();
+        var executor = ErasingExecutor(analyzeOnly);
 
         return executor == null
             ? Eal.RunList(paths, method, analyzeOnly, callback, followLinks, force)
@@ -175,7 +175,7 @@ public class SafeEraseEngine : IDisposable
     /// <summary>Erases the recycle bins of the user with the SID, or of all users ("*").</summary>
     public static bool WipeTrash(string userSid, EraseMethod method, bool analyzeOnly, ListCallback callback)
     {
-        var executor = ErasingExecutor();
+        var executor = ErasingExecutor(analyzeOnly);
 
         return executor == null
             ? Eal.ProcessTrash(userSid, method, analyzeOnly, callback)
@@ -215,12 +215,12 @@ public class SafeEraseEngine : IDisposable
         get { lock (ExecutorLock) return _executor; }
     }
 
-    // The executor of an erasing call; the erasure record is begun with the first one.
-    private static IOperationExecutor? ErasingExecutor()
+    // The executor of an erasing call; the erasure record is begun with the first one that erases (not an analysis).
+    private static IOperationExecutor? ErasingExecutor(bool analyzeOnly = false)
     {
         lock (ExecutorLock)
         {
-            if (_executor != null && _recordId == null && RecordStart != null)
+            if (!analyzeOnly && _executor != null && _recordId == null && RecordStart != null)
                 _recordId = _executor.BeginErasureRecord(RecordStart);
 
             return _executor;
