@@ -1298,8 +1298,9 @@ class Program
 
             Console.Write($"\r{bar} {progress:F1}%{info}");
             // Pad with blanks to the end of the line: a shorter current file name must not leave the tail of
-            // a longer one behind
-            Console.Write(new string(' ', Math.Max(0, Console.WindowWidth - Console.CursorLeft - 1)));
+            // a longer one behind. Redirected output has no window (WindowWidth throws).
+            if (!Console.IsOutputRedirected)
+                Console.Write(new string(' ', Math.Max(0, Console.WindowWidth - Console.CursorLeft - 1)));
 
             if (progress >= 100)
                 Console.WriteLine();
