@@ -32,5 +32,6 @@ public class RunListOperationTests : IDisposable
         Assert.True(result.Success, result.ErrorMessage);
         Assert.Empty(Directory.GetFiles(_folder));
         Assert.Equal(files, progress.Where(p => p.IsItemDone).Select(p => p.CurrentFile).Distinct());
+        Assert.DoesNotContain(progress, p => p.ProcessStep == 0);   // RunStart and RunComplete keep their steps
     }
 }

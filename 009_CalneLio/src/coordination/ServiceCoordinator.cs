@@ -180,7 +180,9 @@ public class ServiceCoordinator : IDisposable
                 PercentComplete = 100,
                 PassCurrent = 1,
                 PassTotal = 1,
-                BytesProcessed = 0
+                BytesProcessed = 0,
+                // A list without a step would reach the client as a nameless found item
+                ProcessStep = request.MessageType is "RunList" or "ProcessTrash" ? (int)ListEraseProcessingStep.RunComplete : 0
             };
             progressCallback(finalProgress);
 

@@ -89,7 +89,9 @@ namespace MelsaRa.SafeErase.Agent.Operations
 							Win32Error = (int)data.Win32Error,
 							IsItemDone = data.IsItemDone,
 							Outcome = data.Outcome,
-							LinkTarget = data.LinkTarget
+							LinkTarget = data.LinkTarget,
+							ProcessStep = (int)data.ProcessStep,
+							IsStepChange = data.IsStepChange
 						});
 						return !shouldCancel;
 					};
