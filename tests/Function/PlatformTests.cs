@@ -176,7 +176,7 @@ public class PlatformTests : IDisposable
         Assert.True(partition.HasPartition);
         Assert.Same(drive.Regions[0], partition.FindPartition(drive));
         Assert.Null(new EraseTargetIdentity("WD-123", 1000, 100, 300).FindPartition(drive));   // resized
-        Assert.Null(new EraseTargetIdentity("WD-123", 1000, 500, 500).FindPartition(drive));   // free area, no partition
+        Assert.Same(drive.Regions[1], new EraseTargetIdentity("WD-123", 1000, 500, 500).FindPartition(drive));   // a free area
         Assert.Null(EraseTargetIdentity.Of(drive).FindPartition(drive));                       // a whole disk
     }
 
@@ -193,7 +193,7 @@ public class PlatformTests : IDisposable
     }
 
     [Fact]
-    public void TrashOwner_AClientMayOnlyNameItself()
+    public void TrashOwner_AClientMayOnlyNameItself_AnAdministratorAlsoAllUsers()
     {
         const string client = "S-1-5-21-1-2-3-1001";
 
@@ -201,6 +201,8 @@ public class PlatformTests : IDisposable
         Assert.Equal("s-1-5-21-1-2-3-1001", TrashOwner.ForClient("s-1-5-21-1-2-3-1001", client));
         Assert.Equal("S-1-5-18", TrashOwner.ForClient("S-1-5-18", null));
         Assert.Throws<ArgumentException>(() => TrashOwner.ForClient("S-1-5-21-1-2-3-1002", client));
+        Assert.Throws<ArgumentException>(() => TrashOwner.ForClient(TrashOwner.AllUsers, client));
+        Assert.Equal(TrashOwner.AllUsers, TrashOwner.ForClient(TrashOwner.AllUsers, client, isAdministrator: true));
     }
 
     [Fact]
@@ -289,17 +291,18 @@ public class PlatformTests : IDisposable
         using var engine = new SafeEraseEngine();
 
         Assert.Null(SafeEraseEngine.GetCurrentDrive(3));
+        Assert.True(SafeEraseEngine.WipeList(["/data/b"], EraseMethod.Bsi, true, null!));   // an analysis erases nothing
         Assert.False(SafeEraseEngine.HasRecord);
 
         Assert.True(engine.WipeFile("/data/a.txt", EraseMethod.Bsi));
         Assert.True(SafeEraseEngine.WipeList(["/data/b"], EraseMethod.Bsi, false, null!));
         SafeEraseEngine.CompleteRecord(RecordStatus.Warning);
 
-        Assert.Equal(["RefreshDrives", "GetDriveProperty", "BeginErasureRecord", "RunList", "RunList", "CompleteErasureRecord"],
+        Assert.Equal(["RefreshDrives", "GetDriveProperty", "RunList", "BeginErasureRecord", "RunList", "RunList", "CompleteErasureRecord"],
             agent.Calls.Select(call => call.Name));
-        Assert.Equal(["/data/a.txt"], (string[])agent.Calls[3].Args[0]!);
-        Assert.Equal(agent.RecordId, agent.Calls[5].Args[0]);
-        Assert.Equal(RecordStatus.Warning, ((ErasureRecordEnd)agent.Calls[5].Args[1]!).Status);
+        Assert.Equal(["/data/a.txt"], (string[])agent.Calls[4].Args[0]!);
+        Assert.Equal(agent.RecordId, agent.Calls[6].Args[0]);
+        Assert.Equal(RecordStatus.Warning, ((ErasureRecordEnd)agent.Calls[6].Args[1]!).Status);
         Assert.False(SafeEraseEngine.HasRecord);
     }
 }

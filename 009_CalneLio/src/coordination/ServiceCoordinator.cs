@@ -180,7 +180,9 @@ public class ServiceCoordinator : IDisposable
                 PercentComplete = 100,
                 PassCurrent = 1,
                 PassTotal = 1,
-                BytesProcessed = 0
+                BytesProcessed = 0,
+                // A list without a step would reach the client as a nameless found item
+                ProcessStep = request.MessageType is "RunList" or "ProcessTrash" ? (int)ListEraseProcessingStep.RunComplete : 0
             };
             progressCallback(finalProgress);
 
@@ -562,8 +564,8 @@ public class ServiceCoordinator : IDisposable
                         string trashOwner;
                         try
                         {
-                            // The request may only ever name the user it came from
-                            trashOwner = TrashOwner.ForClient(userSidValue?.ToString(), client?.Sid);
+                            // The request may only ever name the user it came from, or all users for an administrator
+                            trashOwner = TrashOwner.ForClient(userSidValue?.ToString(), client?.Sid, client?.IsAdministrator ?? false);
                         }
                         catch (ArgumentException ex)
                         {
