@@ -2,6 +2,8 @@ using System.Globalization;
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Function.Browser.Configuration.Models;
 using MelsaRa.SafeErase.Function.Browser.Services;
+using MelsaRa.SafeErase.Function.Core;
+using MelsaRa.SafeErase.Function.Platform;
 using MelsaRa.SafeErase.Function.Tasks;
 
 namespace MelsaRa.SafeErase.Tests.Orchestration;
@@ -67,6 +69,20 @@ public class TaskConversionTests : IDisposable
         var script = Assert.Single(task.SqLiteModifikationObjects!);
         Assert.Equal(database, script.Path);
         Assert.StartsWith("DELETE FROM visits;", script.Script);
+    }
+
+    [Fact]
+    public void AFolderThatStaysIsEmptiedAndTheOthersGo()
+    {
+        var cache = Path.Combine(_root, "Cache");
+        Create(Path.Combine(cache, "index", "data_1"));
+        var history = Path.GetDirectoryName(Create(Path.Combine(_root, "History", "visits")))!;
+
+        var paths = EraseTarget.CreateListForSafeEraseEngine([new FolderTarget(cache, true), new FolderTarget(history, false)], typeof(FolderTarget));
+
+        Assert.True(Eal.RunList(paths, EraseMethod.Zeros, false, null));
+        Assert.Empty(Directory.GetFileSystemEntries(cache));
+        Assert.False(Directory.Exists(history));
     }
 
     private static string Create(string path)

@@ -48,9 +48,20 @@ namespace MelsaRa.SafeErase.Function.Tasks
 
         private static DeleteCheckDiskFilesTask _instance;
 
-        // The fragments check disk saves in FOUND.000, FOUND.001 ... on the system volume.
-        public static DeleteCheckDiskFilesTask Instance => _instance ??= WindowsSubtask.Create(new DeleteCheckDiskFilesTask(), TaskGuid,
-            "Check disk fragments", WindowsSubtask.Folders(Path.GetPathRoot(Environment.SystemDirectory), "FOUND.???"));
+        // The fragments check disk saves in FOUND.000, FOUND.001 ... on the system volume; the folders go with them.
+        public static DeleteCheckDiskFilesTask Instance
+        {
+            get
+            {
+                if (_instance == null)
+                {
+                    _instance = WindowsSubtask.Create(new DeleteCheckDiskFilesTask(), TaskGuid, "Check disk fragments");
+                    _instance.PredefinedEraseTargets.AddRange(WindowsSubtask.Folders(Path.GetPathRoot(Environment.SystemDirectory), "FOUND.???")
+                        .Select(folder => new FolderTarget(folder, false)));
+                }
+                return _instance;
+            }
+        }
     }
 
     [Serializable]

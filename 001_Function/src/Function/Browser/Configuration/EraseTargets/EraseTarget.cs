@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
 
@@ -69,14 +70,17 @@ namespace MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets
         public override string ToString() => DisplayName;
 
         /// <summary>
-        /// The paths of the targets of the given types, each once, in the form the erase engine takes them.
+        /// The paths of the targets of the given types, each once, in the form the erase engine takes them:
+        /// a folder that stays (PreserveRoot) hands on its content instead of itself.
         /// </summary>
         public static string[] CreateListForSafeEraseEngine(IEnumerable<EraseTarget> targets, params Type[] types)
         {
             return (targets ?? [])
                 .Where(target => target is not null && !target.IsDisabled && !string.IsNullOrEmpty(target.Path)
                                  && (types.Length == 0 || types.Any(type => type.IsInstanceOfType(target))))
-                .Select(target => target.Path)
+                .SelectMany(target => target is FolderTarget { PreserveRoot: true }
+                    ? Directory.Exists(target.Path) ? Directory.GetFileSystemEntries(target.Path) : []
+                    : [target.Path])
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToArray();
         }
