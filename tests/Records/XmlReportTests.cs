@@ -1,5 +1,9 @@
 using System.Xml.Serialization;
 using MelsaRa.SafeErase.Function.Configuration;
+using MelsaRa.SafeErase.Function.Core;
+using MelsaRa.SafeErase.Function.Orchestration;
+using MelsaRa.SafeErase.Function.Orchestration.Commands;
+using MelsaRa.SafeErase.Function.Platform;
 using MelsaRa.SafeErase.Function.Reporting;
 using MelsaRa.SafeErase.Function.Reporting.Xml;
 
@@ -61,6 +65,28 @@ public sealed class XmlReportTests : IDisposable
         Assert.True(ReportAnonymizer.IsAnonymized(readBack));
         Assert.Equal(18_432L, report.XmlReportTask[0].XmlReportDeletedObject[0].SizeBytes);
         Assert.Null(ReportVerification.FindRecord(lite.FileName));
+    }
+
+    [Fact]
+    public void The_rows_of_erased_files_carry_their_sizes()
+    {
+        var file = Path.Combine(_folder, "letter.txt");
+        File.WriteAllBytes(file, new byte[1000]);
+        var folder = Directory.CreateDirectory(Path.Combine(_folder, "album")).FullName;
+        File.WriteAllBytes(Path.Combine(folder, "photo.bin"), new byte[3000]);
+        var sizes = new List<long>();
+        EventHandler<InsertItemsIntoReportEventArgs> row = (_, e) => sizes.Add(e.Size);
+        FileFoldersWiping.InsertItemsIntoReport += row;
+        try
+        {
+            Assert.True(Eal.RunList([file, folder], EraseMethod.Zeros, false, FileFoldersWiping.DelFileCallback));
+        }
+        finally
+        {
+            FileFoldersWiping.InsertItemsIntoReport -= row;
+        }
+
+        Assert.Equal([1000L, 3000L], sizes);
     }
 
     [Theory]

@@ -571,6 +571,7 @@ public static class Eal
             Progress = data.Progress,
             IsItemFound = true,
             IsItemDone = data.IsItemDone,
+            ItemDoneSize = data.ItemDoneSize,
             Outcome = data.Outcome,
             LinkTarget = data.LinkTarget,
             IsErrorOccurred = data.IsError,
@@ -588,6 +589,7 @@ public static class Eal
             Progress = data.Progress,
             IsItemFound = true,
             IsItemDone = data.IsItemDone,
+            ItemDoneSize = data.ItemDoneSize,
             Outcome = data.Outcome,
             IsErrorOccurred = data.IsError,
             Win32Error = (uint)data.Win32Error
