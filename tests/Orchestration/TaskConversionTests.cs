@@ -85,6 +85,13 @@ public class TaskConversionTests : IDisposable
         Assert.False(Directory.Exists(history));
     }
 
+    [Fact]
+    public void WithoutBrowserTextsTheCatalogueNameIsShown()
+    {
+        Assert.Equal("Google Chrome", BrowserDiscoveryService.GetBrowserDisplayName("CHROME.EXE", "Google Chrome", new Version(120, 0), @"C:\Program Files\Google\Chrome\Application"));
+        Assert.Equal("Google Chrome", BrowserDiscoveryService.GetBrowserDisplayName("CHROMEBETA.EXE", "Google Chrome", new Version(121, 0), @"C:\Program Files\Google\Chrome Beta\Application"));
+    }
+
     private static string Create(string path)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

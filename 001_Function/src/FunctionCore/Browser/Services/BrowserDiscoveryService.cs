@@ -68,29 +68,29 @@ public class BrowserDiscoveryService
     {
         if (executableName.Contains(GlobalsBrowser.BrowserMicrosoftEdgeExecutable, StringComparison.CurrentCultureIgnoreCase))
         {
-            return FormatBrowserName(BrowserTexts.BrowserEdgeName, installedVersion, existingName);
+            return FormatBrowserName(BrowserTexts.BrowserEdgeName ?? programDisplayName, installedVersion, existingName);
         }
 
         if (executableName.Contains(GlobalsBrowser.BrowserInternetExplorerExecutable, StringComparison.CurrentCultureIgnoreCase))
         {
-            return FormatBrowserName(BrowserTexts.BrowserInternetExplorerName, installedVersion, existingName);
+            return FormatBrowserName(BrowserTexts.BrowserInternetExplorerName ?? programDisplayName, installedVersion, existingName);
         }
 
         if (executableName.Contains(GlobalsBrowser.BrowserMicrosoftEdgeBetaExecutable, StringComparison.CurrentCultureIgnoreCase) && installLocation?.ToUpper().Contains(GlobalsBrowser.BrowserBetaTag) == true)
         {
-            return FormatBrowserName(BrowserTexts.BrowserEdgeBetaName, installedVersion, existingName);
+            return FormatBrowserName(BrowserTexts.BrowserEdgeBetaName ?? programDisplayName, installedVersion, existingName);
         }
 
         if (executableName.Contains(GlobalsBrowser.BrowserGoogleChromeBetaExecutable, StringComparison.CurrentCultureIgnoreCase))
         {
-            return FormatBrowserName(BrowserTexts.BrowserChromeBetaName, installedVersion, existingName);
+            return FormatBrowserName(BrowserTexts.BrowserChromeBetaName ?? programDisplayName, installedVersion, existingName);
         }
 
         return FormatBrowserName(programDisplayName, installedVersion, existingName);
     }
 
     private static string? FormatBrowserName(string? browserName, Version? version, string? existingName) => browserName == null || BrowserTexts.BrowserNameVersionTemplate == null
-        ? existingName ?? string.Empty
+        ? (string.IsNullOrEmpty(existingName) ? browserName : existingName) ?? string.Empty
         : string.IsNullOrEmpty(existingName)
             ? string.Format(BrowserTexts.BrowserNameVersionTemplate, browserName, version)
             : BrowserTexts.BrowserNameVersionAddTemplate == null
