@@ -88,6 +88,21 @@ public class S3StoreTests : IDisposable
     }
 
     [Fact]
+    public void BucketStore_DeletesADirectoryWithItsFolderMarkers()
+    {
+        using var store = FileStoreFactory.Create(TestServers.S3());
+        var folders = (IFolderOperations)store;
+        folders.CreateFolder(_run + "\\dir");
+        folders.CreateFolder(_run + "\\dir\\empty");
+        store.WriteBytes(_run + "\\dir\\x.txt", "x"u8.ToArray());
+
+        store.DeleteDirectory(_run + "\\dir", recursive: true);
+
+        Assert.False(store.DirectoryExists(_run + "\\dir"));
+        Assert.Empty(store.Enumerate(_run, recursive: false));
+    }
+
+    [Fact]
     public void ServiceStore_ListsBucketsAndWorksInsideOne()
     {
         using var store = FileStoreFactory.Create(TestServers.S3(bucket: ""));

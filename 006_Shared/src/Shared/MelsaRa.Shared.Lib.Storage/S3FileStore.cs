@@ -326,11 +326,9 @@ public sealed class S3FileStore : IResumableFileStore, IChecksummedFileStore, IF
     {
         var key = ToKey(relativePath);
         var prefix = key.Length == 0 ? _prefix : key.TrimEnd('/') + "/";
-        foreach (var entry in ListObjects(prefix, recursive: true, maxKeys: 0, cancellationToken: cancellationToken))
+        foreach (var entry in ListObjects(prefix, recursive: true, maxKeys: 0, cancellationToken: cancellationToken, includeFolderMarkers: true))
         {
-            if (entry.IsDirectory)
-                continue;
-            DeleteFile(entry.RelativePath, cancellationToken);
+            DeleteKey(entry.IsDirectory ? FolderKey(entry.RelativePath) : ToKey(entry.RelativePath), cancellationToken);
         }
     }
 
