@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using System.Xml.Serialization;
 using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.SafeErase.Function.Core;
@@ -54,7 +55,7 @@ public sealed class XmlReportTests : IDisposable
         Assert.Equal("Random (1 pass)", summary.Method);
 
         XmlReport readBack;
-        // Read as text, the way the history list reads it: the declaration names the UTF-16 of the writer, the file is UTF-8.
+        // Read as text, the way the history list reads it.
         using (var stream = new StreamReader(lite.FileName))
         {
             readBack = (XmlReport)new XmlSerializer(typeof(XmlReport)).Deserialize(stream)!;
@@ -87,6 +88,22 @@ public sealed class XmlReportTests : IDisposable
         }
 
         Assert.Equal([1000L, 3000L], sizes);
+    }
+
+    [Fact]
+    public void Saved_reports_are_utf8_xml_without_a_byte_order_mark()
+    {
+        var report = Path.Combine(_folder, "Report_20261210_093000");
+        var analysis = Path.Combine(_folder, "Analysis_20261210_093000");
+        XmlReport.ToFileSystem(new XmlReport { XmlReportTask = [new XmlReportTask { Name = "Files and folders" }] }, report);
+        XmlAnalyserReport.ToFileSystem(new XmlAnalyserReport(), analysis);
+
+        // XmlReportLite reads the tail of a big report as it is: the file stays UTF-8 with no byte order mark.
+        Assert.All([report + ".xml", analysis + ".xml"], path =>
+        {
+            Assert.Equal("utf-8", XDocument.Load(path).Declaration!.Encoding);
+            Assert.Equal((byte)'<', File.ReadAllBytes(path)[0]);
+        });
     }
 
     [Theory]

@@ -465,7 +465,7 @@ public class XmlAnalyserReport {
 
     public static string GetXmlFromObject(XmlAnalyserReport o)
     {
-        StringWriter sw = new();
+        StringWriter sw = new Utf8StringWriter();
         XmlTextWriter tw = null;
         try
         {

@@ -438,7 +438,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
 			// Copy the list-backed task object buffers into the serialized arrays before serialization.
 			o.MaterializeReportObjects();
 
-			StringWriter stringWriter = new StringWriter();
+			StringWriter stringWriter = new Utf8StringWriter();
 			XmlTextWriter xmlTextWriter = null;
 			try
 			{
@@ -833,5 +833,13 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
 		/// </summary>
 		[XmlIgnore]
 		internal bool IsTargetEntry { get; set; }
+	}
+
+	/// <summary>
+	/// A StringWriter that declares UTF-8, the encoding the reports are saved in.
+	/// </summary>
+	internal sealed class Utf8StringWriter : StringWriter
+	{
+		public override System.Text.Encoding Encoding => System.Text.Encoding.UTF8;
 	}
 }
