@@ -57,6 +57,14 @@ public class SupportAndShareTests
         Assert.Contains("D1=Virtual Disk|200GB|ATA HDD|ERR 0x80070005", lines);
     }
 
+    [Fact]
+    public void An_error_with_a_code_and_no_message_is_listed_by_its_code()
+    {
+        var run = new SupportRunInfo { Product = "QUALERIO", Version = "22.0.10100.0", Method = "Random", ErrorCount = 1, Errors = [new SupportError(1, 0x80070005, null)] };
+
+        Assert.Equal("E=1 0x80070005", SupportQrPayload.Build(run).Split('\n')[^1]);
+    }
+
     [Theory]
     [InlineData(@"  \\nas01\logs\safeerase\ ", true, NetworkSharePathError.None, @"\\nas01\logs\safeerase", @"\\nas01\logs")]
     [InlineData("//nas01/logs", true, NetworkSharePathError.None, @"\\nas01\logs", @"\\nas01\logs")]

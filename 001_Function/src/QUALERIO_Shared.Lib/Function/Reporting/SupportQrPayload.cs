@@ -121,7 +121,7 @@ public static class SupportQrPayload
         {
             var error = errors[i];
             if (string.IsNullOrWhiteSpace(error.Message) && error.Code == 0) continue;
-            if (seen.Add((error.DiskId < 0 ? -1 : error.DiskId, error.Code, error.Message.Trim())))
+            if (seen.Add((error.DiskId < 0 ? -1 : error.DiskId, error.Code, error.Message?.Trim())))
             {
                 result.Insert(0, error);
             }
