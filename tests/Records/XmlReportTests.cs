@@ -1,5 +1,10 @@
+using System.Xml.Linq;
 using System.Xml.Serialization;
 using MelsaRa.SafeErase.Function.Configuration;
+using MelsaRa.SafeErase.Function.Core;
+using MelsaRa.SafeErase.Function.Orchestration;
+using MelsaRa.SafeErase.Function.Orchestration.Commands;
+using MelsaRa.SafeErase.Function.Platform;
 using MelsaRa.SafeErase.Function.Reporting;
 using MelsaRa.SafeErase.Function.Reporting.Xml;
 
@@ -50,7 +55,7 @@ public sealed class XmlReportTests : IDisposable
         Assert.Equal("Random (1 pass)", summary.Method);
 
         XmlReport readBack;
-        // Read as text, the way the history list reads it: the declaration names the UTF-16 of the writer, the file is UTF-8.
+        // Read as text, the way the history list reads it.
         using (var stream = new StreamReader(lite.FileName))
         {
             readBack = (XmlReport)new XmlSerializer(typeof(XmlReport)).Deserialize(stream)!;
@@ -61,6 +66,44 @@ public sealed class XmlReportTests : IDisposable
         Assert.True(ReportAnonymizer.IsAnonymized(readBack));
         Assert.Equal(18_432L, report.XmlReportTask[0].XmlReportDeletedObject[0].SizeBytes);
         Assert.Null(ReportVerification.FindRecord(lite.FileName));
+    }
+
+    [Fact]
+    public void The_rows_of_erased_files_carry_their_sizes()
+    {
+        var file = Path.Combine(_folder, "letter.txt");
+        File.WriteAllBytes(file, new byte[1000]);
+        var folder = Directory.CreateDirectory(Path.Combine(_folder, "album")).FullName;
+        File.WriteAllBytes(Path.Combine(folder, "photo.bin"), new byte[3000]);
+        var sizes = new List<long>();
+        EventHandler<InsertItemsIntoReportEventArgs> row = (_, e) => sizes.Add(e.Size);
+        FileFoldersWiping.InsertItemsIntoReport += row;
+        try
+        {
+            Assert.True(Eal.RunList([file, folder], EraseMethod.Zeros, false, FileFoldersWiping.DelFileCallback));
+        }
+        finally
+        {
+            FileFoldersWiping.InsertItemsIntoReport -= row;
+        }
+
+        Assert.Equal([1000L, 3000L], sizes);
+    }
+
+    [Fact]
+    public void Saved_reports_are_utf8_xml_without_a_byte_order_mark()
+    {
+        var report = Path.Combine(_folder, "Report_20261210_093000");
+        var analysis = Path.Combine(_folder, "Analysis_20261210_093000");
+        XmlReport.ToFileSystem(new XmlReport { XmlReportTask = [new XmlReportTask { Name = "Files and folders" }] }, report);
+        XmlAnalyserReport.ToFileSystem(new XmlAnalyserReport(), analysis);
+
+        // XmlReportLite reads the tail of a big report as it is: the file stays UTF-8 with no byte order mark.
+        Assert.All([report + ".xml", analysis + ".xml"], path =>
+        {
+            Assert.Equal("utf-8", XDocument.Load(path).Declaration!.Encoding);
+            Assert.Equal((byte)'<', File.ReadAllBytes(path)[0]);
+        });
     }
 
     [Theory]
