@@ -455,6 +455,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
 				Helper.LogException(ex);
 				Helper.LogException(new InvalidOperationException($"Failed to serialize XmlReport. Tasks count: {o.XmlReportTask?.Length ?? -1}, " +
 					$"Status: {o.Status}, Product: {o.ProductName}", ex));
+				return string.Empty;
 			}
 			finally
 			{
@@ -484,6 +485,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
 		{
 			lock (_lockObject)
 			{
+				this.XmlReportTask ??= Array.Empty<XmlReportTask>();
 				XmlReportTask[] array = new XmlReportTask[this.XmlReportTask.Length];
 				this.XmlReportTask.CopyTo(array, 0);
 				this.XmlReportTask = new XmlReportTask[array.Length + 1];
