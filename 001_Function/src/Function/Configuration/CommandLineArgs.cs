@@ -47,7 +47,7 @@ namespace MelsaRa.SafeErase.Function.Configuration
                 return Array.Empty<string>();
             }
             var result = new List<string>();
-            foreach (var volume in volumes.Split('|', ';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+            foreach (var volume in volumes.Split(new[] { '|', ';' }, StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
                 .Select(NormalizeVolume).Where(volume => volume.Length > 0)
                 .Distinct(StringComparer.OrdinalIgnoreCase))
             {
