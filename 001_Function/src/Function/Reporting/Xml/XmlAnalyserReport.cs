@@ -428,7 +428,7 @@ public class XmlAnalyserReport {
                     MessageChannel.SendQuestionEvent(eventArgs, true);
                     if (MessageChannel.PressedButtonResult == Resources.Properties.Strings.Retry)
                     {
-                        ToFileSystem(report);
+                        return ToFileSystem(report, path);
                     }
                     else if (MessageChannel.PressedButtonResult == Resources.Properties.Strings.Yes)
                     {
@@ -450,6 +450,7 @@ public class XmlAnalyserReport {
                     throw;
                 }
             }
+            return false;
         }
         return true;
     }
@@ -460,6 +461,10 @@ public class XmlAnalyserReport {
         var GUID = Path.GetFileNameWithoutExtension(path);
         var full = Path.Combine(directory, GUID + ".xml");
         var serialized = GetXmlFromObject(report);
+        if (string.IsNullOrWhiteSpace(serialized))
+        {
+            throw new InvalidOperationException("Failed to serialize report: serialization produced no output.");
+        }
         File.WriteAllText(full, serialized);
     }
 
@@ -479,6 +484,7 @@ public class XmlAnalyserReport {
         catch (Exception ex)
         {
             Helper.LogException(ex);
+            return string.Empty;
         }
         finally
         {
