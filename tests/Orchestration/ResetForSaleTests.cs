@@ -46,6 +46,8 @@ public class ResetForSaleTests : IDisposable
         File.WriteAllText(config, manufacturer);
         var service = new ResetForSaleService(_environment, () => new DateTime(2026, 5, 1, 8, 0, 0, DateTimeKind.Utc));
 
+        // Prepared twice: the second run is registered over the first and still calls the manufacturer's script.
+        service.Prepare(new ResetForSaleRequest { VolumePath = _root });
         var check = service.Prepare(new ResetForSaleRequest { VolumePath = _root, KeepFiles = true });
 
         Assert.True(check.AllMet);

@@ -47,7 +47,8 @@ public static class ResetConfigFile
             config = new XDocument(new XElement("Reset"));
         }
 
-        var manufacturerScript = ManufacturerScript(config);
+        var manufacturerScript = ManufacturerScript(config)
+            ?? (File.Exists(backup) ? ManufacturerScript(XDocument.Load(backup)) : null);
         var oemRun = Path.Combine(moduleFolder, ManufacturerScriptName);
         if (manufacturerScript is not null)
         {
