@@ -55,6 +55,8 @@ namespace MelsaRa.SafeErase.Function.Utilities
                     }
                 }
 
+                if (value == null) return default(T);
+
                 // Fallback to plain conversion
                 return JToken.FromObject(value).ToObject<T>();
 
