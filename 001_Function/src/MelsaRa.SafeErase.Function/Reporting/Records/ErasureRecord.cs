@@ -20,7 +20,7 @@ public sealed record class ErasureRecord {
   /// Gets the schema version.
   /// </summary>
   [JsonPropertyName("schemaVersion")]
-  public string SchemaVersion { get; }
+  public string SchemaVersion { get; init; }
 
   /// <summary>
   /// Gets ID of the erase job.
@@ -192,7 +192,7 @@ public sealed record class ErasureRecord {
   /// Gets signature record.
   /// </summary>
   [JsonPropertyName("signature")]
-  public Signature Signature { get; }
+  public Signature Signature { get; init; }
 
   /// <summary>
   /// Represents target media.
