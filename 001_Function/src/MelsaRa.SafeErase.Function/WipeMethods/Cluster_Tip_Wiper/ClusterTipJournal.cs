@@ -98,7 +98,7 @@ internal sealed class ClusterTipJournal : IDisposable
 
 			try
 			{
-				if (TryParse(File.ReadAllText(journal.FullName, Encoding.UTF8), out var entry) && Repair(entry)) repaired++;
+				if (TryParse(File.ReadAllText(journal.FullName, Encoding.UTF8), out var entry) && IsOnSameVolume(journal, entry) && Repair(entry)) repaired++;
 				journal.Attributes = FileAttributes.Normal;
 				journal.Delete();
 			}
@@ -164,6 +164,14 @@ internal sealed class ClusterTipJournal : IDisposable
 			return format.StartsWith("FAT", StringComparison.OrdinalIgnoreCase) || format.Equals("exFAT", StringComparison.OrdinalIgnoreCase);
 		}
 		catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException) { return false; }
+	}
+
+	// The file named by a journal must be on the same volume as the journal itself.
+	private static bool IsOnSameVolume(FileInfo journal, Entry entry)
+	{
+		using var stream = new FileStream(journal.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+		var (volume, _) = ClusterTipWiper.GetFileIdentity(stream.SafeFileHandle);
+		return volume == entry.VolumeSerial;
 	}
 
 	internal readonly record struct Entry(uint VolumeSerial, ulong FileIndex, long Size, long ExtendedSize, string StreamPath);
