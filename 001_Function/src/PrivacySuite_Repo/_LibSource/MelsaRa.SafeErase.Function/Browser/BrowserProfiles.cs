@@ -70,8 +70,9 @@ public static class BrowserProfiles
         if (program is null)
             return null;
         var localState = LocalStatePath(program);
-        if (localState is not null)
-            return CountChromiumProfiles(localState);
+        var chromiumCount = localState is null ? null : CountChromiumProfiles(localState);
+        if (chromiumCount is not null)
+            return chromiumCount;
         var profilesIni = ProfilesIniPath(program);
         return profilesIni is null ? null : CountFirefoxProfiles(profilesIni);
     }
