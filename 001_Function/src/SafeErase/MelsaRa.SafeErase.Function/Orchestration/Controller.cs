@@ -124,6 +124,7 @@ public class Controller
             // complete, aborted or failed - and never before (OOSE-849).
             _confirmedTargets =
                 new Dictionary<BaseTask, List<EraseTargets.EraseTarget>>(ReferenceEqualityComparer.Instance);
+            SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS);
             Volatile.Write(ref _runInProgress, 0);
         }
     }
@@ -944,6 +945,10 @@ public class Controller
         try
         {
             retVal.SavedReportPath = SaveReport(string.Empty);
+            if (string.IsNullOrEmpty(retVal.SavedReportPath))
+            {
+                throw new IOException(Strings.ReportCannotWriteToGivenPath);
+            }
         }
         catch (Exception ex)
         {
@@ -1027,8 +1032,9 @@ public class Controller
 
             return savedPath;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Helper.LogException(ex);
             return string.Empty;
         }
     }
