@@ -74,7 +74,7 @@ public static class LogFolder
 			}
 			else if (Directory.Exists(fullSource) && !IsInside(fullDestination, fullSource))
 			{
-				var folderTarget = UniquePath(Path.Combine(fullDestination, Path.GetFileName(fullSource.TrimEnd('\\'))));
+				var folderTarget = UniquePath(Path.Combine(fullDestination, Path.GetFileName(fullSource.TrimEnd('\\', ':'))));
 				CopyDirectory(fullSource, folderTarget, ref copied, failed);
 			}
 		}
