@@ -334,7 +334,7 @@ namespace MelsaRa.Shared.Lib.DiskControls.RestoreFiles
             if ((sender as Button)?.DataContext is PeriodGroup g)
             {
                 SelectPeriodInternal(g);
-                SelectPointInternal(g.Points.FirstOrDefault(), raise: true);
+                SelectPointInternal(g.Points.FirstOrDefault(p => p.IsAvailable), raise: true);
             }
         }
 
