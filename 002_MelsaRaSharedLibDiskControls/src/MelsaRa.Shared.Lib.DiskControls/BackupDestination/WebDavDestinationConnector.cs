@@ -145,7 +145,7 @@ public static class WebDavDestinationConnector
           .AuthenticationFailed),
         HttpStatusCode.Forbidden => DestinationConnectionResult.Failed(DestinationConnectionFailure
           .AuthenticationFailed),
-        HttpStatusCode.NotFound => DestinationConnectionResult.Failed(DestinationConnectionFailure.Unknown),
+        HttpStatusCode.NotFound => DestinationConnectionResult.Failed(DestinationConnectionFailure.PathNotFound),
         _ => DestinationConnectionResult.Failed(DestinationConnectionFailure.Unknown)
       };
     }
