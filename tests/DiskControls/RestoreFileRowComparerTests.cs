@@ -26,6 +26,15 @@ public class RestoreFileRowComparerTests
     }
 
     [Fact]
+    public void TwoSelectedRows_SortAlike()
+    {
+        var comparer = new RestoreFileRowComparer(ListSortDirection.Ascending, "IsEnabled");
+        var selected = new RestoreFileRowViewModel { IsFile = true, IsSelected = true };
+
+        Assert.Equal((0, 1, -1), (comparer.Compare(selected, new() { IsFile = true, IsSelected = true }), comparer.Compare(selected, A), comparer.Compare(A, selected)));
+    }
+
+    [Fact]
     public void NullRows_AreRefused()
     {
         Assert.Throws<ArgumentNullException>(() => new RestoreFileRowComparer(ListSortDirection.Ascending, "FullPath").Compare(null, A));

@@ -54,7 +54,7 @@ namespace MelsaRa.Shared.Lib.DiskControls.RestoreFiles
             {
                 compared = SortColumn switch
                 {
-                    "IsEnabled" => a.IsSelected == true ? 1 : (b.IsSelected == true ? -1 : 0),
+                    "IsEnabled" => (a.IsSelected == true).CompareTo(b.IsSelected == true),
                     "ChildrenLength" => a.ChildrenLength == b.ChildrenLength ? 0 :
                                         (a.ChildrenLength > b.ChildrenLength ? 1 : -1),
                     "ChildrenCount" => a.ChildrenCount == b.ChildrenCount ? 0 :
