@@ -155,6 +155,7 @@ namespace MelsaRa.Shared.Lib.DiskControls.RestoreFiles
         /// </summary>
         public void Initialize(IRestoreFileSource source, string backupInfoText, bool startLoading)
         {
+            _cts?.Cancel();
             _source = source;
             BackupInfoName.Text = backupInfoText;
             _flatViewInitialized = false;
@@ -758,6 +759,9 @@ namespace MelsaRa.Shared.Lib.DiskControls.RestoreFiles
 
         private bool FilterTreeViewItem(TreeViewItem item, string filter)
         {
+            // A folder not expanded yet gets its children first, so that the filter sees them.
+            TreeViewItem_Expanded(item, null);
+
             var anyChildVisible = false;
             foreach (var child in item.Items)
             {
