@@ -117,7 +117,7 @@ public sealed class DismHost : IDismHost
     }
 
     /// <summary>
-    /// Mounts an image from a WIM or FFU file to a mountpoint directory using the image's zero-based index.
+    /// Mounts an image from a WIM or FFU file to a mountpoint directory using the image's one-based index.
     /// </summary>
     /// <remarks>
     /// If the parent directory of <paramref name="mountPath"/> does not exist, it is created.
@@ -126,7 +126,7 @@ public sealed class DismHost : IDismHost
     /// </remarks>
     /// <param name="imageFilePath">The path to the image file to mount.</param>
     /// <param name="mountPath">The path of the directory to use as the mount point.</param>
-    /// <param name="imageIndex">The zero-based index of the image to mount within the specified image file.</param>
+    /// <param name="imageIndex">The one-based index of the image to mount within the specified image file.</param>
     /// <param name="readOnly">if set to <see langword="true"/> the image is mounted read-only.</param>
     /// <param name="options">The mount options to apply.</param>
     /// <param name="progress">A progress reporter that receives the percentage completion for the mount operation.</param>

@@ -11,7 +11,7 @@ public sealed class DismImageInfo
     public DismImageType ImageType { get; init; }
 
     /// <summary>
-    /// Gets the zero-based index of the image within the image file.
+    /// Gets the one-based index of the image within the image file.
     /// </summary>
     public int ImageIndex { get; init; }
 

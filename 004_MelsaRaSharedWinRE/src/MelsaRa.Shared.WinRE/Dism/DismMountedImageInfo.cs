@@ -18,7 +18,7 @@ public sealed class DismMountedImageInfo
     public string ImageFilePath { get; init; } = string.Empty;
 
     /// <summary>
-    /// Gets the zero-based index of the image within the mounted image file.
+    /// Gets the one-based index of the image within the mounted image file.
     /// </summary>
     public int ImageIndex { get; init; }
 
