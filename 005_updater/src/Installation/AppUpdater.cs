@@ -378,7 +378,7 @@ public sealed class AppUpdater
 			{
 				manifest = await _feed.FetchManifestAsync(ProductId, cancellationToken).ConfigureAwait(false);
 			}
-			catch (OperationCanceledException)
+			catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 			{
 				throw;
 			}

@@ -291,7 +291,7 @@ public sealed class ToolManifestClient
       {
          return await FetchManifestAsync(productId, cancellationToken).ConfigureAwait(false);
       }
-      catch (OperationCanceledException)
+      catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
       {
          throw;
       }
