@@ -53,7 +53,9 @@ namespace MelsaRa.Shared.Lib.Base.Storage
                 ? 180
                 : Is(storageClass, Glacier) || Is(storageClass, GlacierInstantRetrieval)
                     ? 90
-                    : 0;
+                    : Is(storageClass, StandardIa) || Is(storageClass, OneZoneIa)
+                        ? 30
+                        : 0;
         }
 
         /// <summary>Restore tiers, cheapest last, valid for <paramref name="storageClass"/>.</summary>
