@@ -22,6 +22,24 @@ public class OperationQueueTests
         Assert.Equal((0, 0), (cancelled.Runs, abandoned.Runs));
     }
 
+    [Fact]
+    public async Task StoppingTheQueue_AnswersTheRequestsStillWaiting()
+    {
+        using var gate = new ManualResetEventSlim();
+        var busy = new TaskCompletionSource();
+        var queue = new OperationQueue(NullLogger.Instance, maxConcurrentOperations: 1);
+        // The only worker is held in the first request's client check while the second one waits behind it.
+        var first = queue.EnqueueAsync(new CountingOperation(), isClientConnected: () => { busy.SetResult(); gate.Wait(); return false; });
+        await busy.Task;
+        var waiting = queue.EnqueueAsync(new CountingOperation());
+
+        _ = Task.Delay(1000).ContinueWith(_ => gate.Set());
+        queue.Dispose();
+
+        var results = await Task.WhenAll(first, waiting).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.All(results, result => Assert.Equal((false, "Operation was cancelled"), (result.Success, result.ErrorMessage)));
+    }
+
     private sealed class CountingOperation : IAgentOperation
     {
         public int Runs;

@@ -97,7 +97,16 @@ public class OperationQueue : IDisposable
             await foreach (var queuedOperation in _operationChannel.Reader.ReadAllAsync(cancellationToken))
             {
                 // Wait for permission to execute (limits concurrency)
-                await _concurrencySemaphore.WaitAsync(cancellationToken);
+                try
+                {
+                    await _concurrencySemaphore.WaitAsync(cancellationToken);
+                }
+                catch (OperationCanceledException)
+                {
+                    queuedOperation.TaskCompletionSource.TrySetResult(
+                        new OperationResult { Success = false, ErrorMessage = "Operation was cancelled" });
+                    throw;
+                }
 
                 try
                 {
@@ -190,6 +199,13 @@ public class OperationQueue : IDisposable
         catch (AggregateException ex)
         {
             _logger.LogWarning(ex, "Some worker tasks did not complete cleanly");
+        }
+
+        // Complete any operations still waiting in the queue
+        while (_operationChannel.Reader.TryRead(out var pending))
+        {
+            pending.TaskCompletionSource.TrySetResult(
+                new OperationResult { Success = false, ErrorMessage = "Operation was cancelled" });
         }
 
         _cancellationSource.Dispose();
