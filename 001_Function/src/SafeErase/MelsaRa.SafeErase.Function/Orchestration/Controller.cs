@@ -35,7 +35,7 @@ public class Controller
     public static Collection<string> ErrorMessages = [];
 
     /// <summary>
-    /// Confirmed targets per queued task (OOSE-795): the targets resolved at
+    /// Confirmed targets per queued task: the targets resolved at
     /// confirmation. The matching task is processed against exactly this snapshot,
     /// so the processed target set always equals the one shown (and laid out) in the
     /// confirmation drawing - never the set re-resolved at execution. Reference-keyed
@@ -43,7 +43,7 @@ public class Controller
     /// confirmation and processing.
     /// </summary>
     /// <remarks>
-    /// OOSE-849: Keyed on <see cref="ReferenceEqualityComparer.Instance"/> so two equal-by-value
+    /// Keyed on <see cref="ReferenceEqualityComparer.Instance"/> so two equal-by-value
     /// but distinct instances (e.g. AddRange(selected, available) - the same tasks in two
     /// collections) are distinct keys; never rebuild with a default comparer.
     /// </remarks>
@@ -67,7 +67,7 @@ public class Controller
     private Task _processingTask;
 
     /// <summary>
-    /// OOSE-849 defense in depth: 0 = idle, 1 = a run is in progress. The process is shared
+    /// Defense in depth: 0 = idle, 1 = a run is in progress. The process is shared
     /// (single instance, engine started twice) and <see cref="Start"/> is synchronous while
     /// the run is asynchronous - so the UI-level check alone can never observe a run still
     /// in preparation.
@@ -75,7 +75,7 @@ public class Controller
     private static int _runInProgress;
 
     /// <summary>
-    /// Test-only task executor (OOSE-920): when set, <see cref="DoWork"/> runs this for
+    /// Test-only task executor: when set, <see cref="DoWork"/> runs this for
     /// each dequeued task instead of <see cref="ProcessTask"/>, so the queue loop can be
     /// exercised without triggering a real disk wipe.
     /// </summary>
@@ -92,19 +92,19 @@ public class Controller
     public static bool AllTaksFinished => Instance.AllTasksFinished;
 
     /// <summary>
-    /// True while an erase run is still being processed. Part of the single-run contract
-    /// (OOSE-849): a second <see cref="Start"/> must be refused while this is true.
+    /// True while an erase run is still being processed. Part of the single-run contract:
+    /// a second <see cref="Start"/> must be refused while this is true.
     /// </summary>
     public static bool IsBusy => Instance._processingTask is { IsCompleted: false };
 
     /// <summary>
-    /// True from the moment <see cref="Start"/> accepted a run until that run really ended (OOSE-849).
+    /// True from the moment <see cref="Start"/> accepted a run until that run really ended.
     /// </summary>
     public static bool IsRunInProgress => Volatile.Read(ref _runInProgress) != 0;
 
     /// <summary>
     /// Whether a file-system process currently owned by the run being prepared or processed
-    /// is this task (OOSE-852): a target is owned by exactly one confirmed task, so an
+    /// is this task: a target is owned by exactly one confirmed task, so an
     /// interactive dialog of another task must not be able to suspend or terminate it.
     /// </summary>
     public static bool IsPartOfRunningJob(BaseTask task) =>
@@ -121,7 +121,7 @@ public class Controller
         finally
         {
             // Re-arm the single-run guard when the run really ends -
-            // complete, aborted or failed - and never before (OOSE-849).
+            // complete, aborted or failed - and never before.
             _confirmedTargets =
                 new Dictionary<BaseTask, List<EraseTargets.EraseTarget>>(ReferenceEqualityComparer.Instance);
             SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS);
@@ -140,7 +140,7 @@ public class Controller
         _engineMethod = method;
         _onlyAnalyze = onlyAnalyze;
         _tasksToDo = new Queue<BaseTask>(tasksToDo);
-        // Snapshot the targets confirmed in the drawing (OOSE-880). Tasks and their
+        // Snapshot the targets confirmed in the drawing. Tasks and their
         // UserSelectedEraseTargets are both born in the UI session, so the snapshot
         // is exactly the set shown and laid out there - verifiable per task in
         // DoWork (UseConfirmedTargets) instead of assuming it.
@@ -188,7 +188,7 @@ public class Controller
 
         if (!onlyAnalyze)
         {
-            // beginning for the local erasure record (safe_erase#43) - best effort, the report stays untouched
+            // beginning for the local erasure record - best effort, the report stays untouched
             _recordId = ServiceInterface.BeginErasureRecord(CreateRecordStart(_tasksToDo, method, _report.IsAnonymized, _eraseLogFileName));
             if (_recordId == null)
             {
@@ -250,7 +250,7 @@ public class Controller
     }
 
     /// <summary>
-    /// Starts an erase run. Refused (false) while another run is still being prepared or processed (OOSE-849).
+    /// Starts an erase run. Refused (false) while another run is still being prepared or processed.
     /// </summary>
     public static bool Start(Collection<BaseTask> tasksToDo, EraseMethod method, bool onlyAnalyze,
         bool autoSaveReportAfterExecution, string reportSaveFolder, bool isAutoClean)
@@ -267,7 +267,7 @@ public class Controller
     }
 
     /// <summary>
-    /// Applies what the user actually confirmed (OOSE-880): if the task's targets
+    /// Applies what the user actually confirmed: if the task's targets
     /// changed between the confirmation tab and the processing thread, the processed
     /// set is the confirmed snapshot, not a silently expanded or shrunken re-resolve.
     /// </summary>
@@ -299,7 +299,7 @@ public class Controller
         _report?.InsertNewReportTask(task);
         ReportProgress(0, new WorkProgress(task, WorkState.NewTask));
         ReportProgress(0, new WorkProgress(task, WorkState.CalculatingObjects));
-        // OOSE-963: a user who is not the session owner gets their own task skipped (named with the
+        // A user who is not the session owner gets their own task skipped (named with the
         // reason). Cross-profile filesystem hardlinks fail with access denied, so there is no partial pass.
         if (SessionUser.IsOtherUser && SessionUser.IsPerUserTask(task))
         {
@@ -322,7 +322,7 @@ public class Controller
         var eraseTargets = task.ResolveEraseTargets();
         var sqlObjects = task.SqLiteModifikationObjects;
 
-        // Keep cookies (OOSE-722): applied AFTER ResolveEraseTargets, because that
+        // Keep cookies: applied AFTER ResolveEraseTargets, because that
         // resolver rebuilds the targets from the raw selection and would otherwise wipe
         // the preserved cookie entries before they are ever executed.
         var cookieSql = CookieKeepPlan.Apply(task, SharedConfig.UserSettings.CookiesToKeep,
@@ -343,14 +343,14 @@ public class Controller
             SqLiteDBDelete.InsertItemsIntoReport -= Task_InsertItemsIntoReport;
 
             // Cookie targets of the executed databases are done by the SQL delete
-            // (OOSE-722) - or are kept entirely (OOSE-609). The registry and file/
+            // - or are kept entirely. The registry and file/
             // folder targets below still run: a cookie target that carries a
             // companion file (Firefox cookies.db-shm) must be wiped too.
             eraseTargets = CookieKeepPlan.KeepCompanionFiles(eraseTargets,
                 executedSql.Intersect(cookieSql, StringComparer.OrdinalIgnoreCase));
         }
 
-        // OOSE-860: registry traces and their hive artefacts are wiped through the engine's own registry paths instead of being folded into the file path.
+        // Registry traces and their hive artefacts are wiped through the engine's own registry paths instead of being folded into the file path.
         var registryTargets = eraseTargets.OfType<RegistryTarget>().ToList();
         if (registryTargets.Count > 0)
         {
@@ -444,7 +444,7 @@ public class Controller
         AllTasksFinished = false;
 
         // While the queue drains, the app build's delete-fired rescan
-        // observer stays away (Plan-First, OOSE-824): the run's own
+        // observer stays away (Plan-First): the run's own
         // delete already serves the browser panel's applied state.
         using var eraseActivity = EraseActivity.Begin();
 
@@ -465,10 +465,10 @@ public class Controller
             {
                 currentTask = _tasksToDo.Dequeue();
 
-                // Use exactly what was confirmed, never a re-resolve (OOSE-880).
+                // Use exactly what was confirmed, never a re-resolve.
                 UseConfirmedTargets(currentTask);
 
-                // OOSE-920: record which task is running while the erasure record is still open
+                // Record which task is running while the erasure record is still open
                 // (a completed record cannot be changed) - an abort keeps it.
                 if (_recordId.HasValue)
                 {
@@ -502,7 +502,7 @@ public class Controller
     {
         // An exception that escaped while working on a task is a failure, not
         // a skip: the subtask must carry the result, otherwise the validation
-        // of the saved erasure record (OOSE-483) is missing for this task.
+        // of the saved erasure record is missing for this task.
         Task_InsertItemsIntoReport(this, new InsertItemsIntoReportEventArgs(task.Name, 0, Strings.EraseRequestFailed));
         ReportProgress(0, new ExecutionEventArgs(task)
         {
@@ -572,7 +572,7 @@ public class Controller
 
     /// <summary>
     /// A failure makes the report at least an error; a cancelled run stays cancelled - a late failure
-    /// must never turn an abort into an error (OOSE-538). All report writes go through this rule.
+    /// must never turn an abort into an error. All report writes go through this rule.
     /// </summary>
     internal static XmlReportStatus StatusAfterFailure(XmlReportStatus current) =>
         current == XmlReportStatus.Aborted ? XmlReportStatus.Aborted : XmlReportStatus.Error;
@@ -681,7 +681,7 @@ public class Controller
 
                 // A closed-as-failed Windows property dialog is not a failed erase:
                 // it keeps the green row in the log, but the report carries the
-                // warning (OOSE-918) - an error still outranks it.
+                // warning - an error still outranks it.
                 if (e.Result && e.IsWarning)
                 {
                     retVal.IsWarning = true;
@@ -691,7 +691,7 @@ public class Controller
                     }
                 }
 
-                // An "analyzed" or "counted" status line carries no erasure event (OOSE-911):
+                // An "analyzed" or "counted" status line carries no erasure event:
                 // it stays in the report, the progress log and the erasure record stay clean.
                 if (e.SuppressFromLog)
                 {
@@ -772,7 +772,7 @@ public class Controller
                         break;
 
                     case WorkState.TaskFinished:
-                        // OOSE-484: severity of the finished task - no errors is a green success, a closed
+                        // Severity of the finished task - no errors is a green success, a closed
                         // "Access denied" dialog keeps the object in the error log and counts the task
                         // as failed. An abort wins over the error count.
                         SetTaskFinished(retVal, wp.Task?.Name, wp.ErrorCountWhenFinished,
@@ -809,7 +809,7 @@ public class Controller
             {
                 if (!retVal.Result)
                 {
-                    // OOSE-858: the engine's parallel workers report concurrently.
+                    // The engine's parallel workers report concurrently.
                     Interlocked.Increment(ref _errorCount);
                 }
 
@@ -871,7 +871,7 @@ public class Controller
             _report.EndTime = DateTime.Now.ToString();
         }
 
-        // close the erasure record before the last event reaches the application (safe_erase#43)
+        // close the erasure record before the last event reaches the application
         CompleteErasureRecord(ErasureRecordMapper.MapStatus(_report?.Status ?? XmlReportStatus.Success));
         if (_report?.Status is not null)
         {
@@ -882,7 +882,7 @@ public class Controller
         var itemcount = 0;
         long itemsFaultySize = 0;
 
-        // OOSE-664: render any task subtrees still held as raw fragments so the
+        // Render any task subtrees still held as raw fragments so the
         // summary below works on materialized objects.
         _report?.MaterializeReportObjects();
 
@@ -976,7 +976,7 @@ public class Controller
             _report.Status = XmlReportStatus.Aborted;
         }
 
-        // an aborted erasure is a document too - it stays readable (safe_erase#43)
+        // an aborted erasure is a document too - it stays readable
         CompleteErasureRecord(RecordStatus.Aborted);
 
         retVal.ProgressInPercent = 0;
@@ -995,7 +995,7 @@ public class Controller
                 ? string.Format(Strings.CompleteLogNotCreated, _eraseLogError)
                 : null);
 
-        // OOSE-291 the local erasure record of the terminated erasure stays readable too
+        // The local erasure record of the terminated erasure stays readable too
         SetErasureRecordResult(retVal);
 
         InvokeEngineProgressMessage(retVal);
@@ -1011,7 +1011,7 @@ public class Controller
 
         try
         {
-            // an empty path falls back to the folder that was given to the start (safe_erase#25)
+            // an empty path falls back to the folder that was given to the start
             if (string.IsNullOrEmpty(path) && !string.IsNullOrEmpty(_saveReportFolder))
             {
                 path = XmlReport.CreateFullReportNameWithPath(_saveReportFolder);
@@ -1024,7 +1024,7 @@ public class Controller
 
             var savedPath = XmlReport.ToFileSystem(_report, path);
 
-            // write the same record as XML as well as JSON, next to the report (safe_erase#43)
+            // write the same record as XML as well as JSON, next to the report
             if (!string.IsNullOrEmpty(savedPath))
             {
                 WriteErasureRecordCopy(savedPath);
@@ -1041,12 +1041,12 @@ public class Controller
 
     /// <summary>
     /// The local erasure record of the last run - the SafeErase signed result set with every
-    /// available proof. Readable after cancellation as well; null only if the run never got far enough (safe_erase#43).
+    /// available proof. Readable after cancellation as well; null only if the run never got far enough.
     /// </summary>
     internal static ErasureRecordResult ErasureRecord => _recordResult;
 
     /// <summary>
-    /// Full path of the saved copy of the erasure record - the XML as well as the JSON variant - next to the saved report (safe_erase#43).
+    /// Full path of the saved copy of the erasure record - the XML as well as the JSON variant - next to the saved report.
     /// </summary>
     internal static string SavedErasureRecordPath { get; private set; }
 
@@ -1059,10 +1059,10 @@ public class Controller
             JobType = ErasureRecordContext.GetJobType(taskList),
             Anonymized = anonymized,
             Operator = ReadOperatorDetails(),
-            // classification for the SafeErase Guard app (safe_erase#51) - manual override can follow later
+            // classification for the SafeErase Guard app - manual override can follow later
             Classification = ErasureRecordContext.GetClassification(taskList),
             AttachmentFileName = attachmentFileName,
-            // the serial number of the disk (safe_erase#61) - the disk name is reachable over every comparable covenant
+            // the serial number of the disk - the disk name is reachable over every comparable covenant
             Disks = [.. taskList.OfType<DiskEraseTask>()
                 .SelectMany(task => task.PredefinedAndUserEraseTargets.OfType<DiskTarget>())
                 .Where(disk => !string.IsNullOrWhiteSpace(disk.AssetTag) || disk.Disposition.HasValue)
@@ -1071,7 +1071,7 @@ public class Controller
     }
 
     /// <summary>
-    /// Remembers a target that was skipped because it is in use - it is listed in the record explicitly (safe_erase#43).
+    /// Remembers a target that was skipped because it is in use - it is listed in the record explicitly.
     /// </summary>
     internal static void ReportSkippedTarget(EraseTargets.EraseTarget target)
     {
@@ -1094,7 +1094,7 @@ public class Controller
     }
 
     /// <summary>
-    /// Closes the erasure record - idempotent: a run that is closed again (summary and exception path) writes exactly one document (OOSE-291).
+    /// Closes the erasure record - idempotent: a run that is closed again (summary and exception path) writes exactly one document.
     /// </summary>
     private static void CompleteErasureRecord(RecordStatus status)
     {
@@ -1125,7 +1125,7 @@ public class Controller
             return;
         }
 
-        // the store of this computer must stay readable as well - a copy that cannot be opened back in is reported (safe_erase#67)
+        // the store of this computer must stay readable as well - a copy that cannot be opened back in is reported
         if (_recordResult.StoreError != null)
         {
             Log?.Warning($"Erasure record {id} is not in the store of this computer: {_recordResult.StoreError}");
@@ -1133,7 +1133,7 @@ public class Controller
     }
 
     /// <summary>
-    /// Writes the same erasure record as XML next to the saved report - success and abort alike (safe_erase#43).
+    /// Writes the same erasure record as XML next to the saved report - success and abort alike.
     /// </summary>
     internal static string WriteErasureRecordCopy(string xmlReportPath)
     {
@@ -1156,7 +1156,7 @@ public class Controller
     }
 
     /// <summary>
-    /// Sets the end state of a finished task. An error count must never turn into a green success (OOSE-484),
+    /// Sets the end state of a finished task. An error count must never turn into a green success,
     /// and an abort wins over the error count.
     /// </summary>
     internal static void SetTaskFinished(EngineProgressEventArgs.EngineProgress retVal, string taskName,
@@ -1196,7 +1196,7 @@ public class Controller
     }
 
     /// <summary>
-    /// Mirrors the evidence outcome into the completion event (OOSE-560): the UI needs the
+    /// Mirrors the evidence outcome into the completion event: the UI needs the
     /// local store path, an error note that rides with the run state, and a note for a
     /// record that never got signed - a record without its Ed25519 signature must be
     /// visible as such, the green "saved" text is only for evidence that really exists.
@@ -1224,7 +1224,7 @@ public class Controller
                     .Where(text => !string.IsNullOrEmpty(text)));
         }
 
-        // A pending RFC 3161 timestamp (OOSE-560): the signature is valid, only the
+        // A pending RFC 3161 timestamp: the signature is valid, only the
         // evidence is incomplete until a trusted source signed the signature.
         if (timestampError is not null)
         {

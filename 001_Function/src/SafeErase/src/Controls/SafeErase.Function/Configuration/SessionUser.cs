@@ -6,7 +6,7 @@ using MelsaRa.SafeErase.Function.Tasks;
 namespace MelsaRa.SafeErase.Function.Configuration;
 
 /// <summary>
-/// The account the process runs as and the user signed in to its session. Started as another user (OOSE-963), the
+/// The account the process runs as and the user signed in to its session. Started as another user, the
 /// traces in the profile of the signed-in user cannot be erased.
 /// </summary>
 public static class SessionUser
