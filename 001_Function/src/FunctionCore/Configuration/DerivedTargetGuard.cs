@@ -11,7 +11,7 @@ namespace MelsaRa.SafeErase.Function.Browser.Services;
 /// Decides whether a target derived at run time from a configuration file is plausible.
 ///
 /// A target is rejected when it is not usable or when it is one of the protected system or
-/// user folders, or lies below one of them.
+/// user folders, or holds one of them.
 /// </summary>
 public static class DerivedTargetGuard
 {
