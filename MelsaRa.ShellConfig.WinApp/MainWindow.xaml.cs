@@ -320,7 +320,7 @@ namespace MelsaRa.ShellConfig.WinApp
         // Hand over to the desktop, or start it if there is none.
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            string desktoPath1 = @"x:\Program Files\OOBC\OODesktop.exe";
+            string desktopPath = @"x:\Program Files\OOBC\OODesktop.exe";
             string shellPath = @"x:\Program Files\OOBC\OOBlueConShell.exe";
 
             if (!firstCall)
@@ -330,7 +330,7 @@ namespace MelsaRa.ShellConfig.WinApp
             }
 
 
-            Lib.HandOver.Plan plan = Lib.HandOver.Decide(File.Exists(desktoPath1), File.Exists(shellPath));
+            Lib.HandOver.Plan plan = Lib.HandOver.Decide(File.Exists(desktopPath), File.Exists(shellPath));
 
             if (plan.KeepRunning)
             {
@@ -339,7 +339,7 @@ namespace MelsaRa.ShellConfig.WinApp
 
             if (plan.StartDesktop)
             {
-                StartDesktop(desktoPath1);
+                StartDesktop(desktopPath);
             }
 
             if (plan.StartShell)

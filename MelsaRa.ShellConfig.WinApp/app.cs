@@ -42,7 +42,7 @@ namespace MelsaRa.ShellConfig.WinApp
         // ---------------------
         private const string PipeName = "PIPE_SINGLEINSTANCEANDNAMEDPIPE";
         private NamedPipeServerStream _namedPipeServerStream;
-        private readonly object _namedPiperServerThreadLock = new object();
+        private readonly object _namedPipeServerThreadLock = new object();
 
         //Z-Order
         private static readonly IntPtr HWND_TOP = new IntPtr(0);
@@ -115,7 +115,7 @@ namespace MelsaRa.ShellConfig.WinApp
             try
             {
                 _namedPipeServerStream?.EndWaitForConnection(iAsyncResult);
-                lock (_namedPiperServerThreadLock)
+                lock (_namedPipeServerThreadLock)
                 {
                     Dispatcher.Invoke(() =>
                     {
@@ -144,11 +144,11 @@ namespace MelsaRa.ShellConfig.WinApp
         {
             try
             {
-                using (NamedPipeClientStream namedPiperClientStream = new NamedPipeClientStream(".", PipeName, PipeDirection.Out))
+                using (NamedPipeClientStream namedPipeClientStream = new NamedPipeClientStream(".", PipeName, PipeDirection.Out))
                 {
-                    namedPiperClientStream.Connect(3000);
+                    namedPipeClientStream.Connect(3000);
                     XmlSerializer xmlSerializer = new XmlSerializer(typeof(String));
-                    xmlSerializer.Serialize(namedPiperClientStream, "Test");
+                    xmlSerializer.Serialize(namedPipeClientStream, "Test");
                 }
             }
             catch (Exception)
@@ -213,17 +213,17 @@ namespace MelsaRa.ShellConfig.WinApp
         {
             try
             {
-                string pagePartitionRoot = Path.GetPathRoot(Environment.SystemDirectory) ?? "X:\\";
-                string settingsFilename = Path.Combine(pagePartitionRoot, "OOSettings", BootMediaLanguageFilename);
+                string systemDriveRoot = Path.GetPathRoot(Environment.SystemDirectory) ?? "X:\\";
+                string settingsFilename = Path.Combine(systemDriveRoot, "OOSettings", BootMediaLanguageFilename);
 
                 if (!File.Exists(settingsFilename))
                 {
                     return null;
                 }
 
-                string text = File.ReadAllText(settingsFilename).Trim();
+                string language = File.ReadAllText(settingsFilename).Trim();
 
-                return string.IsNullOrEmpty(text) ? null : text;
+                return string.IsNullOrEmpty(language) ? null : language;
             }
             catch
             {

@@ -26,76 +26,76 @@ namespace MelsaRa.ShellConfig.WinApp
 
             trvMenu.Items.Clear();
 
-            List<string> devices = App.driverLoader.PnPClassNames_Device.Keys.ToList<string>();
+            List<string> classNames = App.driverLoader.PnPClassNames_Device.Keys.ToList<string>();
 
-            foreach (string device in devices)
+            foreach (string className in classNames)
             {
-                if (device.Equals("Processor", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("Processor", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                if (device.Equals("PrintQueue", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("PrintQueue", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                if (device.Equals("System", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("System", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                if (device.Equals("SoftwareDevice", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("SoftwareDevice", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                if (device.Equals("Keyboard", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("Keyboard", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                if (device.Equals("Volume", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("Volume", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                if (device.Equals("DiskDrive", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("DiskDrive", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                if (device.Equals("Mouse", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("Mouse", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                if (device.Equals("HIDClass", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("HIDClass", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                if (device.Equals("Monitor", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("Monitor", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                if (device.Equals("Firmware", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("Firmware", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                if (device.Equals("VolumeSnapshot", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("VolumeSnapshot", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                if (device.Equals("Software", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("Software", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                if (device.Equals("Computer", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("Computer", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                if (device.Equals("DellInstrumentation", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("DellInstrumentation", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                if (device.Equals("SecurityDevices", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("SecurityDevices", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                if (device.Equals("AudioEndpoint", StringComparison.InvariantCultureIgnoreCase))
+                if (className.Equals("AudioEndpoint", StringComparison.InvariantCultureIgnoreCase))
                     continue;
 
-                MenuItem deviceItem = new MenuItem
+                MenuItem classItem = new MenuItem
                 {
-                    Title = device
+                    Title = className
                 };
 
-                trvMenu.Items.Add(deviceItem);
+                trvMenu.Items.Add(classItem);
 
-                foreach (Device drivedevice in App.driverLoader.PnPClassNames_Device[device])
+                foreach (Device device in App.driverLoader.PnPClassNames_Device[className])
                 {
-                    MenuItem subdeviceitem = new MenuItem
+                    MenuItem deviceItem = new MenuItem
                     {
-                        Title = drivedevice.Name,
-                        Device = drivedevice
+                        Title = device.Name,
+                        Device = device
                     };
-                    deviceItem.Items.Add(subdeviceitem);
+                    classItem.Items.Add(deviceItem);
                 }
             }
         }
@@ -159,12 +159,12 @@ namespace MelsaRa.ShellConfig.WinApp
 
             if (result == DialogResult.OK)
             {
-                string id = selectedDevice?.HardwareIDs?.FirstOrDefault();
+                string hardwareId = selectedDevice?.HardwareIDs?.FirstOrDefault();
 
-                if (id == null)
+                if (hardwareId == null)
                     return;
 
-                UpdateDriver(id, dialog.FileName, out bool result2);
+                UpdateDriver(hardwareId, dialog.FileName, out _);
 
                 System.Threading.Thread.Sleep(3000);
 

@@ -306,7 +306,7 @@ namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination
         /// </summary>
         private string StoreArrivedDrives(List<BackupDestinationItemViewModel> arrived)
         {
-            string selected = null;
+            string firstStoredId = null;
 
             foreach (var item in arrived)
             {
@@ -324,13 +324,13 @@ namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination
 
                 _service.Add(added);
                 _drivesStoredHere.Add(added.Id);
-                selected ??= added.Id;
+                firstStoredId ??= added.Id;
             }
 
-            if (selected != null)
+            if (firstStoredId != null)
                 SaveAndNotify();
 
-            return selected;
+            return firstStoredId;
         }
 
         private void SaveAndNotify()

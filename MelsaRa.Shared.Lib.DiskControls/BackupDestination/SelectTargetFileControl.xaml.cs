@@ -220,13 +220,13 @@ public partial class SelectTargetFileControl : UserControl
 
     private void ApplyCompact()
     {
-        Visibility path = _isCompact ? Visibility.Collapsed : Visibility.Visible;
+        Visibility pathRowsVisibility = _isCompact ? Visibility.Collapsed : Visibility.Visible;
         this.DriveLabel.Visibility = _isCompact ? Visibility.Collapsed : Visibility.Visible;
         this.DriveLabelColumn.Width = new GridLength(_isCompact ? 0 : 100);
         this.DestinationNotice.Margin = new Thickness(_isCompact ? 0 : 100, 6, 0, 0);
-        this.FolderRow.Visibility = path;
-        this.FileNameRow.Visibility = path;
-        this.PathHintsRow.Visibility = path;
+        this.FolderRow.Visibility = pathRowsVisibility;
+        this.FileNameRow.Visibility = pathRowsVisibility;
+        this.PathHintsRow.Visibility = pathRowsVisibility;
         this.CompactPanel.Visibility = _isCompact ? Visibility.Visible : Visibility.Collapsed;
 
         // The compact panel owns its own verdict line and must never show beside the space display or
@@ -660,8 +660,8 @@ public partial class SelectTargetFileControl : UserControl
     /// </summary>
     private void LayoutCompactPanel()
     {
-        double row = this.CompactPanel.ActualWidth;
-        if (!_isCompact || row <= 0) { return; }
+        double panelWidth = this.CompactPanel.ActualWidth;
+        if (!_isCompact || panelWidth <= 0) { return; }
         var unbounded = new Size(double.PositiveInfinity, double.PositiveInfinity);
         double problemWidth = 0;
         if (this.CompactProblemPill.Visibility == Visibility.Visible)
@@ -671,8 +671,8 @@ public partial class SelectTargetFileControl : UserControl
         }
         this.CompactActions.Measure(unbounded);
         double actionsWidth = this.CompactActions.DesiredSize.Width;
-        bool textOnOwnLine = problemWidth > 0 && problemWidth + CompactMinTextWidth > row;
-        bool actionsOnOwnLine = textOnOwnLine || problemWidth + CompactMinTextWidth + actionsWidth > row;
+        bool textOnOwnLine = problemWidth > 0 && problemWidth + CompactMinTextWidth > panelWidth;
+        bool actionsOnOwnLine = textOnOwnLine || problemWidth + CompactMinTextWidth + actionsWidth > panelWidth;
 
         // Text spans the panel on its own line when it can't share one; otherwise it flexes beside the
         // pill. The actions either share the first line at the end or take a line of their own.
@@ -851,12 +851,12 @@ public partial class SelectTargetFileControl : UserControl
         this.StorageBox.Visibility = Visibility.Visible;
 
         long total = s.Total;
-        long freeRaw = Math.Max(0, Math.Min(s.Free, total)); // truthful free space, clamped to the drive's capacity
-        long usedTotal = Math.Max(0, total - freeRaw);
+        long free = Math.Max(0, Math.Min(s.Free, total)); // truthful free space, clamped to the drive's capacity
+        long usedTotal = Math.Max(0, total - free);
         long usedByBackups = Math.Max(0, Math.Min(s.UsedByBackups, usedTotal));
         long otherUsed = Math.Max(0, usedTotal - usedByBackups);
         long estimated = Math.Max(0, s.Estimated);
-        long missing = Math.Max(0, estimated - freeRaw); // > 0 means the whole thing doesn't fit
+        long missing = Math.Max(0, estimated - free); // > 0 means the whole thing doesn't fit
 
         this.BackupsSegment.Value = (double)usedByBackups / total * 100d;
         this.OtherSegment.Value = (double)otherUsed / total * 100d;
@@ -865,7 +865,7 @@ public partial class SelectTargetFileControl : UserControl
         this.StorageTitle.Text = string.Format(Properties.Resources.SummaryBackupControl_Storage_Title, DriveDisplayName());
         // The caption states free and total space; the amounts below name what is being chosen between.
         this.CapacityCaption.Text = string.Format(Properties.Resources.BackupDestinations_FreeOfTotal,
-            ConvertBytes(freeRaw), ConvertBytes(total));
+            ConvertBytes(free), ConvertBytes(total));
         this.EstimatedValue.Text = string.Format(this.Kind == TargetKind.Folder ? Properties.Resources.SummaryRestoreControl_Storage_TheseFiles : Properties.Resources.BackupDestinations_ThisBackup, ConvertBytes(estimated));
         this.EstimatedLegendItem.Visibility = estimated > 0 ? Visibility.Visible : Visibility.Collapsed;
         // Hidden when zero.
@@ -873,10 +873,10 @@ public partial class SelectTargetFileControl : UserControl
         this.UsedByBackupsLegendItem.Visibility = usedByBackups > 0 ? Visibility.Visible : Visibility.Collapsed;
         this.OtherDataValue.Text = LegendValue(UI.Properties.Resources.BackupDestinations_OtherData, otherUsed);
 
-        bool insufficient = missing <= 0;
-        this.IsSpaceSufficient = insufficient;
-        this.MissingLegendItem.Visibility = insufficient ? Visibility.Collapsed : Visibility.Visible;
-        if (!insufficient)
+        bool sufficient = missing <= 0;
+        this.IsSpaceSufficient = sufficient;
+        this.MissingLegendItem.Visibility = sufficient ? Visibility.Collapsed : Visibility.Visible;
+        if (!sufficient)
         {
             this.MissingValue.Text = LegendValue(Properties.Resources.SummaryBackupControl_Storage_MissingSpace, missing);
         }

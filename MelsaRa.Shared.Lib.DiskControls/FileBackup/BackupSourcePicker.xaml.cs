@@ -259,17 +259,17 @@ namespace MelsaRa.Shared.Lib.DiskControls.FileBackup
             if (FilesColumn == null)
                 return;
 
-            var useDiskSplit = ShowLocationColumn && (ItemsSource?.OfType<IBackupSource>().Any(s => (s.CloudFilesCount ?? 0) > 0) ?? false);
+            var useLocalCloudSplit = ShowLocationColumn && (ItemsSource?.OfType<IBackupSource>().Any(s => (s.CloudFilesCount ?? 0) > 0) ?? false);
 
-            var generalVisibility = useDiskSplit ? Visibility.Collapsed : Visibility.Visible;
-            var diskVisibility = useDiskSplit ? Visibility.Visible : Visibility.Collapsed;
+            var combinedColumnsVisibility = useLocalCloudSplit ? Visibility.Collapsed : Visibility.Visible;
+            var splitColumnsVisibility = useLocalCloudSplit ? Visibility.Visible : Visibility.Collapsed;
 
-            FilesColumn.Visibility = generalVisibility;
-            SizeColumn.Visibility = generalVisibility;
-            LocalFilesColumn.Visibility = diskVisibility;
-            LocalSizeColumn.Visibility = diskVisibility;
-            CloudFilesColumn.Visibility = diskVisibility;
-            CloudSizeColumn.Visibility = diskVisibility;
+            FilesColumn.Visibility = combinedColumnsVisibility;
+            SizeColumn.Visibility = combinedColumnsVisibility;
+            LocalFilesColumn.Visibility = splitColumnsVisibility;
+            LocalSizeColumn.Visibility = splitColumnsVisibility;
+            CloudFilesColumn.Visibility = splitColumnsVisibility;
+            CloudSizeColumn.Visibility = splitColumnsVisibility;
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs e)

@@ -7,7 +7,7 @@ namespace MelsaRa.Shared.Lib.DiskControls.RestoreFiles;
 
 public class RestoreFileRowViewModel : ObservableObject
 {
-   private ImageSource? _iconPath;
+   private ImageSource? _icon;
    private bool _iconChecked;
 
    public IRestoreFileNode Node { get; }
@@ -81,20 +81,20 @@ public class RestoreFileRowViewModel : ObservableObject
          {
             if (IsVolume)
             {
-               _iconPath = IconHelper.GetDefaultDriveIcon();
+               _icon = IconHelper.GetDefaultDriveIcon();
             }
             else if (IsFolder)
             {
-               _iconPath = IconHelper.GetDefaultFolderIcon();
+               _icon = IconHelper.GetDefaultFolderIcon();
             }
             else if (IsFile)
             {
-               _iconPath = IconHelper.GetDefaultFileIcon();
+               _icon = IconHelper.GetDefaultFileIcon();
             }
             _iconChecked = true;
          }
 
-         return _iconPath;
+         return _icon;
       }
    }
 

@@ -943,7 +943,7 @@ namespace MelsaRa.Shared.Lib.DiskControls.RestoreFiles
                 return;
             }
 
-            var hi = Math.Min(_flatViewLoadedCount + FlatViewPageSize, source.Count);
+            var pageEnd = Math.Min(_flatViewLoadedCount + FlatViewPageSize, source.Count);
 
             if (_flatViewDisplayedItems == null || _flatViewLoadedCount == 0)
             {
@@ -951,12 +951,12 @@ namespace MelsaRa.Shared.Lib.DiskControls.RestoreFiles
                 FlatViewDataGrid.DataContext = _flatViewDisplayedItems;
             }
 
-            for (var i = _flatViewLoadedCount; i < hi; i++)
+            for (var i = _flatViewLoadedCount; i < pageEnd; i++)
             {
                 _flatViewDisplayedItems.Add(source[i]);
             }
 
-            _flatViewLoadedCount = hi;
+            _flatViewLoadedCount = pageEnd;
 
             var hasMore = _flatViewLoadedCount < source.Count;
             FlatViewLoadMoreButton.Visibility = hasMore ? Visibility.Visible : Visibility.Collapsed;

@@ -26,8 +26,7 @@ namespace MelsaRa.ShellConfig.WinApp.UI.Dialogs
 
             if (CurrentResolution != null)
             {
-                int CurrentIndex = AvailableResolutions.IndexOf(CurrentResolution);
-                AvailableResolutionList.SelectedIndex = CurrentIndex;
+                AvailableResolutionList.SelectedIndex = AvailableResolutions.IndexOf(CurrentResolution);
             }
         }
 

@@ -23,9 +23,9 @@ namespace MelsaRa.ShellConfig.WinApp.UI.Dialogs
             WindowEx.CenterWindow(this);
             BitlockerDrive = bitlockerDrive;
 
-            foreach (uint protectorId in bitlockerDrive.KeyProtectorIDs)
+            foreach (uint protectorType in bitlockerDrive.KeyProtectorIDs)
             {
-                switch (protectorId)
+                switch (protectorType)
                 {
                     case (uint)BitlockerDrive.KeyProtectorTypeID.TPM:
                         break;
@@ -38,8 +38,8 @@ namespace MelsaRa.ShellConfig.WinApp.UI.Dialogs
                     default:
                         ComboBoxItem item = new ComboBoxItem
                         {
-                            Content = BitlockerDrive.GetKeyProtectorType(protectorId),
-                            Tag = protectorId
+                            Content = BitlockerDrive.GetKeyProtectorType(protectorType),
+                            Tag = protectorType
                         };
 
                         this.ProtectorList.Items.Add(item);
@@ -68,22 +68,22 @@ namespace MelsaRa.ShellConfig.WinApp.UI.Dialogs
             switch ((uint)comboBoxItem.Tag)
             {
                 case (uint)BitlockerDrive.KeyProtectorTypeID.NumericalPassword:
-                    string Key = NumericalKey1.Text;
-                    Key += NumericalKey2.Text;
-                    Key += NumericalKey3.Text;
-                    Key += NumericalKey4.Text;
-                    Key += NumericalKey5.Text;
-                    Key += NumericalKey6.Text;
-                    Key += NumericalKey7.Text;
-                    Key += NumericalKey8.Text;
+                    string recoveryPassword = NumericalKey1.Text;
+                    recoveryPassword += NumericalKey2.Text;
+                    recoveryPassword += NumericalKey3.Text;
+                    recoveryPassword += NumericalKey4.Text;
+                    recoveryPassword += NumericalKey5.Text;
+                    recoveryPassword += NumericalKey6.Text;
+                    recoveryPassword += NumericalKey7.Text;
+                    recoveryPassword += NumericalKey8.Text;
 
-                    if (Key.Length < 48)
+                    if (recoveryPassword.Length < 48)
                     {
                         MessageBox.Show(Properties.Resources.ErrorKeyToShort, Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
                         return;
                     }
 
-                    unlockReturnCode = BitlockerDrive.EncryptableVolume?.UnlockWithNumericalPassword(Key) ?? 1;
+                    unlockReturnCode = BitlockerDrive.EncryptableVolume?.UnlockWithNumericalPassword(recoveryPassword) ?? 1;
                     break;
                 case (uint)BitlockerDrive.KeyProtectorTypeID.Password:
                     unlockReturnCode = BitlockerDrive.EncryptableVolume?.UnlockWithPassPhrase(Password.Password) ?? 1;
@@ -131,9 +131,9 @@ namespace MelsaRa.ShellConfig.WinApp.UI.Dialogs
             {
                 OK.IsEnabled = true;
 
-                uint selectedItemtag = (uint)((ComboBoxItem)ProtectorList.SelectedItem).Tag;
+                uint protectorType = (uint)((ComboBoxItem)ProtectorList.SelectedItem).Tag;
 
-                switch (selectedItemtag)
+                switch (protectorType)
                 {
                     case (uint)BitlockerDrive.KeyProtectorTypeID.NumericalPassword:
                         NumericalKeyProtector.Visibility = Visibility.Visible;
@@ -163,9 +163,9 @@ namespace MelsaRa.ShellConfig.WinApp.UI.Dialogs
                         {
                             try
                             {
-                                uint KeyProtectorTypeID = (uint)BitlockerDrive.KeyProtectorTypeID.ExternalKey;
+                                uint externalKeyType = (uint)BitlockerDrive.KeyProtectorTypeID.ExternalKey;
 
-                                string KeyPath = Path.Combine(drive.Name, BitlockerDrive.KeyProtectorTypeID_Map[KeyProtectorTypeID].Trim('{', '}') + ".BEK");
+                                string KeyPath = Path.Combine(drive.Name, BitlockerDrive.KeyProtectorTypeID_Map[externalKeyType].Trim('{', '}') + ".BEK");
 
                                 if (File.Exists(KeyPath))
                                 {
