@@ -418,9 +418,9 @@ public class ServiceInterface
         try
         {
             IOperationExecutor executor = GetExecutor();
-            int result = executor.EnumerateTrashFiles(userSid, getRecycleBinFolderPerDrive, out string[]? gotfiles);
+            int result = executor.EnumerateTrashFiles(userSid, getRecycleBinFolderPerDrive, out string[]? files);
             
-            return result == 0 ? Array.Empty<string>() : gotfiles!;
+            return result == 0 ? Array.Empty<string>() : files!;
         }
         catch (Exception ex)
         {

@@ -107,7 +107,7 @@ namespace MelsaRa.SafeErase.Function.Reporting
                 CommonUtilities.LogException(ex);
             }
 
-            bool wantTasks = report.ItemCount is not null && report.XmlReportTasks.Any(name => !string.IsNullOrWhiteSpace(name));
+            bool headerHasTasks = report.ItemCount is not null && report.XmlReportTasks.Any(name => !string.IsNullOrWhiteSpace(name));
 
             ReportContent? content = null;
 
@@ -117,7 +117,7 @@ namespace MelsaRa.SafeErase.Function.Reporting
 
                 using XmlReader reader = XmlReader.Create(stream, ReaderSettings);
 
-                content = ReportContent.Read(reader, stopAtFirstTask: wantTasks);
+                content = ReportContent.Read(reader, stopAtFirstTask: headerHasTasks);
             }
             catch (Exception ex)
             {

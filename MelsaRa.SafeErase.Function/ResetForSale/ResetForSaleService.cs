@@ -37,41 +37,41 @@ public sealed class ResetForSaleService
     public ResetForSaleCheck Check(ResetForSaleRequest request, string? clientSid = null)
     {
         var check = new ResetForSaleCheck { WindowsVolume = _environment.WindowsVolume };
-        var unmet = check.Preconditions;
+        var preconditions = check.Preconditions;
 
-        unmet.Add(new ResetPrecondition(ResetPreconditionId.FeatureEnabled,
+        preconditions.Add(new ResetPrecondition(ResetPreconditionId.FeatureEnabled,
             _environment.FeatureEnabled));
-        unmet.Add(new ResetPrecondition(ResetPreconditionId.PolicyAllows,
+        preconditions.Add(new ResetPrecondition(ResetPreconditionId.PolicyAllows,
             _environment.PolicyAllowsFreeSpace(clientSid)));
-        unmet.Add(new ResetPrecondition(ResetPreconditionId.InstalledWindows,
+        preconditions.Add(new ResetPrecondition(ResetPreconditionId.InstalledWindows,
             !_environment.InRecoveryEnvironment));
-        unmet.Add(new ResetPrecondition(ResetPreconditionId.ModuleInstalled,
+        preconditions.Add(new ResetPrecondition(ResetPreconditionId.ModuleInstalled,
             File.Exists(Path.Combine(_environment.ModuleSource,
                 ResetForSaleStaging.ModuleExeName)),
             _environment.ModuleSource));
-        unmet.Add(new ResetPrecondition(ResetPreconditionId.RecoveryEnvironmentEnabled,
+        preconditions.Add(new ResetPrecondition(ResetPreconditionId.RecoveryEnvironmentEnabled,
             _environment.RecoveryEnvironmentEnabled()));
-        unmet.Add(new ResetPrecondition(ResetPreconditionId.RemoteWipeAvailable,
+        preconditions.Add(new ResetPrecondition(ResetPreconditionId.RemoteWipeAvailable,
             _environment.RemoteWipeAvailable(out var remoteWipeDetail), remoteWipeDetail));
-        unmet.Add(new ResetPrecondition(ResetPreconditionId.OnAcPower,
+        preconditions.Add(new ResetPrecondition(ResetPreconditionId.OnAcPower,
             _environment.OnAcPower()));
         try
         {
             (check.WindowsVolumeFreeBytes, check.WindowsVolumeSizeBytes) =
                 _environment.VolumeSpace(_environment.WindowsVolume);
-            unmet.Add(new ResetPrecondition(ResetPreconditionId.EnoughFreeSpace,
+            preconditions.Add(new ResetPrecondition(ResetPreconditionId.EnoughFreeSpace,
                 check.WindowsVolumeFreeBytes >= MinimumFreeBytes,
                 $"{check.WindowsVolumeFreeBytes} bytes free"));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
                                    or ArgumentException)
         {
-            unmet.Add(new ResetPrecondition(ResetPreconditionId.EnoughFreeSpace, false, ex.Message));
+            preconditions.Add(new ResetPrecondition(ResetPreconditionId.EnoughFreeSpace, false, ex.Message));
         }
         var targetError = request is { HasTarget: true }
             ? _environment.ProbeTarget(request)
             : "No target";
-        unmet.Add(new ResetPrecondition(ResetPreconditionId.TargetReachable,
+        preconditions.Add(new ResetPrecondition(ResetPreconditionId.TargetReachable,
             targetError == null, targetError));
 
         check.IsSsd = _environment.IsSsd(_environment.WindowsVolume);

@@ -52,7 +52,7 @@ public sealed class ResetJob
     /// <summary>
     /// The erase method recorded for the run.
     /// </summary>
-    public int EraseMethod { get; set; } = 5;
+    public int EraseMethod { get; set; } = (int)Core.EraseMethod.Random;
 
     /// <summary>
     /// Whether the Windows volume is on an SSD.

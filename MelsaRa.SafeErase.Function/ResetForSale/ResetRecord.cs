@@ -47,7 +47,7 @@ public static class ResetRecord
 		host.Environment = RecordEnvironment.WindowsReset;
 		host.Os = windowsBefore;
 
-		var record = new ErasureRecord
+		return new ErasureRecord
 		{
 			RecordId = recordId,
 			Product = product,
@@ -61,8 +61,6 @@ public static class ResetRecord
 			},
 			Method = ErasureMethodIds.Describe(EraseMethod.Zeros, NistMethod.Logical, null, null)
 		};
-
-		return record;
 	}
 
 	/// <summary>

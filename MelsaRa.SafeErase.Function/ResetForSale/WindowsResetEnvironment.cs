@@ -53,11 +53,11 @@ public sealed class WindowsResetEnvironment : IResetEnvironment
 	{
 		try
 		{
-			var regXml = Path.Combine(
+			var reAgentXmlPath = Path.Combine(
 				System.Environment.SystemDirectory, "Recovery", "ReAgent.xml" );
 
-			return File.Exists( regXml ) &&
-			       IsEnabledInReAgentXml( File.ReadAllText( regXml ) );
+			return File.Exists( reAgentXmlPath ) &&
+			       IsEnabledInReAgentXml( File.ReadAllText( reAgentXmlPath ) );
 		}
 		catch ( Exception exception ) when
 			( exception is IOException or UnauthorizedAccessException )
@@ -85,9 +85,9 @@ public sealed class WindowsResetEnvironment : IResetEnvironment
 	{
 		try
 		{
-			using var doomsday = new ManagementObject( MdmNamespace, RemoteWipePath, null );
+			using var remoteWipe = new ManagementObject( MdmNamespace, RemoteWipePath, null );
 
-			doomsday.Get();
+			remoteWipe.Get();
 			detail = null;
 
 			return true;
@@ -320,12 +320,12 @@ public sealed class WindowsResetEnvironment : IResetEnvironment
 
 	public void StartRemoteWipe()
 	{
-		using var doomsday = new ManagementObject( MdmNamespace, RemoteWipePath, null );
+		using var remoteWipe = new ManagementObject( MdmNamespace, RemoteWipePath, null );
 
-		using ( var parameters = doomsday.GetMethodParameters( "doWipeMethod" ) )
+		using ( var parameters = remoteWipe.GetMethodParameters( "doWipeMethod" ) )
 		{
 			parameters[ "param" ] = string.Empty;
-			doomsday.InvokeMethod( "doWipeMethod", parameters, null );
+			remoteWipe.InvokeMethod( "doWipeMethod", parameters, null );
 		}
 	}
 

@@ -210,27 +210,27 @@ namespace MelsaRa.SafeErase.Function.Utilities
         public static string GetReadableFileSize(long byteCount)
         {
             string result = "0 " + Strings.BytesAbbreviation;
-            if (byteCount >= Convert.ToInt64(TeraByteToBytesMultiplicator))
+            if (byteCount >= TeraByteToBytesMultiplicator)
             {
-                var size = ((float)byteCount / Convert.ToInt64(TeraByteToBytesMultiplicator));
+                var size = ((float)byteCount / TeraByteToBytesMultiplicator);
                 result = $"{size:##.##} {Strings.TerabytesAbbreviation}";
             }
-            else if (byteCount >= Convert.ToInt64(GigaByteToBytesMultiplicator))
+            else if (byteCount >= GigaByteToBytesMultiplicator)
             {
-                var size = ((float)byteCount / Convert.ToInt64(GigaByteToBytesMultiplicator));
+                var size = ((float)byteCount / GigaByteToBytesMultiplicator);
                 result = $"{size:##.##} {Strings.GigabytesAbbreviation}";
             }
-            else if(byteCount >= Convert.ToInt64(MegaByteToBytesMultiplicator))
+            else if(byteCount >= MegaByteToBytesMultiplicator)
             {
-                var size = ((float)byteCount / Convert.ToInt64(MegaByteToBytesMultiplicator));
+                var size = ((float)byteCount / MegaByteToBytesMultiplicator);
                 result = $"{size:##.##} {Strings.MegabytesAbbreviation}";
             }
-            else if (byteCount >= Convert.ToInt64(KiloByteToBytesMultiplicator))
+            else if (byteCount >= KiloByteToBytesMultiplicator)
             {
-                var size = ((float)byteCount / Convert.ToInt64(KiloByteToBytesMultiplicator));
+                var size = ((float)byteCount / KiloByteToBytesMultiplicator);
                 result = $"{size:##.##} {Strings.KilobytesAbbreviation}";
             }
-            else if(byteCount > 0 && byteCount < Convert.ToInt64(KiloByteToBytesMultiplicator))
+            else if(byteCount > 0 && byteCount < KiloByteToBytesMultiplicator)
             {
                 result = $"{byteCount} {Strings.BytesAbbreviation}";
             }

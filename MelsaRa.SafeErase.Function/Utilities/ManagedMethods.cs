@@ -107,27 +107,27 @@ namespace MelsaRa.SafeErase.Function.Utilities
         /// <returns></returns>
         public static string GetWin32ErrMsg(uint errorid)
         {
-            if (errorid == 0x20000560)
+            if (errorid == ErrorPartOfRunningSystem)
             {
                 return Strings.Drives_SystemHint;
             }
 
-            if (errorid == 0x20000842)
+            if (errorid == ErrorTargetChanged)
             {
                 return MelsaRa.SafeErase.Resources.Properties.Strings.Drives_TargetChanged;
             }
 
-            if (errorid == 0x20000932)
+            if (errorid == ErrorProtectedLocation)
             {
                 return MelsaRa.SafeErase.Resources.Properties.Strings.ProtectedLocation;
             }
 
-            if (errorid == 0x20000922)
+            if (errorid == ErrorRequestFailed)
             {
                 return MelsaRa.SafeErase.Resources.Properties.Strings.EraseRequestFailed;
             }
             
-            if (errorid == 0x20000982)
+            if (errorid == (uint)ERRORCODES.CANCELLED_BUT_PARTLY_OVERWRITTEN)
             {
                 return MelsaRa.SafeErase.Resources.Properties.Strings.CancelledPartlyOverwritten;
             }
@@ -137,7 +137,7 @@ namespace MelsaRa.SafeErase.Function.Utilities
                 return MelsaRa.SafeErase.Resources.Properties.Strings.ClusterTips_NotOnThisFileSystem;
             }
 
-            if (errorid == 0x20000968)
+            if (errorid == ErrorProhibitedByPolicy)
             {
                 return MelsaRa.SafeErase.Resources.Properties.Strings.ProhibitedByPolicy;
             }
@@ -226,11 +226,11 @@ namespace MelsaRa.SafeErase.Function.Utilities
                     try
                     {
                         var wmiDisks = MelsaRa.Shared.Lib.WMI.Disk.GetInstances();
-                        foreach (var i in wmiDisks)
+                        foreach (var wmiDisk in wmiDisks)
                         {
-                            if (Convert.ToInt32(i.Number) != d.DiskNumber) continue;
+                            if (Convert.ToInt32(wmiDisk.Number) != d.DiskNumber) continue;
 
-                            if (i.BusType == MelsaRa.Shared.Lib.WMI.Disk.BusTypeValues.NVMe)
+                            if (wmiDisk.BusType == MelsaRa.Shared.Lib.WMI.Disk.BusTypeValues.NVMe)
                             {
                                 disk.DiskType = XmlDiskType.SSD;
                             }
@@ -371,8 +371,7 @@ namespace MelsaRa.SafeErase.Function.Utilities
             // Get all eraseTargets
             List<EraseTarget> currentTargets = GetDrivesAndRegions(false, false, false, false);
 
-            var systemPartitions = systemTargets.Where(target => IsPartOfRunningSystem(target, currentTargets)).ToList();
-            return systemPartitions;
+            return systemTargets.Where(target => IsPartOfRunningSystem(target, currentTargets)).ToList();
         }
 
         internal static bool IsPartOfRunningSystem(EraseTarget target, IReadOnlyCollection<EraseTarget> currentTargets)

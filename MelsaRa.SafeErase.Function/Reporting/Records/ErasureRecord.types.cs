@@ -107,7 +107,7 @@ internal static class ErasureRecordText
 
         var value = new string(text.Where(character => !char.IsControl(character)).ToArray()).Trim();
 
-        return value.Length > 256 ? value[..256] : value.Length is 0 ? null : value;
+        return value.Length > ErasureRecordStart.MaxTextLength ? value[..ErasureRecordStart.MaxTextLength] : value.Length is 0 ? null : value;
     }
 
     /// <summary>

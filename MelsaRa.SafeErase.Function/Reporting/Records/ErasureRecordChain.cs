@@ -79,12 +79,12 @@ public sealed class ErasureRecordChain
 		try
 		{
 			var state = LoadState();
-			var (sequence, hash) = append(new ChainLink(state.Last + 1, state.Hash));
+			var (result, hash) = append(new ChainLink(state.Last + 1, state.Hash));
 			if (hash != null)
 			{
 				SaveState(state.Last + 1, hash);
 			}
-			return sequence;
+			return result;
 		}
 		finally
 		{

@@ -253,7 +253,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Records
 			RecordMethod
 				method = DescribeMethod(entry.Kind, entry.EffectiveMethod);
 
-			var target = new RecordTarget
+			return new RecordTarget
 			{
 				Kind = entry.Kind,
 				Manufacturer = entry.Device?.Manufacturer ?? FallbackManufacturer(entry.Target),
@@ -294,7 +294,6 @@ namespace MelsaRa.SafeErase.Function.Reporting.Records
 				},
 				Disposition = entry.Disposition
 			};
-			return target;
 		}
 
 		/// <summary>Carries the exact claim the verification result makes.</summary>

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace MelsaRa.SafeErase.Function.Reporting.Records;
 
 /// <summary>
-/// A note recording that an erasure record was deleted (design §6 design.md).
+/// A note recording that an erasure record was deleted.
 /// An erasure record can be deleted, never edited: when the person holding the
 /// record is required to remove it, the record is deleted, the deletion note is
 /// added in its place, and a note that records can only be added keeps the chain
@@ -29,7 +29,7 @@ public sealed class ErasureRecordDeletionNote
     [JsonRequired]
     public Guid NoteId { get; set; }
 
-    /// <summary>The note's own number in the chain (design §2.2, design.md).</summary>
+    /// <summary>The note's own number in the chain.</summary>
     [JsonPropertyName("sequence")]
     [JsonRequired]
     public long Sequence { get; set; }

@@ -4,7 +4,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Records;
 
 /// <summary>
 /// Maps a report already produced (<see cref="XmlReport"/>) plus the START
-/// metadata into an <see cref="ErasureRecord"/> (design §11 design.md), so
+/// metadata into an <see cref="ErasureRecord"/>, so
 /// the run's existing XML report and the new record stay one report rather
 /// than log data recording it a second time.
 /// </summary>
@@ -92,7 +92,7 @@ public static class ErasureRecordMapper
     }
 
     /// <summary>
-    /// Items from the report's per-object list, for jobs recorded as such (design §6 design.md); a run
+    /// Items from the report's per-object list, for jobs recorded as such; a run
     /// whose list was truncated or grew beyond the ceiling is recorded as a summary instead.
     /// </summary>
     internal static RecordItems MapItems(XmlReport report, string attachmentFileName, bool skipTargetEntries = false)
@@ -120,7 +120,7 @@ public static class ErasureRecordMapper
             }
         }
 
-        if (report.IsTruncated || entries.Count > 100_000)
+        if (report.IsTruncated || entries.Count > ErasureRecord.MaxInlineItems)
         {
             return RecordItems.Summary(
                 report.IsTruncated ? report.OfferedObjectCount : entries.Count,

@@ -7,7 +7,7 @@ using MelsaRa.SafeErase.Function.Utilities;
 namespace MelsaRa.SafeErase.Function.Reporting.Records;
 
 /// <summary>
-/// One run recorded across its steps (design §11 design.md): starts a run
+/// One run recorded across its steps: starts a run
 /// with a new random identifier through <see cref="Begin"/>, receives what
 /// each step did, and finishes through <see cref="Complete"/>. On completion
 /// the record is sealed and stored via the recorder's <see cref="ErasureRecordStore"/>
@@ -251,7 +251,7 @@ public sealed class ErasureRecordRecorder : IDisposable
 
     /// <summary>
     /// Deletes an erasure record: the record's file is erased, and a deletion note
-    /// takes its place as the next number in the chain (design §6 design.md).
+    /// takes its place as the next number in the chain.
     /// </summary>
     /// <exception cref="InvalidOperationException">No store on this computer.</exception>
     /// <exception cref="KeyNotFoundException">No such record in the store.</exception>

@@ -4,14 +4,14 @@ using MelsaRa.SafeErase.Function.Reporting.Xml;
 namespace MelsaRa.SafeErase.Function.Reporting.Records;
 
 /// <summary>
-/// The bytes an erasure record is stored as (design §3.2 design.md); the resulting format is whatever
+/// The bytes an erasure record is stored as; the resulting format is whatever
 /// the sealer returns - the unchanged record in JSON today.
 /// </summary>
 public sealed record ErasureRecordSeal(byte[] Content, string FileExtension, string Error = null,
     string TimestampError = null);
 
 /// <summary>
-/// Sealing a record into what this product stores (design §3.2 design.md): the canonical serialisation
+/// Sealing a record into what this product stores: the canonical serialisation
 /// is handed to the sealer together with the record's unsigned form, so a record read back can be
 /// checked against its own bytes.
 /// </summary>
@@ -34,7 +34,7 @@ public static class ErasureRecordSealing
     }
 }
 
-/// <summary>Stores erasure records and delete notes as the JSON they are serialized as (design §3.2).</summary>
+/// <summary>Stores erasure records and delete notes as the JSON they are serialized as.</summary>
 public sealed class JsonErasureRecordSealer : IErasureRecordSealer
 {
     /// <summary>The file extension of the stored JSON.</summary>

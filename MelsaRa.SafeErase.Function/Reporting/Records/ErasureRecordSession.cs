@@ -451,7 +451,7 @@ public sealed class ErasureRecordSession
     }
 
     internal static bool IsMissingObject(uint win32Error) =>
-        win32Error is 2 or 3;
+        win32Error is ErrorFileNotFound or ErrorPathNotFound;
 
     private void AddItem(string task, string name, long size, string message, bool failed)
     {
@@ -469,7 +469,7 @@ public sealed class ErasureRecordSession
             _itemCount++;
             _itemFailed |= failed;
             LastActivityUtc = DateTime.UtcNow;
-            if (_items.Count > 100000)
+            if (_items.Count > ErasureRecord.MaxInlineItems)
             {
                 return;
             }
@@ -494,7 +494,7 @@ public sealed class ErasureRecordSession
                 return null;
             }
 
-            return _itemCount > 100000
+            return _itemCount > ErasureRecord.MaxInlineItems
                 ? RecordItems.Summary(_itemCount, attachmentFileName, null)
                 : RecordItems.FromList([.. _items]);
         }
@@ -512,7 +512,7 @@ public sealed class ErasureRecordSession
 
     private static string ErrorText(uint win32Error)
     {
-        var text = (win32Error & 0x60000000u) == 0x60000000u
+        var text = (win32Error & ManagedMethods.userDefinedErrorMessageFlag) == ManagedMethods.userDefinedErrorMessageFlag
             ? ManagedMethods.GetUserDefinedErrorMessage(win32Error)
             : ManagedMethods.GetWin32ErrMsg(win32Error);
         return string.Create(CultureInfo.InvariantCulture, $"Not erased (0x{win32Error:X8}): {text}").TrimEnd();

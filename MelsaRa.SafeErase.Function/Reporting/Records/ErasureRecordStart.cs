@@ -5,7 +5,7 @@ using MelsaRa.SafeErase.Function.Reporting.Xml;
 
 namespace MelsaRa.SafeErase.Function.Reporting.Records;
 
-/// <summary>The start data of an erasure record, as sent when a run begins (design §4.1.1 design.md).</summary>
+/// <summary>The start data of an erasure record, as sent when a run begins.</summary>
 public sealed class ErasureRecordStart
 {
     /// <summary>The longest free text accepted.</summary>
@@ -18,7 +18,7 @@ public sealed class ErasureRecordStart
     [JsonPropertyName("selectedMethod")]
     public EraseMethod SelectedMethod { get; set; } = EraseMethod.Random;
 
-    /// <summary>The run type the operator chose (design §9.3 design.md).</summary>
+    /// <summary>The run type the operator chose.</summary>
     [JsonPropertyName("jobType")]
     public RecordJobType JobType { get; set; } = RecordJobType.FileErase;
 
@@ -30,11 +30,11 @@ public sealed class ErasureRecordStart
     [JsonPropertyName("disks")]
     public List<RecordDiskDetails> Disks { get; set; } = [];
 
-    /// <summary>The operator's details, if given (design §9.5 design.md).</summary>
+    /// <summary>The operator's details, if given.</summary>
     [JsonPropertyName("operator")]
     public ReportOperatorDetails Operator { get; set; }
 
-    /// <summary>The NIST media sanitization classification (SP 800-88r2) the operator chose (design §9.5 design.md), for the disk overwrites of a DriveErase run only; recorded as given, never validated against the disks targeted.</summary>
+    /// <summary>The NIST media sanitization classification (SP 800-88r2) the operator chose, for the disk overwrites of a DriveErase run only; recorded as given, never validated against the disks targeted.</summary>
     [JsonPropertyName("classification")]
     public RecordClassification? Classification { get; set; }
 
@@ -54,7 +54,7 @@ public sealed class ErasureRecordStart
         return new ErasureRecordStart
         {
             SelectedMethod = Enum.IsDefined(SelectedMethod) ? SelectedMethod : EraseMethod.Random,
-            JobType = Enum.IsDefined((RecordJobType)JobType) ? JobType : RecordJobType.DriveOverwrite,
+            JobType = Enum.IsDefined(JobType) ? JobType : RecordJobType.DriveOverwrite,
             Anonymized = Anonymized,
             Operator = Operator is null ? null : new ReportOperatorDetails(
                 ErasureRecordText.Clean(Operator.Name),

@@ -357,37 +357,37 @@ public class XmlAnalyserReport {
 
     private static void WriteMetaData(TextWriter sw, XmlAnalyserReport report)
     {
-        int sum = 0;
+        int itemCount = 0;
 
         foreach (var task in report.XmlAnalyserReportTask ?? [])
         {
-            sum += task?.XMLAnalyserReportObject?.Length ?? 0;
+            itemCount += task?.XMLAnalyserReportObject?.Length ?? 0;
         }
 
-        var localizedStatus = "<!-- " + XmlAnalyserReport.MetaDataStatusVariable + report.Status.ToString() + " -->";
-        sw.WriteLine(localizedStatus);
+        var statusLine = "<!-- " + XmlAnalyserReport.MetaDataStatusVariable + report.Status.ToString() + " -->";
+        sw.WriteLine(statusLine);
 
-        var safeString = "<!-- " + XmlAnalyserReport.MetaDataAnalyseVariable + "true -->";
-        sw.WriteLine(safeString);
+        var analyseLine = "<!-- " + XmlAnalyserReport.MetaDataAnalyseVariable + "true -->";
+        sw.WriteLine(analyseLine);
 
-        var cleanString = "<!-- " + XmlAnalyserReport.MetaDataCleanVariable + "false -->";
-        sw.WriteLine(cleanString);
+        var cleanLine = "<!-- " + XmlAnalyserReport.MetaDataCleanVariable + "false -->";
+        sw.WriteLine(cleanLine);
 
-        var task4sEnumString = "<!-- " + XmlAnalyserReport.MetaDataTasksVariable;
+        var tasksLine = "<!-- " + XmlAnalyserReport.MetaDataTasksVariable;
 
         if (report.XmlAnalyserReportTask != null)
         {
             foreach (var task in report.XmlAnalyserReportTask)
             {
-                task4sEnumString = task4sEnumString + task.Name + ",";
+                tasksLine = tasksLine + task.Name + ",";
             }
-            task4sEnumString = task4sEnumString.TrimEnd(',');
+            tasksLine = tasksLine.TrimEnd(',');
         }
-        task4sEnumString += "-->";
+        tasksLine += "-->";
 
-        sw.WriteLine(task4sEnumString);
+        sw.WriteLine(tasksLine);
 
-        sw.WriteLine("<!-- " + XmlReport.MetaDataItemCountVariable + sum.ToString() + " -->");
+        sw.WriteLine("<!-- " + XmlReport.MetaDataItemCountVariable + itemCount.ToString() + " -->");
     }
 
     public static bool ToFileSystem(XmlAnalyserReport report, string path)
@@ -458,8 +458,8 @@ public class XmlAnalyserReport {
     private static void SequentialSave(string path, XmlAnalyserReport report)
     {
         var directory = Path.GetDirectoryName(path);
-        var GUID = Path.GetFileNameWithoutExtension(path);
-        var full = Path.Combine(directory, GUID + ".xml");
+        var fileName = Path.GetFileNameWithoutExtension(path);
+        var full = Path.Combine(directory, fileName + ".xml");
         var serialized = GetXmlFromObject(report);
         if (string.IsNullOrWhiteSpace(serialized))
         {

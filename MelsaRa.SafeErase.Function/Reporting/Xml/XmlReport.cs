@@ -351,10 +351,10 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
 
 				if (ex is UnauthorizedAccessException or IOException)
 				{
-					string text = string.Format(Strings.ReportCannotWriteToGivenPath, SharedConfig.UserSettings.ReportsFolder);
+					string message = string.Format(Strings.ReportCannotWriteToGivenPath, SharedConfig.UserSettings.ReportsFolder);
 					var eventArgs = new MessageChannel.QuestionEventArgs();
 					eventArgs.QuestionParameters.Caption = Strings.Error;
-					eventArgs.QuestionParameters.MessageText = text;
+					eventArgs.QuestionParameters.MessageText = message;
 					eventArgs.QuestionParameters.ButtonRightText = Strings.DontSaveReport;
 					eventArgs.QuestionParameters.ButtonRightResult = Strings.Ignore;
 					eventArgs.QuestionParameters.ButtonMiddleText = "";
@@ -370,8 +370,8 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
 					else if (MessageChannel.PressedButtonResult == Strings.Yes)
 					{
 						MessageChannel.PathResult = string.Empty;
-						string text2 = AskForANewPath();
-						path = ((!string.IsNullOrEmpty(text2)) ? ToFileSystem(report, text2) : ToFileSystem(report));
+						string newPath = AskForANewPath();
+						path = ((!string.IsNullOrEmpty(newPath)) ? ToFileSystem(report, newPath) : ToFileSystem(report));
 					}
 					return path;
 				}
@@ -395,23 +395,23 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
 					}
 				}
 			}
-			string line = "<!-- " + MetaDataStatusVariable + report.Status.ToString() + " -->";
-			sw.WriteLine(line);
-			string line2 = "<!-- " + MetaDataAnalyseVariable + "false -->";
-			sw.WriteLine(line2);
-			string line3 = "<!-- " + MetaDataCleanVariable + report.IsAutoClean.ToString() + " -->";
-			sw.WriteLine(line3);
-			string text = "<!-- " + MetaDataTasksVariable;
+			string statusLine = "<!-- " + MetaDataStatusVariable + report.Status.ToString() + " -->";
+			sw.WriteLine(statusLine);
+			string analyseLine = "<!-- " + MetaDataAnalyseVariable + "false -->";
+			sw.WriteLine(analyseLine);
+			string cleanLine = "<!-- " + MetaDataCleanVariable + report.IsAutoClean.ToString() + " -->";
+			sw.WriteLine(cleanLine);
+			string tasksLine = "<!-- " + MetaDataTasksVariable;
 			if (report.XmlReportTask != null)
 			{
 				foreach (XmlReportTask task in report.XmlReportTask)
 				{
-					text += task.Name + ",";
+					tasksLine += task.Name + ",";
 				}
-				text = text.TrimEnd(',');
+				tasksLine = tasksLine.TrimEnd(',');
 			}
-			text += "-->"; // Always close the comment, even if XmlReportTask is null
-			sw.WriteLine(text);
+			tasksLine += "-->"; // Always close the comment, even if XmlReportTask is null
+			sw.WriteLine(tasksLine);
 			// Write ItemCount metadata
 			string itemCountLine = "<!-- " + MetaDataItemCountVariable + itemCount.ToString() + " -->";
 			sw.WriteLine(itemCountLine);
@@ -486,12 +486,12 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
 			lock (_lockObject)
 			{
 				this.XmlReportTask ??= Array.Empty<XmlReportTask>();
-				XmlReportTask[] array = new XmlReportTask[this.XmlReportTask.Length];
-				this.XmlReportTask.CopyTo(array, 0);
-				this.XmlReportTask = new XmlReportTask[array.Length + 1];
-				array.CopyTo(this.XmlReportTask, 0);
-				int num = this.XmlReportTask.Length - 1;
-				this.XmlReportTask[num] = new XmlReportTask
+				XmlReportTask[] previousTasks = new XmlReportTask[this.XmlReportTask.Length];
+				this.XmlReportTask.CopyTo(previousTasks, 0);
+				this.XmlReportTask = new XmlReportTask[previousTasks.Length + 1];
+				previousTasks.CopyTo(this.XmlReportTask, 0);
+				int lastIndex = this.XmlReportTask.Length - 1;
+				this.XmlReportTask[lastIndex] = new XmlReportTask
 				{
 					Name = (!string.IsNullOrEmpty(task.ProgramName) ? task.Name + " (" + task.ProgramName + ") " : task.Name)
 				};

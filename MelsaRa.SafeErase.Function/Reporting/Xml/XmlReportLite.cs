@@ -156,7 +156,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
 			var isClean = GetIsCleanReportOfReportFile(metaDataLines);
 			var tasks = GetTasksOutOfReport(metaDataLines);
 			var itemCount = GetItemCountOutOfReport(metaDataLines);
-			var xmlReportLite = new XmlReportLite
+			return new XmlReportLite
 			{
 				FileName = file,
 				CreationDate = creationDate,
@@ -166,7 +166,6 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
 				XmlReportTasks = new Collection<string>(tasks),
 				ItemCount = itemCount
 			};
-			return xmlReportLite;
 		}
 
 		private static int? GetItemCountOutOfReport(List<string> metaDataLines)
@@ -288,17 +287,17 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
 				return false;
 			}
 			//create line to parse
-			var indexStatus = line.IndexOf(XmlReport.MetaDataAnalyseVariable, 0);
+			var indexParam = line.IndexOf(XmlReport.MetaDataAnalyseVariable, 0);
 			var indexFin = line.IndexOf("-->");
-			if (indexStatus > 0 && indexFin > 0)
+			if (indexParam > 0 && indexFin > 0)
 			{
 				var lenPre = XmlReport.MetaDataAnalyseVariable.Length;
-				var status = line.Substring(indexStatus + lenPre, indexFin - indexStatus - lenPre);
-				if (string.IsNullOrWhiteSpace(status))
+				var value = line.Substring(indexParam + lenPre, indexFin - indexParam - lenPre);
+				if (string.IsNullOrWhiteSpace(value))
 				{
 					return false;
 				}
-				bool.TryParse(status, out var isAnalyse);
+				bool.TryParse(value, out var isAnalyse);
 				return isAnalyse;
 			}
 			return false;
@@ -312,17 +311,17 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
 				return false;
 			}
 			//create line to parse
-			var indexStatus = line.IndexOf(XmlReport.MetaDataCleanVariable, 0);
+			var indexParam = line.IndexOf(XmlReport.MetaDataCleanVariable, 0);
 			var indexFin = line.IndexOf("-->");
-			if (indexStatus > 0 && indexFin > 0)
+			if (indexParam > 0 && indexFin > 0)
 			{
 				var lenPre = XmlReport.MetaDataCleanVariable.Length;
-				var status = line.Substring(indexStatus + lenPre, indexFin - indexStatus - lenPre);
-				if (string.IsNullOrWhiteSpace(status))
+				var value = line.Substring(indexParam + lenPre, indexFin - indexParam - lenPre);
+				if (string.IsNullOrWhiteSpace(value))
 				{
 					return false;
 				}
-				bool.TryParse(status, out var isClean);
+				bool.TryParse(value, out var isClean);
 				return isClean;
 			}
 			return false;

@@ -60,8 +60,7 @@ namespace MelsaRa.SafeErase.Function.Utilities.FileSystem
             }
             else
             {
-                var targetedDirectory = new FolderTarget(directory.FullName, false);
-                targets.Add(targetedDirectory);
+                targets.Add(new FolderTarget(directory.FullName, false));
             }
             return targets.ToArray();
         }

@@ -53,7 +53,7 @@ public sealed class CmsErasureRecordSealer : IErasureRecordSealer
     }
 
     /// <summary>
-    /// 3.5.18 tamper evidence: the RFC 3161 time-stamp token is added to the signature after the
+    /// Tamper evidence: the RFC 3161 time-stamp token is added to the signature after the
     /// bare sign. Without a configured authority the record is signed without a time stamp and
     /// without a note. An authority that cannot be created or fails keeps the signed record and
     /// returns the reason as a note.

@@ -19,7 +19,7 @@ public static class ErasureRecordSigning
 {
     /// <summary>
     /// The service's sealer: the configured company certificate or the installation key signs the
-    /// record (3.5.18), time-stamped per the settings. Without an available record store or in the
+    /// record, time-stamped per the settings. Without an available record store or in the
     /// rescue environment the record is signed with an ephemeral key and without a time stamp.
     /// </summary>
     public static IErasureRecordSealer ForService(ErasureRecordStore store, ErasureRecordSigningSettings settings)

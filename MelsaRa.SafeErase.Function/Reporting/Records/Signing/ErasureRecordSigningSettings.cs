@@ -115,14 +115,13 @@ public sealed class ErasureRecordSigningSettings
         try
         {
             using var key = Root.OpenSubKey(path!, false);
-            bool? value = key?.GetValue(name) switch
+            return key?.GetValue(name) switch
             {
                 int number => number != 0,
                 string text when int.TryParse(text, out var number) => number != 0,
                 string text when bool.TryParse(text, out var boolean) => boolean,
                 _ => null
             };
-            return value;
         } catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
         {
             Helper.LogException(ex);

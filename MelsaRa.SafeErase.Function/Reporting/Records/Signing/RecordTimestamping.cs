@@ -149,11 +149,11 @@ public static class RecordTimestamping
 
         // The signed data of the time token.
         SignedCms timestamp = token.AsSignedCms();
-        string? log = ErasureRecordVerifier.CheckSignedData(
+        string? signatureError = ErasureRecordVerifier.CheckSignedData(
             raw, timestamp.SignerInfos[0], TstInfoType, false);
-        if (log is not null)
+        if (signatureError is not null)
         {
-            return new RecordTimestamp { State = RecordTimestampState.Invalid, Error = log };
+            return new RecordTimestamp { State = RecordTimestampState.Invalid, Error = signatureError };
         }
 
         DateTime time = token.TokenInfo.Timestamp.UtcDateTime;

@@ -10,7 +10,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Records.Signing;
 /// setting takes effect without a service restart.
 ///
 /// A configured but unusable company certificate does not fall back silently: the record is signed
-/// with the installation key and its note says why the certificate could not be used (3.5.18).
+/// with the installation key and its note says why the certificate could not be used.
 /// </summary>
 public sealed class ServiceSigningKeyProvider : IRecordSigningKeyProvider
 {
