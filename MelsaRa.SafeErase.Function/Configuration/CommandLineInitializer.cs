@@ -95,11 +95,11 @@ namespace MelsaRa.SafeErase.Function.Configuration
                     }
                     else if (ContextMenuFileList.IsListArgument(arg))
                     {
-                        result.FileListPath = arg.Substring("/FILELIST:".Length).Trim('"');
+                        result.FileListPath = arg.Substring(ContextMenuFileList.ListPrefix.Length).Trim('"');
                     }
                     else if (ContextMenuFileList.IsHashArgument(arg))
                     {
-                        argListSha256 = arg.Substring("/FILELISTSHA256:".Length);
+                        argListSha256 = arg.Substring(ContextMenuFileList.HashPrefix.Length);
                     }
                     else
                     {
@@ -142,12 +142,10 @@ namespace MelsaRa.SafeErase.Function.Configuration
                 return Array.Empty<string>();
 
             // Split by pipe character and trim leading whitespace
-            var paths = pathString.Split('|', StringSplitOptions.RemoveEmptyEntries)
+            return pathString.Split('|', StringSplitOptions.RemoveEmptyEntries)
                                  .Select(p => p.TrimStart())
                                  .Where(p => !string.IsNullOrEmpty(p))
                                  .ToArray();
-
-            return paths;
         }
 
         /// <summary>
@@ -169,8 +167,7 @@ namespace MelsaRa.SafeErase.Function.Configuration
                 // Create recycler wiping task if requested
                 if (parseResult.WipeRecycler)
                 {
-                    var recyclerTask = DeleteRecyclerTask.Instance;
-                    tasks.Add(recyclerTask);
+                    tasks.Add(DeleteRecyclerTask.Instance);
                 }
 
                 // Create file/folder deletion task if we have file paths

@@ -338,7 +338,7 @@ public class Controller
         {
             SqLiteDBDelete.ChangedState += Task_ReportProgress;
             SqLiteDBDelete.InsertItemsIntoReport += Task_InsertItemsIntoReport;
-            var executedSql = SqLiteDBDelete.DoProcessing(_onlyAnalyze, task, sqlObjects);
+            var unsanitizedDatabases = SqLiteDBDelete.DoProcessing(_onlyAnalyze, task, sqlObjects);
             SqLiteDBDelete.ChangedState -= Task_ReportProgress;
             SqLiteDBDelete.InsertItemsIntoReport -= Task_InsertItemsIntoReport;
 
@@ -347,7 +347,7 @@ public class Controller
             // folder targets below still run: a cookie target that carries a
             // companion file (Firefox cookies.db-shm) must be wiped too.
             eraseTargets = CookieKeepPlan.KeepCompanionFiles(eraseTargets,
-                executedSql.Intersect(cookieSql, StringComparer.OrdinalIgnoreCase));
+                unsanitizedDatabases.Intersect(cookieSql, StringComparer.OrdinalIgnoreCase));
         }
 
         // Registry traces and their hive artefacts are wiped through the engine's own registry paths instead of being folded into the file path.
@@ -526,7 +526,7 @@ public class Controller
     /// <returns>A dictionary mapping disk IDs to lists of targets.</returns>
     public static Dictionary<int, List<EraseTargets.EraseTarget>> GroupEraseTargetsByDisk(IEnumerable<EraseTargets.EraseTarget> targetsToGroup)
     {
-        var retVal = new Dictionary<int, List<EraseTargets.EraseTarget>>();
+        var targetsByDisk = new Dictionary<int, List<EraseTargets.EraseTarget>>();
         foreach (var targetToAdd in targetsToGroup)
         {
             int diskId = targetToAdd switch
@@ -541,18 +541,18 @@ public class Controller
                 continue;
             }
 
-            if (!retVal.ContainsKey(diskId))
+            if (!targetsByDisk.ContainsKey(diskId))
             {
-                retVal.Add(diskId, []);
+                targetsByDisk.Add(diskId, []);
             }
 
-            if (retVal.TryGetValue(diskId, out var discIdsList))
+            if (targetsByDisk.TryGetValue(diskId, out var diskTargets))
             {
-                discIdsList.Add(targetToAdd);
+                diskTargets.Add(targetToAdd);
             }
         }
 
-        return retVal;
+        return targetsByDisk;
     }
 
     public static event EngineProgressMessage EngineProgressMessage;
@@ -880,7 +880,7 @@ public class Controller
 
         // Report progress for the last time
         var itemcount = 0;
-        long itemsFaultySize = 0;
+        long totalDeletedSize = 0;
 
         // Render any task subtrees still held as raw fragments so the
         // summary below works on materialized objects.
@@ -897,7 +897,7 @@ public class Controller
                     {
                         if (!string.IsNullOrEmpty(deletedObject.ObjectSize))
                         {
-                            itemsFaultySize += Helper.ConvertToBytes(deletedObject.ObjectSize);
+                            totalDeletedSize += Helper.ConvertToBytes(deletedObject.ObjectSize);
                         }
                     }
                 }
@@ -906,7 +906,7 @@ public class Controller
 
         retVal.ItemCount = itemcount.ToString();
         retVal.Pass = _report?.DeleteMethod;
-        retVal.DataAmount = Helper.GetReadableFileSize(itemsFaultySize);
+        retVal.DataAmount = Helper.GetReadableFileSize(totalDeletedSize);
 
         retVal.ProgressInPercent = 0;
 

@@ -429,10 +429,10 @@ public static class Eal
     {
         return storageBusType switch
         {
-            7 => BusType.USB,                 // BusTypeUsb
-            12 => BusType.Sd,                 // BusTypeSd
-            13 => BusType.Mmc,                // BusTypeMmc
-            15 => BusType.FileBackedVirtual,  // BusTypeFileBackedVirtual
+            DiskClassification.BusTypeUsb => BusType.USB,
+            DiskClassification.BusTypeSd => BusType.Sd,
+            DiskClassification.BusTypeMmc => BusType.Mmc,
+            DiskClassification.BusTypeFileBackedVirtual => BusType.FileBackedVirtual,
             0 => BusType.Unknown,             // BusTypeUnknown
             _ => BusType.Legacy
         };
@@ -1514,14 +1514,14 @@ public static class Eal
         }
 
         // Read back right before the write: the cached identity must still be this disk's.
-        var property2 = ReadCurrentDrive(driveId);
-        if (property2 == null || (identity != null && !identity.MatchesDisk(property2)))
+        var driveNow = ReadCurrentDrive(driveId);
+        if (driveNow == null || (identity != null && !identity.MatchesDisk(driveNow)))
         {
             ReportTargetChanged(callback, driveId, 0, $"disk {driveId} is not the confirmed disk");
             return false;
         }
 
-        if (BlockIfPartOfRunningSystem(property2, null, IsRecoveryEnvironment, callback, driveId))
+        if (BlockIfPartOfRunningSystem(driveNow, null, IsRecoveryEnvironment, callback, driveId))
             return false;
 
         FileStream? handle = null;
@@ -1533,7 +1533,7 @@ public static class Eal
             if (handle == null)
                 return false;
 
-            if (!IsOpenedDisk(handle, property2))
+            if (!IsOpenedDisk(handle, driveNow))
             {
                 ReportTargetChanged(callback, driveId, 0, $"the device opened as disk {driveId} does not have the size of the confirmed disk");
                 return false;
@@ -1541,20 +1541,20 @@ public static class Eal
 
             if (callback != null)
             {
-                var cancel = callback(new DiskEraseCallbackData
+                var keepGoing = callback(new DiskEraseCallbackData
                 {
                     DiskId = (int)driveId,
-                    SectorTotal = property2.Size / 512,
+                    SectorTotal = driveNow.Size / 512,
                     Progress = 0
                 });
 
-                if (!cancel)
+                if (!keepGoing)
                 {
                     return false;
                 }
             }
 
-            DiskManager.ClearDisk(driveId, EraseTargetIdentity.Of(property2));
+            DiskManager.ClearDisk(driveId, EraseTargetIdentity.Of(driveNow));
 
             var fillMethods = EraseMethodFactory.CreateFillMethods(method);
 
@@ -1564,15 +1564,15 @@ public static class Eal
             {
                 var fillMethod = fillMethods[pass];
                 long sectorCurrent = 0;
-                long sectorTotal = property2.Size / 512;
+                long sectorTotal = driveNow.Size / 512;
                 int lastPercentage = -1;
 
-                for (long offset = 0; offset < property2.Size; offset += buffer.Length)
+                for (long offset = 0; offset < driveNow.Size; offset += buffer.Length)
                 {
                     if (cancellationToken.IsCancellationRequested)
                         return false;
 
-                    int bytesToWrite = (int)Math.Min(buffer.Length, property2.Size - offset);
+                    int bytesToWrite = (int)Math.Min(buffer.Length, driveNow.Size - offset);
 
                     fillMethod.Fill(buffer, 0, bytesToWrite);
 
@@ -1586,7 +1586,7 @@ public static class Eal
                         lastPercentage = percentage;
                         var progress = (int)(((double)sectorCurrent / sectorTotal) * 100);
 
-                        var cancel = callback(new DiskEraseCallbackData
+                        var keepGoing = callback(new DiskEraseCallbackData
                         {
                             DiskId = (int)driveId,
                             SectorCurrent = sectorCurrent,
@@ -1596,7 +1596,7 @@ public static class Eal
                             Progress = progress
                         });
 
-                        if (!cancel)
+                        if (!keepGoing)
                         {
                             return false;
                         }
@@ -1610,7 +1610,7 @@ public static class Eal
             handle.Dispose();
             handle = null;
 
-            var format = FormatErasedDisk(driveId, property2, formatAfterErase, cancellationToken);
+            var format = FormatErasedDisk(driveId, driveNow, formatAfterErase, cancellationToken);
 
             if (callback != null)
             {
@@ -1672,7 +1672,7 @@ public static class Eal
         if (EraseMethodInfo.IsDefined(method))
             return false;
 
-        ReportDiskError(callback, driveId, regionId, new System.ComponentModel.Win32Exception((int)ErrorInvalidParameter, $"Unknown erase method {(int)method}"));
+        ReportDiskError(callback, driveId, regionId, new System.ComponentModel.Win32Exception(ErrorInvalidParameter, $"Unknown erase method {(int)method}"));
         return true;
     }
 
@@ -2470,7 +2470,7 @@ public static class Eal
                     lastPercentage = percentage;
                     var progress = (int)(((double)sectorCurrent / totalSectors) * 100);
 
-                    var cancel = callback(new DiskEraseCallbackData
+                    var keepGoing = callback(new DiskEraseCallbackData
                     {
                         DiskId = driveId,
                         RegionId = regionId,
@@ -2481,7 +2481,7 @@ public static class Eal
                         Progress = progress
                     });
 
-                    if (!cancel)
+                    if (!keepGoing)
                     {
                         return false;
                     }

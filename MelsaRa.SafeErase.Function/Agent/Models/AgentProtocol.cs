@@ -170,7 +170,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         public const string MillisecondsPerGigabyteKey = "milliseconds";
 
         /// <summary>
-        /// Adds the format-after-erase flag to a mapping payload, see #1374 part C.
+        /// Adds the format-after-erase flag to a mapping payload.
         /// </summary>
         /// <param name="payload">The payload being built.</param>
         /// <param name="formatAfterErase">True if the drive shall be formatted after erasure.</param>
@@ -185,7 +185,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Reads the format-after-erase flag of a mapping payload, see #1374 part C. Missing
+        /// Reads the format-after-erase flag of a mapping payload. Missing
         /// flag reads false for old clients / old agents compatibility.
         /// </summary>
         /// <param name="payload">The payload of a request or response message.</param>
@@ -210,7 +210,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
 
 
         /// <summary>
-        /// Payload of <see cref="SetErasureRecordTimestampingMessageType"/> requests, see #1262.
+        /// Payload of <see cref="SetErasureRecordTimestampingMessageType"/> requests.
         /// </summary>
         /// <param name="enabled">True for sending every written record to a timestamp service.</param>
         /// <param name="url">The timestamp service address, empty or null for the default.</param>
@@ -228,7 +228,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         /// Reads the timestamping settings of a <see cref="SetErasureRecordTimestampingMessageType"/> request.
         /// </summary>
         /// <param name="request">The request.</param>
-        /// <returns>Tuple of the send flag and the service address, see #1262.</returns>
+        /// <returns>Tuple of the send flag and the service address.</returns>
         public static (bool Enabled, string? Url) GetTimestamping(AgentRequest request)
         {
             if (request == null) throw new ArgumentNullException(nameof(request));
@@ -252,7 +252,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Payload of <see cref="GetErasureRecordChainMessageType"/> responses, see #1203.
+        /// Payload of <see cref="GetErasureRecordChainMessageType"/> responses.
         /// </summary>
         /// <param name="chain">The erasure record chain report of the erasure record directory.</param>
         /// <returns>The payload.</returns>
@@ -267,7 +267,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Reads the erasure record chain report of a <see cref="GetErasureRecordChainMessageType"/> response, see #1203.
+        /// Reads the erasure record chain report of a <see cref="GetErasureRecordChainMessageType"/> response.
         /// </summary>
         /// <param name="response">The response.</param>
         /// <returns>The report, or null if the response is in error or does not contain a valid one.</returns>
@@ -284,7 +284,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Payload of <see cref="GetErasureRecordSigningMessageType"/> responses, see #1261.
+        /// Payload of <see cref="GetErasureRecordSigningMessageType"/> responses.
         /// </summary>
         /// <param name="status">The erasure record signing status of the agent.</param>
         /// <returns>The payload.</returns>
@@ -299,7 +299,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Reads the erasure record signing status of a <see cref="GetErasureRecordSigningMessageType"/> response, see #1261.
+        /// Reads the erasure record signing status of a <see cref="GetErasureRecordSigningMessageType"/> response.
         /// </summary>
         /// <param name="response">The response.</param>
         /// <returns>The status read from the payload.</returns>
@@ -314,7 +314,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         /// Reads the certificate thumbprint of a <see cref="SetErasureRecordSigningCertificateMessageType"/> request.
         /// </summary>
         /// <param name="request">The request.</param>
-        /// <returns>The thumbprint, empty if the signing shall be deactivated, see #1261.</returns>
+        /// <returns>The thumbprint, empty if the signing shall be deactivated.</returns>
         public static string GetErasureRecordSigningCertificate(AgentRequest request)
         {
             if (request == null) throw new ArgumentNullException(nameof(request));
@@ -323,7 +323,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Payload of the <see cref="BeginErasureRecordMessageType"/> requests, see #1205.
+        /// Payload of the <see cref="BeginErasureRecordMessageType"/> requests.
         /// </summary>
         /// <param name="start">Values of the erasure record to start.</param>
         /// <returns>The payload.</returns>
@@ -368,7 +368,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Payload of the <see cref="CompleteErasureRecordMessageType"/> requests, see #1205.
+        /// Payload of the <see cref="CompleteErasureRecordMessageType"/> requests.
         /// </summary>
         /// <param name="recordId">Id of the erasure record to complete.</param>
         /// <param name="end">Values of the completed erasure record.</param>
@@ -426,7 +426,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Writes the erasure record id and task of a record reference into a payload, see #1205.
+        /// Writes the erasure record id and task of a record reference into a payload.
         /// </summary>
         /// <param name="payload">The payload being built.</param>
         /// <param name="record">The erasure record reference, null to add nothing.</param>
@@ -446,7 +446,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Reads the erasure record reference of a payload, see #1205.
+        /// Reads the erasure record reference of a payload.
         /// </summary>
         /// <param name="payload">The payload of a request message.</param>
         /// <returns>The reference, or null if the payload does not contain a valid one.</returns>
@@ -458,7 +458,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Payload carrying an erasure record computed by the agent, see #1205 and #1261.
+        /// Payload carrying an erasure record computed by the agent.
         /// </summary>
         /// <param name="result">The erasure record computed by an agent method.</param>
         /// <returns>The payload.</returns>
@@ -490,7 +490,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Reads the erasure record of a <see cref="CreateErasureRecordResultPayload"/> response, see #1205.
+        /// Reads the erasure record of a <see cref="CreateErasureRecordResultPayload"/> response.
         /// </summary>
         /// <param name="response">The response.</param>
         /// <returns>
@@ -534,7 +534,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
 
         /// <summary>
         /// Gets a string value out of a payload, whether the value is a plain string of
-        /// a local payload or a JToken of a deserialized payload, see #1205.
+        /// a local payload or a JToken of a deserialized payload.
         /// </summary>
         /// <param name="payload">The payload.</param>
         /// <param name="key">Key of the value.</param>
@@ -646,7 +646,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         #region Reset for Sale
 
         /// <summary>
-        /// Payload of the <see cref="PrepareResetForSaleMessageType"/> requests, see #1171.
+        /// Payload of the <see cref="PrepareResetForSaleMessageType"/> requests.
         /// </summary>
         /// <param name="request">The change recipe to prepare.</param>
         /// <returns>The payload.</returns>
@@ -685,7 +685,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Payload of <see cref="CheckResetForSaleMessageType"/> responses, see #1171.
+        /// Payload of <see cref="CheckResetForSaleMessageType"/> responses.
         /// </summary>
         /// <param name="check">The verified facts of a Reset for Sale completion check.</param>
         /// <returns>The payload.</returns>
@@ -719,7 +719,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Payload of <see cref="StartResetForSaleMessageType"/> requests, see #1171.
+        /// Payload of <see cref="StartResetForSaleMessageType"/> requests.
         /// </summary>
         /// <param name="jobId">Id of the prepared Reset for Sale job to start.</param>
         /// <returns>The payload.</returns>
@@ -751,7 +751,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         #region Version and Cancel payload
 
         /// <summary>
-        /// True if two agents using their ProtocolVersion speak the same protocol, see #776.
+        /// True if two agents using their ProtocolVersion speak the same protocol.
         /// </summary>
         /// <param name="otherVersion">ProtocolVersion of the other agent.</param>
         /// <returns>True if compatible.</returns>
@@ -761,7 +761,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Creates the payload of the <see cref="GetVersionMessageType"/> responses, see #776.
+        /// Creates the payload of the <see cref="GetVersionMessageType"/> responses.
         /// </summary>
         /// <param name="agentVersion">File version string of the agent assembly.</param>
         /// <returns>The payload.</returns>
@@ -775,7 +775,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Creates the payload of the <see cref="CancelMessageType"/> requests, see #776.
+        /// Creates the payload of the <see cref="CancelMessageType"/> requests.
         /// </summary>
         /// <param name="requestId">Request id of the run to abort.</param>
         /// <returns>The payload.</returns>
@@ -788,7 +788,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Creates the payload of the <see cref="SetLogFolderMessageType"/> requests, see #781.
+        /// Creates the payload of the <see cref="SetLogFolderMessageType"/> requests.
         /// </summary>
         /// <param name="folder">Folder for the log files, empty for the default folder.</param>
         /// <returns>The payload.</returns>
@@ -801,7 +801,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Creates the payload of the <see cref="DelFromWebcacheV01MessageType"/> responses, see #1221.
+        /// Creates the payload of the <see cref="DelFromWebcacheV01MessageType"/> responses.
         /// The result is the deletion result code, the remaining keys are for the client log only.
         /// </summary>
         /// <param name="result">Deletion result code.</param>
@@ -822,8 +822,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Reads the deletion result code out of a <see cref="DelFromWebcacheV01MessageType"/> response,
-        /// see #1221.
+        /// Reads the deletion result code out of a <see cref="DelFromWebcacheV01MessageType"/> response.
         /// </summary>
         /// <param name="response">The response.</param>
         /// <returns>The deletion result code; a response without a readable result gives 1.</returns>
@@ -848,7 +847,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Creates the payload of the <see cref="WhoIsLockingMessageType"/> responses, see #1266.
+        /// Creates the payload of the <see cref="WhoIsLockingMessageType"/> responses.
         /// The count duplicates the list length for readable client log output.
         /// </summary>
         /// <param name="processNames">Names of the processes holding a lock on the path.</param>
@@ -866,7 +865,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
 
         /// <summary>
         /// Reads the names of the processes holding a lock on a path out of a
-        /// <see cref="WhoIsLockingMessageType"/> response, see #1266.
+        /// <see cref="WhoIsLockingMessageType"/> response.
         /// </summary>
         /// <param name="response">The response.</param>
         /// <returns>The process names - empty for nothing held, a failed run, or a version mismatch.</returns>
@@ -889,7 +888,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
         }
 
         /// <summary>
-        /// Creates the payload of the <see cref="GetMillisecondsForGigabyteDeletionMessageType"/> responses, see #1266.
+        /// Creates the payload of the <see cref="GetMillisecondsForGigabyteDeletionMessageType"/> responses.
         /// The benchmark details are for the client log only.
         /// </summary>
         /// <param name="millisecondsPerGigabyte">Milliseconds per gigabyte, -1 if not determinable.</param>
@@ -909,7 +908,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
 
         /// <summary>
         /// Reads the erase speed benchmark result out of a
-        /// <see cref="GetMillisecondsForGigabyteDeletionMessageType"/> response, see #1266.
+        /// <see cref="GetMillisecondsForGigabyteDeletionMessageType"/> response.
         /// </summary>
         /// <param name="response">The response.</param>
         /// <returns>The milliseconds per gigabyte - any negative value means no measured speed.</returns>
@@ -1044,8 +1043,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Models
                 }
                 if (response.Payload.TryGetValue(AgentProtocol.AgentVersionKey, out var agentValue))
                 {
-                    string? text = agentValue is JToken token ? token.Value<string>() : agentValue?.ToString();
-                    agentVersion = text;
+                    agentVersion = agentValue is JToken token ? token.Value<string>() : agentValue?.ToString();
                 }
             }
 

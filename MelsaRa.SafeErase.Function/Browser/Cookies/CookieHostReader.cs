@@ -107,13 +107,13 @@ public static class CookieHostReader
 		var column = CookieStore.HostColumn(kind);
 		var statement = $"SELECT {column}, COUNT(*) FROM {CookieStore.TableName(kind)} GROUP BY {column}";
 
-		var builds = new[]
+		var connectionStrings = new[]
 		{
 			$"Data Source={path};Read Only=True;FailIfMissing=True;Pooling=False;Default Timeout=2",
 			$"FullUri={new Uri(path).AbsoluteUri}?immutable=1;Read Only=True;FailIfMissing=True;Pooling=False",
 		};
 
-		foreach (var connectionString in builds)
+		foreach (var connectionString in connectionStrings)
 		{
 			try
 			{

@@ -92,18 +92,17 @@ public class FirefoxProfileDiscovery
     {
         var list = new List<string>();
 
-        foreach ((string Path, bool IsRelative) in ReadProfiles(fileContents))
+        foreach ((string profilePath, bool isRelative) in ReadProfiles(fileContents))
         {
             // relative to local app data
-            string profileRootPath = Path;
-            if (IsRelative)
+            if (isRelative)
             {
                 string appData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
                 string firefoxLocalRoot = System.IO.Path.Combine(appData, "Mozilla\\FireFox");
-                list.Add(System.IO.Path.Combine(firefoxLocalRoot, profileRootPath));
+                list.Add(System.IO.Path.Combine(firefoxLocalRoot, profilePath));
                 continue;
             }
-            list.Add(profileRootPath);
+            list.Add(profilePath);
         }
         return list.ToArray();
     }
@@ -122,17 +121,16 @@ public class FirefoxProfileDiscovery
         var list = new List<string>();
         var profilesRoot = Path.GetDirectoryName(pathToIniFileWithProfiles)!;
 
-        foreach ((string Path, bool IsRelative) in ReadProfiles(fileContents))
+        foreach ((string profilePath, bool isRelative) in ReadProfiles(fileContents))
         {
             // "The profile lives under the same directory that contains profiles.ini. Do not assume appdata roaming\Mozilla\Firefox."
             // https://support.mozilla.org/en-US/questions/1093398
-            string profileRootPath = Path;
-            if (IsRelative)
+            if (isRelative)
             {
-                list.Add(System.IO.Path.Combine(profilesRoot, profileRootPath));
+                list.Add(System.IO.Path.Combine(profilesRoot, profilePath));
                 continue;
             }
-            list.Add(profileRootPath);
+            list.Add(profilePath);
         }
         return list.ToArray();
     }

@@ -87,18 +87,18 @@ public class PathResolutionService
 
             while (replacedPath.FindIndex(FindByAsteriskOrQuestionMark) > -1)
             {
-                var lastNode = replacedPath.FindIndex(FindByAsteriskOrQuestionMark);
-                var lastPath = replacedPath[lastNode];
-                replacedPath.RemoveAt(lastNode);
+                var wildcardIndex = replacedPath.FindIndex(FindByAsteriskOrQuestionMark);
+                var wildcardPath = replacedPath[wildcardIndex];
+                replacedPath.RemoveAt(wildcardIndex);
                 try
                 {
                     switch (targetType)
                     {
                         case XmlFileSystemObjectType.File:
-                            replacedPath.AddRange(GetFilePaths(lastPath));
+                            replacedPath.AddRange(GetFilePaths(wildcardPath));
                             break;
                         case XmlFileSystemObjectType.Folder:
-                            replacedPath.AddRange(GetDirectories(lastPath));
+                            replacedPath.AddRange(GetDirectories(wildcardPath));
                             break;
                     }
                 }

@@ -335,14 +335,14 @@ public class TaskConversionService
 
     private static XmlPrograms GetAllXmlPrograms(string xmlData)
     {
-        StringReader? sr = null;
+        StringReader? stringReader = null;
         XmlTextReader? xmlReader = null;
         try
         {
-            var reader = new XmlSerializer(typeof(XmlPrograms));
-            sr = new StringReader(xmlData);
-            xmlReader = new XmlTextReader(sr);
-            return (XmlPrograms)reader.Deserialize(xmlReader)!;
+            var serializer = new XmlSerializer(typeof(XmlPrograms));
+            stringReader = new StringReader(xmlData);
+            xmlReader = new XmlTextReader(stringReader);
+            return (XmlPrograms)serializer.Deserialize(xmlReader)!;
         }
         catch (Exception ex)
         {
@@ -351,7 +351,7 @@ public class TaskConversionService
         }
         finally
         {
-            sr?.Close();
+            stringReader?.Close();
             xmlReader?.Close();
         }
     }

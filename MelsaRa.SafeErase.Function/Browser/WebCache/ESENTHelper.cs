@@ -67,7 +67,7 @@ namespace MelsaRa.SafeErase.Function.Browser.WebCache;
                 DeleteTables(filePath, toDelete, logFunc);
                 logFunc($"Editing DB ended successfully");
 
-                return CompactAndEraseOld(filePath, logFunc) ? 0 : 2;
+                return CompactAndEraseOld(filePath, logFunc) ? 0 : DeletedNotCompacted;
             }
             catch (EsentErrorException e)
             {

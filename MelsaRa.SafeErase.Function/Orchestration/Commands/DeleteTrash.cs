@@ -43,7 +43,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
             string sid = ManagedMethods.GetSIDOfCurrentUser();
             ServiceInterface.WriteToLog("SID: " + sid);
 
-            ServiceInterface._listCallback = (ListCallback)DelFileCallback;
+            ServiceInterface._listCallback = DelFileCallback;
 
             bool processTrashSucceeded = ServiceInterface.ProcessTrash(sid, (int)engineMethod, analyzeOnly);
 
@@ -94,7 +94,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
             });
         }
 
-        private static bool DelFileCallback(ListEraseCallbackData ptArgs)
+        private static bool DelFileCallback(ListEraseCallbackData data)
         {
             if (Thread.CurrentThread.CurrentUICulture != CurrentCulture)
             {
@@ -111,11 +111,11 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                 }
             }
 
-            if (ptArgs.CheckForCancelOnly) return true;
+            if (data.CheckForCancelOnly) return true;
 
-            if (ptArgs.IsStepChange)
+            if (data.IsStepChange)
             {
-                if (ptArgs.ProcessStep.HasFlag(ListEraseProcessingStep.EnumStart))
+                if (data.ProcessStep.HasFlag(ListEraseProcessingStep.EnumStart))
                 {
                     ExecutionEventArgs eventArgs = new(DeleteRecyclerTask.Instance)
                     {
@@ -124,7 +124,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                     };
                     DeleteTrashChangedState?.Invoke(null, eventArgs);
                 }
-                if (ptArgs.ProcessStep.HasFlag(ListEraseProcessingStep.EnumComplete))
+                if (data.ProcessStep.HasFlag(ListEraseProcessingStep.EnumComplete))
                 {
                     ExecutionEventArgs eventArgs = new(DeleteRecyclerTask.Instance)
                     {
@@ -135,71 +135,71 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                 }
             }
 
-            ExecutionEventArgs eaDelFile = new(DeleteRecyclerTask.Instance) { Result = !ptArgs.IsErrorOccurred };
+            ExecutionEventArgs eaDelFile = new(DeleteRecyclerTask.Instance) { Result = !data.IsErrorOccurred };
 
-            TimeSpan ts = new(0, 0, 0, ptArgs.TimeRemaining);
+            TimeSpan ts = new(0, 0, 0, data.TimeRemaining);
             eaDelFile.RemainingTime = Helper.GetFormatedTimeString(ts);
 
-            if (ptArgs.PassCurrent == 0 && ptArgs.PassTotal == 0)
+            if (data.PassCurrent == 0 && data.PassTotal == 0)
             {
                 eaDelFile.Pass = string.Empty;
             }
             else
             {
-                eaDelFile.Pass = string.Format(Strings.NOfM, ptArgs.PassCurrent, ptArgs.PassTotal);
+                eaDelFile.Pass = string.Format(Strings.NOfM, data.PassCurrent, data.PassTotal);
             }
 
-            if (ptArgs.ItemCurrent == 0 && ptArgs.ItemTotal == 0)
+            if (data.ItemCurrent == 0 && data.ItemTotal == 0)
             {
                 eaDelFile.Itemcount = string.Empty;
             }
             else
             {
-                eaDelFile.Itemcount = string.Format(Strings.NOfM, ptArgs.ItemCurrent.ToString("#,##0"), ptArgs.ItemTotal.ToString("#,##0"));
+                eaDelFile.Itemcount = string.Format(Strings.NOfM, data.ItemCurrent.ToString("#,##0"), data.ItemTotal.ToString("#,##0"));
             }
 
-            eaDelFile.ProgressInPercent = ptArgs.Progress;
-            eaDelFile.ObjectName = ptArgs.ItemName;
+            eaDelFile.ProgressInPercent = data.Progress;
+            eaDelFile.ObjectName = data.ItemName;
             eaDelFile.Status = Strings.DeletingObjects;
-            eaDelFile.TotalBytesToDo = ptArgs.TotalBytesAnalyze;
+            eaDelFile.TotalBytesToDo = data.TotalBytesAnalyze;
 
             if (!string.IsNullOrEmpty(eaDelFile.ObjectName))
             {
                 _cachedObjectName = eaDelFile.ObjectName;
             }
 
-            if (ptArgs.IsErrorOccurred)
+            if (data.IsErrorOccurred)
             {
                 _itemErrorReported = true;
                 eaDelFile.ExecutionFinished = true;
 
-                if ((ptArgs.Win32Error & 0x60000000) == 0x60000000)
+                if ((data.Win32Error & ManagedMethods.userDefinedErrorMessageFlag) == ManagedMethods.userDefinedErrorMessageFlag)
                 {
-                    eaDelFile.ErrMsg = ManagedMethods.GetUserDefinedErrorMessage(ptArgs.Win32Error);
+                    eaDelFile.ErrMsg = ManagedMethods.GetUserDefinedErrorMessage(data.Win32Error);
                 }
                 else
                 {
-                    eaDelFile.ErrMsg = ManagedMethods.GetWin32ErrMsg(ptArgs.Win32Error);
+                    eaDelFile.ErrMsg = ManagedMethods.GetWin32ErrMsg(data.Win32Error);
                 }
 
                 eaDelFile.DatagridViewLogRowMessage = eaDelFile.ObjectName + " " + eaDelFile.ErrMsg;
-                InsertItemsIntoReportEventArgs e = new(eaDelFile.ObjectName, ptArgs.ItemDoneSize, eaDelFile.ErrMsg);
+                InsertItemsIntoReportEventArgs e = new(eaDelFile.ObjectName, data.ItemDoneSize, eaDelFile.ErrMsg);
 
                 InsertItemsIntoReport?.Invoke(null, e);
                 DeleteTrashChangedState?.Invoke(null, eaDelFile);
                 return true;
             }
 
-            if (ptArgs.IsItemFound && _analyseOnly)
+            if (data.IsItemFound && _analyseOnly)
             {
                 eaDelFile.DatagridViewLogRowMessage = string.Format(Strings.DeletingObject, eaDelFile.ObjectName);
-                InsertItemsIntoReportEventArgs e = new(eaDelFile.ObjectName, ptArgs.ItemDoneSize, Strings.CanSecurelyDeleted);
+                InsertItemsIntoReportEventArgs e = new(eaDelFile.ObjectName, data.ItemDoneSize, Strings.CanSecurelyDeleted);
                 InsertItemsIntoReport?.Invoke(null, e);
                 DeleteTrashChangedState?.Invoke(null, eaDelFile);
                 return true;
             }
 
-            if (ptArgs.IsItemErase)
+            if (data.IsItemErase)
             {
                 eaDelFile.SuppressFromLog = true;
                 eaDelFile.DatagridViewLogRowMessage = string.Format(Strings.DeletingObject, eaDelFile.ObjectName);
@@ -207,19 +207,19 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                 return true;
             }
 
-            if (ptArgs.IsItemDone)
+            if (data.IsItemDone)
             {
-                InsertItemsIntoReportEventArgs e = new(eaDelFile.ObjectName, ptArgs.ItemDoneSize, EraseOutcomeTexts.ReportResult(ptArgs.Outcome));
-                eaDelFile.DatagridViewLogRowMessage = EraseOutcomeTexts.LogLine(ptArgs.Outcome, eaDelFile.ObjectName);
+                InsertItemsIntoReportEventArgs e = new(eaDelFile.ObjectName, data.ItemDoneSize, EraseOutcomeTexts.ReportResult(data.Outcome));
+                eaDelFile.DatagridViewLogRowMessage = EraseOutcomeTexts.LogLine(data.Outcome, eaDelFile.ObjectName);
 
                 InsertItemsIntoReport?.Invoke(null, e);
                 DeleteTrashChangedState?.Invoke(null, eaDelFile);
                 return true;
             }
 
-            if (ptArgs.ProcessStep.HasFlag(ListEraseProcessingStep.Enum))
+            if (data.ProcessStep.HasFlag(ListEraseProcessingStep.Enum))
             {
-                string count = ptArgs.ItemTotal.ToString("#,##0");
+                string count = data.ItemTotal.ToString("#,##0");
 
                 eaDelFile.Status = Strings.CalculatingObjectCount;
                 eaDelFile.ObjectName = string.Format(Strings.ObjectsFound, count);
@@ -232,7 +232,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                 return true;
             }
 
-            if (ptArgs.ProcessStep.HasFlag(ListEraseProcessingStep.Erase))
+            if (data.ProcessStep.HasFlag(ListEraseProcessingStep.Erase))
             {
                 if (string.IsNullOrEmpty(eaDelFile.ObjectName))
                 {
@@ -246,7 +246,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                 return true;
             }
 
-            if (ptArgs.ProcessStep.HasFlag(ListEraseProcessingStep.RunComplete))
+            if (data.ProcessStep.HasFlag(ListEraseProcessingStep.RunComplete))
             {
                 eaDelFile.ProgressInPercent = 100;
                 eaDelFile.Result = true;

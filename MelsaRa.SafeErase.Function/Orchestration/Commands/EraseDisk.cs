@@ -41,7 +41,7 @@ public class EraseDisk : IWorkerItem
 
     private static readonly CultureInfo CurrentCulture = SharedConfig.CurrentCulture;
 
-    private static List<EraseTarget> _objectDictionary;
+    private static List<EraseTarget> _taskTargets;
 
     private static EraseMethod _selectedMethod;
 
@@ -78,9 +78,9 @@ public class EraseDisk : IWorkerItem
     /// </summary>
     private static EraseTarget GetXmlFileSystemObjectByDiskIdAndRegionId(int diskId, int regionId)
     {
-        if (_objectDictionary != null)
+        if (_taskTargets != null)
         {
-            foreach (EraseTarget item in _objectDictionary)
+            foreach (EraseTarget item in _taskTargets)
             {
                 if (item is DiskTarget { DiskId: var diskIdOfTarget } && diskIdOfTarget == diskId
                     || item is PartitionTarget { DiskId: var diskIdOfPartition } && diskIdOfPartition == diskId)
@@ -118,7 +118,7 @@ public class EraseDisk : IWorkerItem
             var targetMethod = SolidEraseOverride.GetEffectiveMethod(item, methode, SharedConfig.UserSettings.SolidErase);
 
             // Extract parameters for enhanced persistence before wiping
-            var persistenceParams = EraseTargetIdentity.From(item);
+            var identity = EraseTargetIdentity.From(item);
 
             var ok = true;
             var (identifierDiskId, identifierRegionId) = item is PartitionTarget enhancedPartition
@@ -135,12 +135,12 @@ public class EraseDisk : IWorkerItem
                     // Format the full disk afterwards only for a regular selection,
                     // not in fortress mode or in the blue build.
                     var formatAfterErase = disk.FormatAfterErase && !SharedConfig.IsFortressMode && !SharedConfig.IsBlueCon;
-                    ok = ServiceInterface.EraseDisk(disk.DiskId, (int)targetMethod, analyzeOnly, cancellationToken, persistenceParams, formatAfterErase);
+                    ok = ServiceInterface.EraseDisk(disk.DiskId, (int)targetMethod, analyzeOnly, cancellationToken, identity, formatAfterErase);
                 }
                 else if (item is PartitionTarget partitionTarget)
                 {
                     // Partition Eraser
-                    ok = ServiceInterface.EraseRegion(partitionTarget.DiskId, partitionTarget.RegionId, (int)targetMethod, analyzeOnly, cancellationToken, persistenceParams);
+                    ok = ServiceInterface.EraseRegion(partitionTarget.DiskId, partitionTarget.RegionId, (int)targetMethod, analyzeOnly, cancellationToken, identity);
                 }
                 else
                 {
@@ -181,7 +181,7 @@ public class EraseDisk : IWorkerItem
                                       DiskId = identifierDiskId,
                                       RegionId = identifierRegionId,
                                       IsErrorOccurred = true,
-                                      Win32Error = 0x20000922u
+                                      Win32Error = ErrorRequestFailed
                                   });
             }
         }
@@ -214,7 +214,7 @@ public class EraseDisk : IWorkerItem
     /// <param name="cancellationToken"><see cref="CancellationToken"/> to stop a running process</param>
     internal static void StartProcessing(BaseTask task, EraseMethod engineMethod, bool analyzeOnly, CancellationToken cancellationToken = default)
     {
-        _objectDictionary = task.PredefinedAndUserEraseTargets.ToList();
+        _taskTargets = task.PredefinedAndUserEraseTargets.ToList();
         _selectedMethod = engineMethod;
 
         // important due to multi threading par of .net
@@ -228,26 +228,26 @@ public class EraseDisk : IWorkerItem
 
         // analyse run: nothing is erased, so the running-system protection must not
         // run either
-        List<EraseTarget> deviceOrItem = analyzeOnly ? new() : ManagedMethods.GetPartsOfRunningSystem(_objectDictionary);
+        List<EraseTarget> runningSystemTargets = analyzeOnly ? new() : ManagedMethods.GetPartsOfRunningSystem(_taskTargets);
 
-        var localList = new Collection<EraseTarget>();
+        var erasableTargets = new Collection<EraseTarget>();
 
         // Split the objects to delete into two groups. The erasable ones still need to be processed
-        foreach (var item in _objectDictionary)
+        foreach (var item in _taskTargets)
         {
-            if (deviceOrItem.Contains(item))
+            if (runningSystemTargets.Contains(item))
             {
                 // Don´t delete target part of the running system ! Inform UI about it
                 ReportPartOfRunningSystem(item);
             }
             else
             {
-                localList.Add(item);
+                erasableTargets.Add(item);
             }
         }
 
         // group objects by disk id. Combine partitions and disk targets in one block, to avoid multiple handles to the same harddisk
-        var groupedByDisk = Controller.GroupEraseTargetsByDisk(localList);
+        var groupedByDisk = Controller.GroupEraseTargetsByDisk(erasableTargets);
 
 
         // All eraseDisk commands need to be executed in parallel
@@ -296,7 +296,7 @@ public class EraseDisk : IWorkerItem
                            ObjectName = displayName,
                            NameOfFileSystemObject = Strings.Sectors,
                            DiskId = diskId,
-                           ErrorCode = 0x20000560u,
+                           ErrorCode = ErrorPartOfRunningSystem,
                            ErrMsg = Strings.Drives_SystemHint,
                            DatagridViewLogRowMessage = Strings.Drives_SystemHint
                        };
@@ -323,8 +323,8 @@ public class EraseDisk : IWorkerItem
             if (MessageChannel.QuestionEventListenersExist)
             {
                 // Have a look target from GUI or in Report
-                var xmlVolumeOrDiskObject = GetXmlFileSystemObjectByDiskIdAndRegionId(args.iDiskId, args.iRegionId);
-                var messageText = string.Format(Strings.DismountVolumeText, xmlVolumeOrDiskObject?.DisplayName);
+                var target = GetXmlFileSystemObjectByDiskIdAndRegionId(args.iDiskId, args.iRegionId);
+                var messageText = string.Format(Strings.DismountVolumeText, target?.DisplayName);
 
                 var questionEventArgs = new MessageChannel.QuestionEventArgs();
                 questionEventArgs.QuestionParameters.Caption = Strings.UnlockDrive;
@@ -342,11 +342,9 @@ public class EraseDisk : IWorkerItem
                 questionEventArgs.QuestionParameters.DefaultDialogResult = Strings.Yes;
                 questionEventArgs.QuestionParameters.ShowRememberchk = true;
 
-                var eventArgs = questionEventArgs;
-
                 if (SharedConfig.UserSettings.CbLockVolume == "AlwaysAsk")
                 {
-                    MessageChannel.SendQuestionEvent(eventArgs, true);
+                    MessageChannel.SendQuestionEvent(questionEventArgs, true);
                     if (rememberDecision)
                     {
                         // remember the decision for the user
@@ -527,13 +525,13 @@ public class EraseDisk : IWorkerItem
                 reportMessage = Strings.SecurelyDeleted;
             }
 
-            var reportObjectName = xmlObject switch
+            var targetSerialNumber = xmlObject switch
             {
                 DiskTarget dt => dt.SerialNumber,
                 PartitionTarget p => p.SerialNumber,
                 _ => null
             };
-            var reportObjectNameWithSerialNumber = doneArgs.Status + $" ({reportObjectName})";
+            var reportObjectNameWithSerialNumber = doneArgs.Status + $" ({targetSerialNumber})";
             var doneArg = new InsertItemsIntoReportEventArgs(reportObjectNameWithSerialNumber, 0L,
                 AnnotateSolidEraseOverride(reportMessage, xmlObject), args.DiskId)
             {

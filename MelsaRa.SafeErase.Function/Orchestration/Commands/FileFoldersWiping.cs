@@ -4,6 +4,7 @@ using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.SafeErase.Function.Browser.WebCache;
+using Microsoft.Isam.Esent.Interop;
 using Environment = System.Environment;
 using Path = System.IO.Path;
 using EraseMethod = MelsaRa.SafeErase.Function.Core.EraseMethod;
@@ -100,7 +101,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                     var result = ServiceInterface.DelFromWebcacheV01(fileName, "history");
                     bool hadSuccess;
 
-                    if (result == 0 || result == 2)
+                    if (result == ManagedMethods.errOK || result == ManagedMethods.errOKClosedIEFirst)
                     {
                         hadSuccess = true;
                     }
@@ -123,7 +124,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                     }
                     else
                     {
-                        if (result == -1032) //locked by another process
+                        if (result == (int)JET_err.FileAccessDenied) //locked by another process
                         {
                             var errorMessage = Strings.LockedBy + " ";
                             lockingProcesses = ServiceInterface.WhoIsLocking(fileName).ToList();
@@ -136,12 +137,12 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                                     errorMessage = errorMessage + "; ";
                                 }
                             });
-                            var startPrcoessing = result == ManagedMethods.errOK;
+                            var succeeded = result == ManagedMethods.errOK;
 
-                            ServiceInterface.WriteToLog("res ist " + startPrcoessing.ToString());
+                            ServiceInterface.WriteToLog("res ist " + succeeded.ToString());
                             FileFoldersWipingChangedState?.Invoke(null, new ExecutionEventArgs(taskToDo)
                             {
-                                Result = startPrcoessing,
+                                Result = succeeded,
                                 ObjectName = fileName,
                                 DatagridViewLogRowMessage = string.Concat(fileName, " ", errorMessage),
                                 ErrMsg = errorMessage,
@@ -196,7 +197,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                     ServiceInterface.WriteToLog("result ist " + result.ToString());
                     bool hadSuccess;
 
-                    if (result == 0 || result == 2) //OK or OKCloseIEFirst
+                    if (result == ManagedMethods.errOK || result == ManagedMethods.errOKClosedIEFirst) //OK or OKCloseIEFirst
                     {
                         hadSuccess = true;
                     }
@@ -222,7 +223,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                         //error code reported is not 0 (OK)
                         //or 2 (OKClosedIEFirst)
 
-                        if (result == -1032) //it is locked
+                        if (result == (int)JET_err.FileAccessDenied) //it is locked
                         {
                             var errorMessage = Strings.LockedBy + " ";
                             lockingProcesses = ServiceInterface.WhoIsLocking(fileName).ToList();
@@ -278,7 +279,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                     var result = ServiceInterface.DelFromWebcacheV01(fileName, "cache");
                     bool hadSuccess;
 
-                    if (result == 0 || result == 2)
+                    if (result == ManagedMethods.errOK || result == ManagedMethods.errOKClosedIEFirst)
                     {
                         hadSuccess = true;
                     }
@@ -301,7 +302,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                     }
                     else
                     {
-                        if (result == -1032) //locked by another process
+                        if (result == (int)JET_err.FileAccessDenied) //locked by another process
                         {
                             var errorMessage = Strings.LockedBy + " ";
                             lockingProcesses = ServiceInterface.WhoIsLocking(fileName).ToList();

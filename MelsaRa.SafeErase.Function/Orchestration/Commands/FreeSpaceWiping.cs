@@ -19,7 +19,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
         private readonly bool _analyseOnly;
         private readonly EraseMethod _eraseMethod;
         private readonly IEnumerable<EraseTarget> _objectToDelete;
-        private static IEnumerable<EraseTarget>? _objectDictionary;
+        private static IEnumerable<EraseTarget>? _taskTargets;
         private static List<int>? _stopProcessingSentToDisk;
         private static HashSet<string>? _reportedFreeSpaceSummaryKeys;
 
@@ -49,8 +49,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
             _eraseMethod = eraseMethod;
             _analyseOnly = analyseOnly;
             ServiceInterface._freespaceWipingCallback = FreeSpaceWipingCallback;
-            ServiceInterface._UserPrompt promptCallback = PromptCallback;
-            ServiceInterface._userPrompt = promptCallback;
+            ServiceInterface._userPrompt = PromptCallback;
         }
 
         public void Start()
@@ -60,7 +59,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 
         public static void StartProcessing(BaseTask task, EraseMethod engineMethod, bool analyzeOnly)
         {
-            _objectDictionary = task.PredefinedAndUserEraseTargets;
+            _taskTargets = task.PredefinedAndUserEraseTargets;
             _selectedMethod = engineMethod;
             _stopProcessingSentToDisk = [];
             lock (ReportSummaryLock)
@@ -77,12 +76,12 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 
             var eraseTargetGroupedByPhysicalDrive =
                 Controller.GroupEraseTargetsByDisk(task.PredefinedAndUserEraseTargets);
-            var pwis = eraseTargetGroupedByPhysicalDrive.Select(physicalDrive =>
+            var workerItems = eraseTargetGroupedByPhysicalDrive.Select(physicalDrive =>
                 new FreeSpaceWiping(physicalDrive.Value, engineMethod, analyzeOnly) as IWorkerItem).ToList();
 
             var maxThreads = Constants.GetMaxActionPossibleOneTime();
 
-            WorkerManager.StartExecution(maxThreads, pwis, default);
+            WorkerManager.StartExecution(maxThreads, workerItems, default);
         }
 
         private static void FreeSpaceEraseOnObjects(IEnumerable<EraseTarget> objectsToProcess, EraseMethod method,
@@ -106,20 +105,17 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                     FreeSpaceWipingTask.Parameter.EraseFreeSpace ||
                     FreeSpaceWipingTask.Parameter.EraseMFTRecords)
                 {
-                    var diskId = unchecked((uint)partitionTarget.DiskId);
-                    var regionId = unchecked((uint)partitionTarget.RegionId);
-
-                    var eraseToDelete = FreeSpaceWipingTask.Parameter.EraseClusterTips;
-                    var isAnalyzeMft = FreeSpaceWipingTask.Parameter.EraseMFTRecords;
-                    var eraseClusterInTheRecord = FreeSpaceWipingTask.Parameter.EraseFreeSpace;
+                    var eraseClusterTips = FreeSpaceWipingTask.Parameter.EraseClusterTips;
+                    var eraseFsRecords = FreeSpaceWipingTask.Parameter.EraseMFTRecords;
+                    var eraseFreeSpace = FreeSpaceWipingTask.Parameter.EraseFreeSpace;
 
                     bool success;
                     Exception? nativeFailure = null;
                     try
                     {
-                        success = ServiceInterface.EraseFreespace(unchecked((int)diskId),
-                            unchecked((int)regionId), (int)effectiveMethod,
-                            analyzeOnly, eraseToDelete, isAnalyzeMft, eraseClusterInTheRecord,
+                        success = ServiceInterface.EraseFreespace(partitionTarget.DiskId,
+                            partitionTarget.RegionId, (int)effectiveMethod,
+                            analyzeOnly, eraseClusterTips, eraseFsRecords, eraseFreeSpace,
                             EraseTargetIdentity.From(partitionTarget));
                     }
                     catch (Exception ex)
@@ -159,10 +155,10 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 
         private static EraseTarget? GetXmlFileSystemObjectByDiskIdAndRegionId(int diskId, int regionId)
         {
-            if (_objectDictionary == null)
+            if (_taskTargets == null)
                 return null;
 
-            foreach (var target in _objectDictionary)
+            foreach (var target in _taskTargets)
             {
                 if (target is not PartitionTarget partition) continue;
                 if (partition.DiskId != diskId) continue;
@@ -294,10 +290,10 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 
             if (args.ProcessStep.HasFlag(FreeSpaceWipingProcessingStep.ClusterTipCompleteErase))
             {
-                var ObjectName = GetVolumeItemName(matchedTarget,
+                var objectName = GetVolumeItemName(matchedTarget,
                     string.Format(Strings.ClusterTipsOfFiles, args.ClusterTipFileCurrent.ToString("#,##0", CurrentCulture)));
-                eventArgs.ObjectName = ObjectName;
-                eventArgs.DatagridViewLogRowMessage = $"{eventArgs.Status}: {ObjectName}";
+                eventArgs.ObjectName = objectName;
+                eventArgs.DatagridViewLogRowMessage = $"{eventArgs.Status}: {objectName}";
                 eventArgs.Itemcount = string.Format(Strings.NOfM,
                     args.ClusterTipFileCurrent.ToString("#,##0"),
                     args.ClusterTipFileTotal.ToString("#,##0"));
@@ -306,7 +302,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                     ? Strings.SecurelyDeleted
                     : Strings.ClusterTipsNoneOverwritten;
 
-                InsertItemsIntoReport?.Invoke(null, new InsertItemsIntoReportEventArgs(ObjectName,
+                InsertItemsIntoReport?.Invoke(null, new InsertItemsIntoReportEventArgs(objectName,
                     args.TotalBytesErase, clusterTipsResult, args.DiskId));
             }
 
@@ -614,8 +610,8 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
             {
                 if (MessageChannel.QuestionEventListenersExist)
                 {
-                    var currentMetadataProduct = GetXmlFileSystemObjectByDiskIdAndRegionId(args.iDiskId, args.iRegionId);
-                    var status = string.Format(Strings.DismountVolumeText, currentMetadataProduct?.DisplayName ?? string.Empty);
+                    var target = GetXmlFileSystemObjectByDiskIdAndRegionId(args.iDiskId, args.iRegionId);
+                    var status = string.Format(Strings.DismountVolumeText, target?.DisplayName ?? string.Empty);
 
                     MessageChannel.QuestionEventArgs questionArgs = new()
                     {

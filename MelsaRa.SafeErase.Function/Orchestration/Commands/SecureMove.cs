@@ -117,7 +117,7 @@ internal class SecureMove
         }
 
         // Assign the new callback function.
-        ServiceInterface._listMoveCallback = (MoveCallback)SecureMoveCallback;
+        ServiceInterface._listMoveCallback = SecureMoveCallback;
 
         bool success = ServiceInterface.MoveFiles(filesFolders, targetForMove, (int)engineMethod);
         if (!success && FileFoldersWiping.MustReportRequestFailure(_itemErrorReported, MessageChannel.StopProcessingRequested))
@@ -165,7 +165,7 @@ internal class SecureMove
         ExecutionEventArgs eventArgs = new ExecutionEventArgs(SecureMoveTask.Instance)
         {
             Result = !args.IsErrorOccurred,
-            RemainingTime = Helper.GetFormatedTimeString(new TimeSpan(0, 0, 0, (int)args.TimeRemaining)),
+            RemainingTime = Helper.GetFormatedTimeString(new TimeSpan(0, 0, 0, args.TimeRemaining)),
             ProgressInPercent = args.Progress,
             ObjectName = args.ItemDoneName,
             TotalBytesToDo = args.TotalBytesAnalyze
@@ -212,7 +212,7 @@ internal class SecureMove
         if (args.IsErrorOccurred)
         {
             _itemErrorReported = true;
-            if ((args.Win32Error & 0x60000000) == 0x60000000)
+            if ((args.Win32Error & ManagedMethods.userDefinedErrorMessageFlag) == ManagedMethods.userDefinedErrorMessageFlag)
             {
                 eventArgs.ErrMsg = ManagedMethods.GetUserDefinedErrorMessage(args.Win32Error);
             }
