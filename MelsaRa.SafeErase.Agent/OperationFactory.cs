@@ -124,7 +124,7 @@ public static class OperationFactory
             throw new ArgumentException("EraseFreespace operation requires a payload.", nameof(request));
         }
 
-        if (!request.Payload.TryGetValue("diskId", out var deviceIdObj) || deviceIdObj == null)
+        if (!request.Payload.TryGetValue("diskId", out var diskIdObj) || diskIdObj == null)
         {
             throw new ArgumentException("EraseFreespace operation requires 'diskId' parameter.", nameof(request));
         }
@@ -134,11 +134,11 @@ public static class OperationFactory
             throw new ArgumentException("EraseFreespace operation requires 'regionNumber' parameter.", nameof(request));
         }
 
-        uint driveId = GetUInt32FromPayload(deviceIdObj);
+        uint driveId = GetUInt32FromPayload(diskIdObj);
         uint regionNumber = GetUInt32FromPayload(regionNumberObj);
         bool analyzeOnly = request.Payload.TryGetValue("analyzeOnly", out var analyzeOnlyObj) && GetBooleanFromPayload(analyzeOnlyObj);
         bool doClusterTips = request.Payload.TryGetValue("doClusterTips", out var tipsObj) && GetBooleanFromPayload(tipsObj);
-        bool doFsRecords = request.Payload.TryGetValue("doFsRecords", out var articlesObj) && GetBooleanFromPayload(articlesObj);
+        bool doFsRecords = request.Payload.TryGetValue("doFsRecords", out var fsRecordsObj) && GetBooleanFromPayload(fsRecordsObj);
         bool doFreeSpace = request.Payload.TryGetValue("doFreeSpace", out var freeObj) && GetBooleanFromPayload(freeObj);
         var method = EraseMethodInfo.Default;
         if (request.Payload.TryGetValue("method", out var methodObj) && methodObj != null)
@@ -238,7 +238,7 @@ public static class OperationFactory
             throw new ArgumentException("EraseRegion operation requires a payload.", nameof(request));
         }
 
-        if (!request.Payload.TryGetValue("driveId", out var deviceIdObj) || deviceIdObj == null)
+        if (!request.Payload.TryGetValue("driveId", out var driveIdObj) || driveIdObj == null)
         {
             throw new ArgumentException("EraseRegion operation requires 'driveId' parameter.", nameof(request));
         }
@@ -248,7 +248,7 @@ public static class OperationFactory
             throw new ArgumentException("EraseRegion operation requires 'regionNumber' parameter.", nameof(request));
         }
 
-        uint driveId = GetUInt32FromPayload(deviceIdObj);
+        uint driveId = GetUInt32FromPayload(driveIdObj);
         uint regionNumber = GetUInt32FromPayload(regionNumberObj);
         bool analyzeOnly = request.Payload.TryGetValue("analyzeOnly", out var analyzeOnlyObj) && GetBooleanFromPayload(analyzeOnlyObj);
         bool ignoreSSD = request.Payload.TryGetValue("ignoreSSD", out var ignoreSSDObj) && GetBooleanFromPayload(ignoreSSDObj);
@@ -270,12 +270,12 @@ public static class OperationFactory
             throw new ArgumentException("EraseDisk operation requires a payload.", nameof(request));
         }
 
-        if (!request.Payload.TryGetValue("driveId", out var deviceIdObj) || deviceIdObj == null)
+        if (!request.Payload.TryGetValue("driveId", out var driveIdObj) || driveIdObj == null)
         {
             throw new ArgumentException("EraseDisk operation requires 'driveId' parameter.", nameof(request));
         }
 
-        uint driveId = GetUInt32FromPayload(deviceIdObj);
+        uint driveId = GetUInt32FromPayload(driveIdObj);
         bool analyzeOnly = request.Payload.TryGetValue("analyzeOnly", out var analyzeOnlyObj) && GetBooleanFromPayload(analyzeOnlyObj);
         bool ignoreSSD = request.Payload.TryGetValue("ignoreSSD", out var ignoreSSDObj) && GetBooleanFromPayload(ignoreSSDObj);
         var method = EraseMethodInfo.Default;

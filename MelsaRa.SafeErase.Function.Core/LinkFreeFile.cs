@@ -203,7 +203,7 @@ internal static class LinkFreeFile
     {
         var flags = (uint)attributes & ContentAttributes;
         // zero would leave the attributes unchanged, so FILE_ATTRIBUTE_NORMAL (0x80) stands in when none is left
-        var info = new FileBasicInfo { FileAttributes = flags == 0 ? ReadAttributes : flags };
+        var info = new FileBasicInfo { FileAttributes = flags == 0 ? (uint)FileAttributes.Normal : flags };
         if (!SetFileInformationByHandle(handle, FileBasicInfoClass, ref info, Marshal.SizeOf<FileBasicInfo>()))
             throw ExceptionFor(Marshal.GetLastWin32Error(), default);
     }

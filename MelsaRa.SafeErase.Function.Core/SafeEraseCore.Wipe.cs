@@ -232,15 +232,15 @@ public class SafeEraseCore
 
             var walk = DirectoryWalk.Run(directoryPath, followLinks);
             var files = walk.Files;
-            var subordinateLinks = walk.FollowedLinks.FindAll(link => !link.IsDirectory);
-            var placeholderTerminals = walk.FollowedLinks.FindAll(link => link.IsDirectory);
+            var followedFileLinks = walk.FollowedLinks.FindAll(link => !link.IsDirectory);
+            var followedDirectoryLinks = walk.FollowedLinks.FindAll(link => link.IsDirectory);
 
             // Followed file links count in ItemTotal unless their target is already part of the tree.
             progressCallback?.Invoke(new EraseProgressData
             {
                 ProcessStep = EraseProgressData.ProcessingStep.EraseStart,
                 IsStepChange = true,
-                ItemTotal = files.Count + subordinateLinks.Count(link => !link.TargetAlreadyIncluded),
+                ItemTotal = files.Count + followedFileLinks.Count(link => !link.TargetAlreadyIncluded),
                 PassTotal = fillMethods.Count
             });
             var cloudContentSeen = false; // a cloud-only file inside the tree was deleted
@@ -273,7 +273,7 @@ public class SafeEraseCore
             }
 
             // A followed file link: its target is erased, then the link name is removed.
-            foreach (var link in subordinateLinks)
+            foreach (var link in followedFileLinks)
             {
                 // A target already erased as part of the tree is not erased again.
                 if (!link.TargetAlreadyIncluded && File.Exists(link.TargetPath)
@@ -309,10 +309,10 @@ public class SafeEraseCore
 
             // Followed directory links: the link itself is removed here, the emptied
             // target tree after the tree has been deleted.
-            foreach (var terminal in placeholderTerminals)
+            foreach (var directoryLink in followedDirectoryLinks)
             {
-                DeleteFolderItself(terminal.LinkPath);
-                ReportLinkFollowed(progressCallback, terminal);
+                DeleteFolderItself(directoryLink.LinkPath);
+                ReportLinkFollowed(progressCallback, directoryLink);
             }
 
             // A tree with errors is not deleted.
@@ -371,33 +371,33 @@ public class SafeEraseCore
             Directory.Delete(erasedDirectoryName, true);
 
             // Prepare the emptied target trees of followed directory links for deletion.
-            foreach (var terminal in placeholderTerminals)
+            foreach (var directoryLink in followedDirectoryLinks)
             {
-                if (!terminal.TargetAlreadyIncluded)
+                if (!directoryLink.TargetAlreadyIncluded)
                 {
-                    foreach (var destinationDirectory in terminal.Directories)
+                    foreach (var destinationDirectory in directoryLink.Directories)
                     {
                         ClearReadOnlyAttribute(destinationDirectory);
                     }
 
-                    ClearReadOnlyAttribute(terminal.TargetPath);
+                    ClearReadOnlyAttribute(directoryLink.TargetPath);
                 }
             }
 
             // Delete the emptied target trees last, in reverse order of the walk.
-            for (var r = placeholderTerminals.Count - 1; r >= 0; r--)
+            for (var r = followedDirectoryLinks.Count - 1; r >= 0; r--)
             {
-                var terminal = placeholderTerminals[r];
-                if (!terminal.TargetAlreadyIncluded && Directory.Exists(terminal.TargetPath))
+                var directoryLink = followedDirectoryLinks[r];
+                if (!directoryLink.TargetAlreadyIncluded && Directory.Exists(directoryLink.TargetPath))
                 {
                     try
                     {
-                        DeleteEmptiedTree(terminal.TargetPath, terminal.Directories);
+                        DeleteEmptiedTree(directoryLink.TargetPath, directoryLink.Directories);
                     }
                     catch (Exception ex)
                     {
-                        ErrorHandler?.Invoke(ex, $"Failed to delete followed link target: {terminal.TargetPath}");
-                        ReportError(progressCallback, terminal.TargetPath, ex);
+                        ErrorHandler?.Invoke(ex, $"Failed to delete followed link target: {directoryLink.TargetPath}");
+                        ReportError(progressCallback, directoryLink.TargetPath, ex);
                         return false; // the target tree remained
                     }
                 }
@@ -794,9 +794,9 @@ public class SafeEraseCore
     /// </summary>
     private static int ExtractWin32ErrorCode(Exception ex)
     {
-        const uint canonicalFileSystemBit = 0x80000000;
+        const uint severityErrorBit = 0x80000000;
         var hResult = (uint)ex.HResult;
-        var isWin32FailureCode = (hResult & 0xFFFF0000) == (canonicalFileSystemBit | (7u << 16));
+        var isWin32FailureCode = (hResult & 0xFFFF0000) == (severityErrorBit | (7u << 16));
         if (!isWin32FailureCode)
         {
             return 5; // no Win32 code in the HRESULT -> denied
@@ -813,7 +813,7 @@ public class SafeEraseCore
     private static string ScrambleFileName(string filePath)
     {
         // on failure, the path reached so far is returned
-        var originalPath = filePath;
+        var currentPath = filePath;
         try
         {
             var dirPath = Path.GetDirectoryName(filePath);
@@ -830,7 +830,7 @@ public class SafeEraseCore
             var intermediatePath = Path.Combine(dirPath, randomName);
 
             File.Move(filePath, intermediatePath);
-            originalPath = intermediatePath;
+            currentPath = intermediatePath;
 
             const string zzzName = "ZZZZZZZZ.ZZZ";
             var finalPath = Path.Combine(dirPath, zzzName);
@@ -846,7 +846,7 @@ public class SafeEraseCore
         catch (Exception ex)
         {
             ErrorHandler?.Invoke(ex, $"Failed to scramble filename: {filePath}");
-            return originalPath;
+            return currentPath;
         }
     }
 
@@ -857,7 +857,7 @@ public class SafeEraseCore
     private static string ScrambleDirectoryName(string directoryPath)
     {
         // on failure, the path reached so far is returned
-        var originalPath = directoryPath;
+        var currentPath = directoryPath;
         try
         {
             var dirPath = Directory.GetParent(directoryPath)?.FullName;
@@ -871,7 +871,7 @@ public class SafeEraseCore
             var intermediatePath = Path.Combine(dirPath, newDirName);
 
             Directory.Move(directoryPath, intermediatePath);
-            originalPath = intermediatePath;
+            currentPath = intermediatePath;
 
             const string zzzName = "ZZZZZZZZ";
             var finalPath = Path.Combine(dirPath, zzzName);
@@ -887,7 +887,7 @@ public class SafeEraseCore
         catch (Exception ex)
         {
             ErrorHandler?.Invoke(ex, $"Failed to scramble directory name: {directoryPath}");
-            return originalPath;
+            return currentPath;
         }
     }
 

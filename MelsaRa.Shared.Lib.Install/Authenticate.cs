@@ -129,11 +129,11 @@ public static class AuthenticateProcess
     {
         try
         {
-            string? name = Process.GetCurrentProcess()?.MainModule?.FileName;
-            if (name != null)
+            string? currentProcessPath = Process.GetCurrentProcess()?.MainModule?.FileName;
+            if (currentProcessPath != null)
             {
-                string signaturePath = GetIssuedTo(filename);
-                return GetIssuedTo(name) == signaturePath;
+                string fileIssuedTo = GetIssuedTo(filename);
+                return GetIssuedTo(currentProcessPath) == fileIssuedTo;
             }
         }
         catch { }

@@ -233,16 +233,16 @@ class Program
     /// </summary>
     static ErasureRecordStart CreateRecordStart(string command, string[] args)
     {
-        ReportOperatorDetails operator_ = null;
+        ReportOperatorDetails operatorDetails = null;
         try
         {
-            operator_ = ReportOperatorDetails.Current();
+            operatorDetails = ReportOperatorDetails.Current();
         }
         catch (Exception)
         {
         }
 
-        return CliErasureRecord.Start(command, GetMethod(args), operator_);
+        return CliErasureRecord.Start(command, GetMethod(args), operatorDetails);
     }
 
     /// <summary>
@@ -654,13 +654,13 @@ class Program
         serialNumber = GetArgValue(args, "--serial");
         size = null;
 
-        var expectedSize = GetArgValue(args, "--expect-size");
-        if (expectedSize == null)
+        var expectedSizeText = GetArgValue(args, "--expect-size");
+        if (expectedSizeText == null)
             return true;
 
-        if (!CliDiskGuard.TryParseSize(expectedSize, out var bytes))
+        if (!CliDiskGuard.TryParseSize(expectedSizeText, out var bytes))
         {
-            WriteError($"--expect-size needs the size of the disk in bytes, as list-disks shows it: {expectedSize}");
+            WriteError($"--expect-size needs the size of the disk in bytes, as list-disks shows it: {expectedSizeText}");
             return false;
         }
 
@@ -1485,10 +1485,10 @@ class Program
 
     static void ShowHelp()
     {
-        var assemblyName = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyProductAttribute>()?.Product ?? "SafeErase CLI";
+        var productName = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyProductAttribute>()?.Product ?? "SafeErase CLI";
 
         Console.WriteLine($@"
-{assemblyName} - Secure file and disk deletion tool
+{productName} - Secure file and disk deletion tool
 
 USAGE:
     {ExeName} <command> [options]

@@ -443,12 +443,12 @@ public class ServiceCoordinator : IDisposable
                     break;
 
                 case "StartResetForSale":
-                    var startedJobId = _resetForSale.Start(AgentProtocol.GetResetForSaleJobId(request));
-                    if (startedJobId != null)
+                    var notStartedReason = _resetForSale.Start(AgentProtocol.GetResetForSaleJobId(request));
+                    if (notStartedReason != null)
                     {
-                        _logger.LogWarning("Reset for sale not started: {Problem}", startedJobId);
+                        _logger.LogWarning("Reset for sale not started: {Problem}", notStartedReason);
                         response.Success = false;
-                        response.ErrorMessage = startedJobId;
+                        response.ErrorMessage = notStartedReason;
                     }
                     break;
 

@@ -61,9 +61,7 @@ namespace MelsaRa.SafeErase.Agent.Logging
 			// Format the log entry
 			var timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
 			var logLevelString = GetLogLevelString(logLevel);
-			var categoryType = _categoryName;
-
-			var logEntry = $"[{timestamp}] [{logLevelString}] {categoryType}: {logMessage}";
+			var logEntry = $"[{timestamp}] [{logLevelString}] {_categoryName}: {logMessage}";
 
 			// Add exception details if present
 			if (exception != null)

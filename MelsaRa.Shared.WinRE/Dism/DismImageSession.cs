@@ -390,7 +390,7 @@ public sealed class DismImageSession : IDismImageSession
 
     private void ReloadIfRequired(int hr)
     {
-        if (hr != 1)
+        if (hr != NativeMethods.DISMAPI_S_RELOAD_IMAGE_SESSION_REQUIRED)
         {
             return;
         }
