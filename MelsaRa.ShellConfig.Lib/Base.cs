@@ -10,6 +10,9 @@ namespace MelsaRa.ShellConfig.Lib
         /// <summary>Called at the end of <see cref="Scan"/>, e.g. to show the area's state.</summary>
         public OnFinished? _onFinished;
 
+        /// <summary>Taken by the scans while they change a collection the UI binds to, and by data binding while it reads one.</summary>
+        public static readonly object ScanCollectionLock = new object();
+
         /// <summary>Reads the area's state, then calls <see cref="_onFinished"/>.</summary>
         public abstract void Scan();
 

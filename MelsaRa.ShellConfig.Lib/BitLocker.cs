@@ -15,7 +15,10 @@ namespace MelsaRa.ShellConfig.Lib
 
         public override void Scan()
         {
-            Drives.Clear();
+            lock (ScanCollectionLock)
+            {
+                Drives.Clear();
+            }
 
             try
             {
@@ -25,7 +28,10 @@ namespace MelsaRa.ShellConfig.Lib
                     BitlockerDrive drive = new BitlockerDrive(new EncryptableVolume(volume));
                     if (drive.KeyProtectorTypeID_Map.Count > 0)
                     {
-                        Drives.Add(drive);
+                        lock (ScanCollectionLock)
+                        {
+                            Drives.Add(drive);
+                        }
                     }
                 }
             }

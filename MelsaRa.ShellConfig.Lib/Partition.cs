@@ -20,13 +20,19 @@ namespace MelsaRa.ShellConfig.Lib
 
         public override void Scan()
         {
-            Partitions.Clear();
+            lock (ScanCollectionLock)
+            {
+                Partitions.Clear();
+            }
 
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Volume"))
             {
                 foreach (ManagementObject volume in searcher.Get())
                 {
-                    Partitions.Add(new PartitionEntry { Partition = new Volume(volume) });
+                    lock (ScanCollectionLock)
+                    {
+                        Partitions.Add(new PartitionEntry { Partition = new Volume(volume) });
+                    }
                 }
             }
 

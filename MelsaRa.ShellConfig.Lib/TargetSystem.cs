@@ -90,10 +90,13 @@ namespace MelsaRa.ShellConfig.Lib
                 }
             }
 
-            WindowsList.Clear();
-            foreach (WindowsSystem windows in found)
+            lock (ScanCollectionLock)
             {
-                WindowsList.Add(windows);
+                WindowsList.Clear();
+                foreach (WindowsSystem windows in found)
+                {
+                    WindowsList.Add(windows);
+                }
             }
 
             PreferredWindows = found.Count == 1 ? found[0] : found.FirstOrDefault(windows => _targetVolume != null && string.Equals(NativeMethods.GetVolumeNameForVolumeMountPoint(Path.GetPathRoot(windows.Fullpath)!), _targetVolume, StringComparison.OrdinalIgnoreCase));

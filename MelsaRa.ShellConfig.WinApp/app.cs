@@ -423,7 +423,7 @@ namespace MelsaRa.ShellConfig.WinApp
             }
         }
 
-        private static readonly object ScanCollectionLock = new object();
+        private static readonly object ScanCollectionLock = MelsaRa.ShellConfig.Lib.Base.ScanCollectionLock;
 
         /// <summary>
         /// Marks that this process is expected to keep running, so the

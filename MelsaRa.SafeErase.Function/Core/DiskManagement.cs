@@ -82,7 +82,15 @@ namespace MelsaRa.SafeErase.Function.Core
         {
             // IOCTL_DISK_GET_LENGTH_INFO needs read access
             using var handle = Open((uint)diskNumber, GenericRead);
-            return handle.IsInvalid ? 0 : GetLength(handle);
+            try
+            {
+                return handle.IsInvalid ? 0 : GetLength(handle);
+            }
+            catch (Win32Exception)
+            {
+                // e.g. a card reader with no medium
+                return 0;
+            }
         }
 
         /// <summary>

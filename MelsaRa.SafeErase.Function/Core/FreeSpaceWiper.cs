@@ -166,7 +166,8 @@ namespace MelsaRa.SafeErase.Function.Core
         {
             Directory.CreateDirectory(fillFolder);
 
-            var toWrite = Math.Max(0, new System.IO.DriveInfo(root).AvailableFreeSpace - reserve);
+            // DriveInfo takes drive letters only; a region without one has a volume name root
+            var toWrite = Math.Max(0, (new MelsaRa.Shared.Lib.Support.DriveInfoEx(root).FSProperties?.FreeBytes ?? 0) - reserve);
             var fillFiles = new List<(string Path, long Length)>();
             var buffer = new byte[_bufferSize];
             long totalWritten = 0;
